@@ -1,0 +1,5 @@
+namespace Barnstormer.Game
+{
+    // Full 3D is the default; SideView is the side-on course geometry.
+    public enum FlightMode { Full3D, SideView }
+}

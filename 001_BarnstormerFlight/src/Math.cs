@@ -3,6 +3,74 @@ using System;
 namespace Barnstormer.Flight
 {
     /// <summary>
+    /// A 3‑vector in Unity's axes: +Z forward, +Y up, +X right.
+    /// </summary>
+    [System.Serializable]
+    public struct Vec3
+    {
+        public static readonly Vec3 Zero = new Vec3(0, 0, 0);
+        public static readonly Vec3 Up = new Vec3(0, 1, 0);
+        public static readonly Vec3 Right = new Vec3(1, 0, 0);
+        public static readonly Vec3 Forward = new Vec3(0, 0, 1);
+
+        public float x;
+        public float y;
+        public float z;
+
+        public Vec3(float x, float y, float z)
+        {
+            this.x = x;
+            this.y = y;
+            this.z = z;
+        }
+
+        public float Length => MathF.Sqrt(x * x + y * y + z * z);
+        public float SqrLength => x * x + y * y + z * z;
+
+        /// <summary>
+        /// Unit vector along this one; a zero or NaN length gives Zero.
+        /// </summary>
+        public Vec3 Normalized
+        {
+            get
+            {
+                float len = Length;
+                return !(len > 1e-9f) ? Zero : new Vec3(x / len, y / len, z / len);
+            }
+        }
+
+        /// <summary>
+        /// This vector with its vertical part dropped.
+        /// </summary>
+        public Vec3 Horizontal => new Vec3(x, 0, z);
+        public float HorizontalLength => MathF.Sqrt(x * x + z * z);
+
+        public static Vec3 operator +(Vec3 a, Vec3 b) => new Vec3(a.x + b.x, a.y + b.y, a.z + b.z);
+        public static Vec3 operator -(Vec3 a, Vec3 b) => new Vec3(a.x - b.x, a.y - b.y, a.z - b.z);
+        public static Vec3 operator -(Vec3 a) => new Vec3(-a.x, -a.y, -a.z);
+        public static Vec3 operator *(Vec3 a, float s) => new Vec3(a.x * s, a.y * s, a.z * s);
+        public static Vec3 operator *(float s, Vec3 a) => new Vec3(a.x * s, a.y * s, a.z * s);
+        public static Vec3 operator /(Vec3 a, float s) => new Vec3(a.x / s, a.y / s, a.z / s);
+
+        public static float Dot(Vec3 a, Vec3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
+
+        public static Vec3 Cross(Vec3 a, Vec3 b) =>
+            new Vec3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
+
+        public static float Distance(Vec3 a, Vec3 b) => (a - b).Length;
+
+        /// <summary>
+        /// The angle between two vectors, in radians; zero when either has no length.
+        /// </summary>
+        public static float Angle(Vec3 a, Vec3 b)
+        {
+            float len = a.Length * b.Length;
+            if (!(len > 1e-9f)) return 0f;
+            return MathF.Acos(FMath.Clamp(Dot(a, b) / len, -1f, 1f));
+        }
+    }
+
+    /// <summary>
     /// A unit quaternion representing an orientation in 3‑space.
     /// Follows the Unity convention (x,y,z,w).
     /// </summary>

@@ -862,7 +862,7 @@ public sealed class MissionRun
             var quarry = e.huntsBombers ? (LeadBomber(sim) ?? me) : me;
             bool time = e.arrive switch
             {
-                Arrive.OnTheWayOut => (quarry.pos - spec.objective).HorizontalLength < spec.meetRadius,
+                Arrive.AtObjective => (quarry.pos - spec.objective).HorizontalLength < spec.meetRadius,
                 Arrive.OnTheWayHome => objectiveComplete && (me.pos - spec.home.centre).HorizontalLength < 2600f,
                 _ => Progress >= e.progress,
             };

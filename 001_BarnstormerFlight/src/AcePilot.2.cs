@@ -77,9 +77,10 @@ namespace Barnstormer.Flight
             seen.pos = seen.pos + seen.vel * (lag * dt);
 
             // Memory: line of sight refreshes the last sighting; once lost, it is extrapolated for at most 1.5 s
-            // and then held.
+            // and then held. The first look after a reset counts as a sighting, so a pilot who starts out of sight
+            // knows where his man was rather than steering for the world origin.
             bool los = world.CanSee(self, target) || target.destroyed;
-            if (los) { _lastSeen = seen; _lostTimer = 0f; }
+            if (los || _count == 1) { _lastSeen = seen; _lostTimer = 0f; }
             else _lostTimer += dt;
             bool tracking = _lostTimer < 1.5f;
             // The lost target is extrapolated for at most 1.5 s and then frozen, so a long loss

@@ -297,52 +297,52 @@ namespace Barnstormer.Game
                     bool vickers = flow.Sim.Get(e.aircraftId).spec.guns.name.StartsWith("Vickers");
                     Shot(mine ? _gunsPlayer : _gunsEnemy, Pick(vickers ? gunVickers : gunSpandau), pan, (mine ? 0.75f : 0.55f) * pres);
                     break;
-                case SimEventType.EnemyFired:
+                case SimEventType.GunnerFired:
                     Shot(_gunsEnemy, Pick(gunSpandau), pan, 0.4f * pres, 0.1f);
                     break;
                 case SimEventType.Hit:
-                    var set = e.zone == HitZone.TubeFrame ? hitMetal : e.zone == HitZone.Fabric ? hitCanvas : hitWood;
+                    var set = e.zone == HitZone.Engine ? hitMetal : e.zone == HitZone.Wing ? hitCanvas : hitWood;
                     Shot(_hits, Pick(set), pan, (mine ? 0.9f : 0.5f) * pres, 0.12f);
                     break;
-                case SimEventType.GunJammed:
+                case SimEventType.Jam:
                     if (mine) Shot(_hits, gunJam, 0f, 0.9f, 0.02f);
                     break;
-                case SimEventType.GunCleared:
+                case SimEventType.JamCleared:
                     Shot(_hits, gunClear, 0f, 0.7f, 0.02f);
                     break;
                 case SimEventType.Destroyed:
-                    if (e.cause != DestroyCause.PilotError) Shot(_world, explosionAir, pan, 1f * pres, 0.05f);
+                    if (e.cause != DestroyCause.Crashed) Shot(_world, explosionAir, pan, 1f * pres, 0.05f);
                     break;
-                case SimEventType.HitGround:
+                case SimEventType.Crash:
                     Shot(_world, explosionGround, pan, 1f, 0.05f);
                     break;
-                case SimEventType.FlakExploded:
+                case SimEventType.FlakBurst:
                     // far flak is muffled, near flak sharp
                     Shot(_world, flakBurst, pan, Mathf.Lerp(0.9f, 0.35f, Mathf.InverseLerp(20f, 160f, e.value)), 0.1f);
                     break;
-                case SimEventType.Thunder:
+                case SimEventType.Lightning:
                     // The flash came the instant the lightning did, the crash when its sound got here
                     StartCoroutine(DelayedThunder(e.value, pan));
                     break;
-                case SimEventType.StructuralFailure:
+                case SimEventType.TargetDestroyed:
                     Shot(_world, explosionGround, pan, 0.75f * pres, 0.12f);
                     break;
-                case SimEventType.BranchLineCollapsed:
+                case SimEventType.GunDestroyed:
                     Shot(_world, explosionGround, pan, 0.6f * pres, 0.15f);
                     break;
-                case SimEventType.ShellLanded:
+                case SimEventType.BombBurst:
                     Shot(_world, explosionGround, pan, 1f, 0.03f);
                     break;
-                case SimEventType.MineExploded:
+                case SimEventType.BalloonDestroyed:
                     Shot(_world, explosionAir, pan, 0.9f * pres, 0.08f);
                     break;
                 case SimEventType.EngineCut:
                     if (mine) Shot(_hits, engineCut, 0f, 0.7f, 0.02f);
                     break;
-                case SimEventType.EngineCaught:
+                case SimEventType.EngineRestart:
                     if (mine) Shot(_hits, engineCatch, 0f, 0.7f, 0.02f);
                     break;
-                case SimEventType.WireStruck:
+                case SimEventType.Touchdown:
                     if (mine) Shot(_hits, Pick(hitWood), 0f, Mathf.Lerp(0.35f, 1f, Mathf.InverseLerp(0.5f, 3.2f, e.value)), 0.1f);
                     break;
                 case SimEventType.OutOfAmmo:
@@ -353,7 +353,7 @@ namespace Barnstormer.Game
                     Shot(_hits, Pick(hitMetal), 0f, 0.8f, 0.15f);
                     Shot(_world, Pick(hitCanvas), 0f, 0.7f, 0.1f);
                     break;
-                case SimEventType.CrashedIntoGround:
+                case SimEventType.CrashLanded:
                     Shot(_hits, Pick(hitWood), pan, (mine ? 1f : 0.6f) * pres, 0.12f);
                     Shot(_world, Pick(hitCanvas), pan, (mine ? 0.9f : 0.5f) * pres, 0.12f);
                     break;
@@ -579,9 +579,9 @@ namespace Barnstormer.Game
             _wire.pitch = Mathf.Lerp(0.8f, 1.25f, howl) * slow;
 
             // A burning aircraft stays loud as it falls, but a crash into the ground or a
-            // hydraulic failure doesn't count as burning, and the fire goes quiet once the
+            // break-up doesn't count as burning, and the fire goes quiet once the
             // aircraft is on the ground.
-            bool burning = (p.onFire || (p.destroyed && p.cause != DestroyCause.CrashedIntoGround && p.cause != DestroyCause.HydraulicFailure)) && !p.onGround;
+            bool burning = (p.onFire || (p.destroyed && p.cause != DestroyCause.Crashed && p.cause != DestroyCause.BrokeUp)) && !p.onGround;
             _fire.volume = Mathf.MoveTowards(_fire.volume, burning ? sfxScale * 0.7f : 0f, dt * 2f);
             _buffet.volume = Mathf.MoveTowards(_buffet.volume, p.stalled && !p.destroyed && flow.State == FlowState.Duel ? sfxScale * 0.7f : 0f, dt * 4f);
             _ambience.volume = Mathf.MoveTowards(_ambience.volume, flow.Scenery.frontLine ? sfxScale * 0.6f : 0f, dt * 0.8f);
@@ -599,7 +599,7 @@ namespace Barnstormer.Game
             // The clack as the player starts clearing a jam
             bool clearing = p.jammed && p.clearTimer > 0f;
             // Only the first frame of clearing plays the clack. Clears that come from elsewhere
-            // are handled by the GunCleared event.
+            // are handled by the JamCleared event.
             if (clearing && !_playerWasClearing) Shot(_hits, gunClear, 0f, 0.9f, 0.02f);
             _playerWasClearing = clearing;
 

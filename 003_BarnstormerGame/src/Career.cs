@@ -116,13 +116,13 @@ namespace Barnstormer.Game
             spec.twist = Twist.None;
             switch (twist)
             {
-                case Twist.ExtraMachine:
+                case Twist.Company:
                 {
                     // The caps are checked before anything is added, so a dropped twist leaves the
                     // enemy list untouched. Intruder defence has its own escort and raider counts
                     // and never takes an extra scout. Six enemies is the most this twist will grow
                     // the list to.
-                    if (spec.kind == MissionKind.IntruderDefence || spec.enemies.Count >= 6)
+                    if (spec.kind == MissionKind.Intercept || spec.enemies.Count >= 6)
                     {
                         return Twist.None;
                     }
@@ -133,41 +133,41 @@ namespace Barnstormer.Game
                     // On an air patrol the extra machine is present from the start. On other kinds
                     // it appears part way through instead: at 0.7 of the route when escorting,
                     // hunting the bombers, and at 0.55 otherwise.
-                    if (spec.kind != MissionKind.AirPatrol)
+                    if (spec.kind != MissionKind.Dogfight)
                     {
-                        extra.arrive = Arrive.Appear;
-                        extra.progress = spec.kind == MissionKind.EscortBombers ? 0.7f : 0.55f;
-                        extra.huntsBombers = spec.kind == MissionKind.EscortBombers;
+                        extra.arrive = Arrive.AfterProgress;
+                        extra.progress = spec.kind == MissionKind.Escort ? 0.7f : 0.55f;
+                        extra.huntsBombers = spec.kind == MissionKind.Escort;
                     }
                     spec.enemies.Add(extra);
                     break;
                 }
-                case Twist.OverAerodrome:
-                    // Uses the same limits as ExtraMachine, but this enemy always starts over the
+                case Twist.Ambush:
+                    // Uses the same limits as Company, but this enemy always starts over the
                     // home field, whatever the mission kind.
-                    if (spec.kind == MissionKind.IntruderDefence || spec.enemies.Count >= 6)
+                    if (spec.kind == MissionKind.Intercept || spec.enemies.Count >= 6)
                     {
                         return Twist.None;
                     }
                     spec.enemies.Add(new MissionEnemy
                     {
-                        ace = AceLibrary.Novice(), aircraft = AircraftLibrary.AlbatrosDV(), arrive = Arrive.OverHome,
+                        ace = AceLibrary.Novice(), aircraft = AircraftLibrary.AlbatrosDV(), arrive = Arrive.OnTheWayHome,
                         mustFall = false, surprise = true
                     });
                     break;
-                case Twist.NewMachine:
+                case Twist.BetterMount:
                     // Applies only to an air patrol with at least one enemy, and only changes
                     // enemies[0]. An Albatros becomes a triplane. Any other machine except one
                     // whose id is "d7" becomes a Fokker D.VII. A "d7" is left as it is and the
                     // twist is dropped.
-                    if (spec.kind != MissionKind.AirPatrol || spec.enemies.Count == 0 || spec.enemies[0].aircraft.id == "d7")
+                    if (spec.kind != MissionKind.Dogfight || spec.enemies.Count == 0 || spec.enemies[0].aircraft.id == "d7")
                     {
                         return Twist.None;
                     }
                     spec.enemies[0].aircraft = spec.enemies[0].aircraft.id == "albatros"
                         ? AircraftLibrary.FokkerDrI() : AircraftLibrary.FokkerDVII();
                     break;
-                case Twist.UnmarkedBattery:
+                case Twist.UnmarkedGuns:
                 {
                     // A horizontal unit vector at right angles to the enemy direction, used to
                     // place the two guns on either side.
@@ -214,16 +214,16 @@ namespace Barnstormer.Game
                     }
                     break;
                 }
-                case Twist.LostOne:
+                case Twist.BomberTurnsBack:
                     // No change to the spec happens here. The turning back is handled elsewhere.
                     // At least two bombers are required, so one is still left to escort.
-                    if (spec.kind != MissionKind.EscortBombers || spec.bombers < 2)
+                    if (spec.kind != MissionKind.Escort || spec.bombers < 2)
                     {
                         return Twist.None;
                     }
                     break;
-                case Twist.FourthRaider:
-                    if (spec.kind != MissionKind.IntruderDefence)
+                case Twist.MoreRaiders:
+                    if (spec.kind != MissionKind.Intercept)
                     {
                         return Twist.None;
                     }
@@ -240,10 +240,10 @@ namespace Barnstormer.Game
                         }
                     }
                     break;
-                // Wind and EngineSick change nothing in the spec. They are only recorded in
+                // WindShift and EngineTrouble change nothing in the spec. They are only recorded in
                 // spec.twist.
-                case Twist.Wind:
-                case Twist.EngineSick:
+                case Twist.WindShift:
+                case Twist.EngineTrouble:
                     break;
                 default:
                     // Twist.None and any value without a case end here, so they never set
@@ -261,14 +261,14 @@ namespace Barnstormer.Game
         {
             switch (twist)
             {
-                case Twist.ExtraMachine: return "ANOTHER MACHINE — NOBODY MENTIONED HIM";
-                case Twist.OverAerodrome: return "ENEMY OVER THE AERODROME";
-                case Twist.NewMachine: return "THAT IS NOT THE MACHINE YOU WERE TOLD OF";
-                case Twist.Wind: return "THE WIND HAS GONE ROUND — READ THE SLEEVE";
-                case Twist.EngineSick: return "ENGINE RUNNING ROUGH — NURSE HER HOME";
-                case Twist.UnmarkedBattery: return "A BATTERY THAT IS ON NO MAP";
-                case Twist.LostOne: return "ONE BOMBER HAS TURNED BACK — ENGINE";
-                case Twist.FourthRaider: return "FOUR OF THEM, NOT THREE";
+                case Twist.Company: return "ANOTHER MACHINE — NOBODY MENTIONED HIM";
+                case Twist.Ambush: return "ENEMY OVER THE AERODROME";
+                case Twist.BetterMount: return "THAT IS NOT THE MACHINE YOU WERE TOLD OF";
+                case Twist.WindShift: return "THE WIND HAS GONE ROUND — READ THE SLEEVE";
+                case Twist.EngineTrouble: return "ENGINE RUNNING ROUGH — NURSE HER HOME";
+                case Twist.UnmarkedGuns: return "A BATTERY THAT IS ON NO MAP";
+                case Twist.BomberTurnsBack: return "ONE BOMBER HAS TURNED BACK — ENGINE";
+                case Twist.MoreRaiders: return "FOUR OF THEM, NOT THREE";
                 default: return "";
             }
         }
@@ -281,14 +281,14 @@ namespace Barnstormer.Game
         {
             switch (twist)
             {
-                case Twist.ExtraMachine: return "Not in the orders: a second machine.";
-                case Twist.OverAerodrome: return "Not in the orders: an enemy waiting over the aerodrome.";
-                case Twist.NewMachine: return "Not in the orders: he had a new machine.";
-                case Twist.Wind: return "Not in the orders: the wind went round.";
-                case Twist.EngineSick: return "Not in the orders: the engine went sick on the way home.";
-                case Twist.UnmarkedBattery: return "Not in the orders: a battery on no map.";
-                case Twist.LostOne: return "Not in the orders: one bomber turned back with engine trouble.";
-                case Twist.FourthRaider: return "Not in the orders: there were four bombers.";
+                case Twist.Company: return "Not in the orders: a second machine.";
+                case Twist.Ambush: return "Not in the orders: an enemy waiting over the aerodrome.";
+                case Twist.BetterMount: return "Not in the orders: he had a new machine.";
+                case Twist.WindShift: return "Not in the orders: the wind went round.";
+                case Twist.EngineTrouble: return "Not in the orders: the engine went sick on the way home.";
+                case Twist.UnmarkedGuns: return "Not in the orders: a battery on no map.";
+                case Twist.BomberTurnsBack: return "Not in the orders: one bomber turned back with engine trouble.";
+                case Twist.MoreRaiders: return "Not in the orders: there were four bombers.";
                 default: return "";
             }
         }
@@ -308,8 +308,8 @@ namespace Barnstormer.Game
             all.Add(new CareerMission
             {
                 title = "First Patrol",
-                twists = new[] { Twist.Wind, Twist.UnmarkedBattery, Twist.None },
-                kind = MissionKind.AirPatrol, scenery = front.id,
+                twists = new[] { Twist.WindShift, Twist.UnmarkedGuns, Twist.None },
+                kind = MissionKind.Dogfight, scenery = front.id,
                 weather = "clear", weatherName = "Clear evening",
                 sunStart = 10f, sunEnd = 7.5f, exposure = 12f,
                 briefing = "Ashcombe. Your first patrol over the lines. A Hun scout has been working this stretch at evening: an Albatros, " +
@@ -323,7 +323,7 @@ namespace Barnstormer.Game
                     // The params after the layout argument are indexes into the gun-site array,
                     // here FrontGuns[0], [9] and [12]. An index past the end of the array throws
                     // when build runs, not when the list is made.
-                    MissionSpec spec = Spec(front, MissionKind.AirPatrol, FrontPatrol, FrontGuns, 0, 9, 12);
+                    MissionSpec spec = Spec(front, MissionKind.Dogfight, FrontPatrol, FrontGuns, 0, 9, 12);
                     spec.enemies.Add(Ace(AceLibrary.Brandt(), AircraftLibrary.AlbatrosDV()));
                     return spec;
                 }
@@ -333,8 +333,8 @@ namespace Barnstormer.Game
             all.Add(new CareerMission
             {
                 title = "The Careful One",
-                twists = new[] { Twist.ExtraMachine, Twist.NewMachine, Twist.Wind, Twist.EngineSick },
-                kind = MissionKind.AirPatrol, scenery = front.id,
+                twists = new[] { Twist.Company, Twist.BetterMount, Twist.WindShift, Twist.EngineTrouble },
+                kind = MissionKind.Dogfight, scenery = front.id,
                 weather = "overcast", weatherName = "Overcast and wind", windSpeed = 6f,
                 briefing = "Vizefeldwebel Kehl. He sits in the cloud and comes down on anything that is looking the other way. Do not follow " +
                     "him up into the grey: wait beneath it and take him as he comes down. There is a battery opposite and there are balloons to " +
@@ -344,7 +344,7 @@ namespace Barnstormer.Game
                 done = "Kehl is down. He will not be using that cloud again.",
                 build = () =>
                 {
-                    MissionSpec spec = Spec(front, MissionKind.AirPatrol, P(0f, 3700f, 1300f), FrontGuns, 1, 0, 9, 16);
+                    MissionSpec spec = Spec(front, MissionKind.Dogfight, P(0f, 3700f, 1300f), FrontGuns, 1, 0, 9, 16);
                     spec.enemies.Add(Ace(AceLibrary.Kehl(), AircraftLibrary.AlbatrosDV()));
                     return spec;
                 }
@@ -354,8 +354,8 @@ namespace Barnstormer.Game
             all.Add(new CareerMission
             {
                 title = "Eyes for the Guns",
-                twists = new[] { Twist.ExtraMachine, Twist.UnmarkedBattery, Twist.EngineSick, Twist.Wind },
-                kind = MissionKind.AerialPhotography, scenery = front.id,
+                twists = new[] { Twist.Company, Twist.UnmarkedGuns, Twist.EngineTrouble, Twist.WindShift },
+                kind = MissionKind.Reconnaissance, scenery = front.id,
                 weather = "clear", weatherName = "Clear afternoon",
                 sunStart = 22f, sunEnd = 18f, exposure = 13f,
                 targetLook = TargetLook.Battery,
@@ -367,7 +367,7 @@ namespace Barnstormer.Game
                 done = "Six sharp plates of Les Ormes. The guns have them already.",
                 build = () =>
                 {
-                    MissionSpec spec = Spec(front, MissionKind.AerialPhotography, LesOrmes, FrontGuns, 1, 6, 9, 3, 16);
+                    MissionSpec spec = Spec(front, MissionKind.Reconnaissance, LesOrmes, FrontGuns, 1, 6, 9, 3, 16);
                     spec.target = Target("the battery at Les Ormes", LesOrmes, 55f);
                     return spec;
                 }
@@ -377,8 +377,8 @@ namespace Barnstormer.Game
             all.Add(new CareerMission
             {
                 title = "The Triplane",
-                twists = new[] { Twist.ExtraMachine, Twist.OverAerodrome, Twist.Wind, Twist.NewMachine },
-                kind = MissionKind.AirPatrol, scenery = front.id,
+                twists = new[] { Twist.Company, Twist.Ambush, Twist.WindShift, Twist.BetterMount },
+                kind = MissionKind.Dogfight, scenery = front.id,
                 weather = "rain", weatherName = "Rain squalls", windSpeed = 6f,
                 briefing = "Oberleutnant Wolff, in a Fokker triplane. Twenty-seven victories. He has been knocking down our Corps machines " +
                     "between the squalls. Listen to me: do not turn with him. Nothing turns with a triplane. Dive, shoot, climb away and come " +
@@ -388,7 +388,7 @@ namespace Barnstormer.Game
                 done = "Wolff’s triplane is down.",
                 build = () =>
                 {
-                    MissionSpec spec = Spec(front, MissionKind.AirPatrol, P(0f, 3700f, 1000f), FrontGuns, 0, 2, 10, 12, 9);
+                    MissionSpec spec = Spec(front, MissionKind.Dogfight, P(0f, 3700f, 1000f), FrontGuns, 0, 2, 10, 12, 9);
                     spec.enemies.Add(Ace(AceLibrary.Wolff(), AircraftLibrary.FokkerDrI()));
                     return spec;
                 }
@@ -398,8 +398,8 @@ namespace Barnstormer.Game
             all.Add(new CareerMission
             {
                 title = "Snow on the Wire",
-                twists = new[] { Twist.UnmarkedBattery, Twist.OverAerodrome, Twist.EngineSick },
-                kind = MissionKind.AerialPhotography, scenery = frontWinter.id,
+                twists = new[] { Twist.UnmarkedGuns, Twist.Ambush, Twist.EngineTrouble },
+                kind = MissionKind.Reconnaissance, scenery = frontWinter.id,
                 weather = "rain", weatherName = "Snow", windSpeed = 5f,
                 targetLook = TargetLook.Works,
                 briefing = "They have been digging at the Vaux crossroads under cover of this weather, and Army wants photographs. It is " +
@@ -410,7 +410,7 @@ namespace Barnstormer.Game
                 done = "Six plates of the works at Vaux, taken in a snowstorm.",
                 build = () =>
                 {
-                    MissionSpec spec = Spec(frontWinter, MissionKind.AerialPhotography, VauxCrossroads, FrontGuns, 0, 5, 8, 12, 13, 15);
+                    MissionSpec spec = Spec(frontWinter, MissionKind.Reconnaissance, VauxCrossroads, FrontGuns, 0, 5, 8, 12, 13, 15);
                     spec.target = Target("the works at the Vaux crossroads", VauxCrossroads, 55f);
                     // Mission 5 has no ace named in its enemy list. A novice arrives at 0.30 of
                     // the way through.
@@ -423,8 +423,8 @@ namespace Barnstormer.Game
             all.Add(new CareerMission
             {
                 title = "The Dump",
-                twists = new[] { Twist.UnmarkedBattery, Twist.ExtraMachine, Twist.Wind, Twist.OverAerodrome },
-                kind = MissionKind.AerialTargets, scenery = frontWinter.id,
+                twists = new[] { Twist.UnmarkedGuns, Twist.Company, Twist.WindShift, Twist.Ambush },
+                kind = MissionKind.Bombing, scenery = frontWinter.id,
                 weather = "clear", weatherName = "Clear and cold",
                 sunStart = 9f, sunEnd = 6.5f, exposure = 12f,
                 targetLook = TargetLook.Dump,
@@ -436,7 +436,7 @@ namespace Barnstormer.Game
                 done = "The dump at Vaux-le-Petit burned all night.",
                 build = () =>
                 {
-                    MissionSpec spec = Spec(frontWinter, MissionKind.AerialTargets, VauxDump, FrontGuns, 1, 3, 7, 6, 11, 13, 9);
+                    MissionSpec spec = Spec(frontWinter, MissionKind.Bombing, VauxDump, FrontGuns, 1, 3, 7, 6, 11, 13, 9);
                     spec.target = Target("the ammunition dump", VauxDump, 55f);
                     spec.enemies.Add(Later(AircraftLibrary.AlbatrosDV(), 0.25f));
                     return spec;
@@ -447,8 +447,8 @@ namespace Barnstormer.Game
             all.Add(new CareerMission
             {
                 title = "Brothers",
-                twists = new[] { Twist.OverAerodrome, Twist.EngineSick, Twist.Wind },
-                kind = MissionKind.AirPatrol, scenery = frontWinter.id,
+                twists = new[] { Twist.Ambush, Twist.EngineTrouble, Twist.WindShift },
+                kind = MissionKind.Dogfight, scenery = frontWinter.id,
                 weather = "mist", weatherName = "Ground mist",
                 mistDepth = 70f, windSpeed = 2f,
                 briefing = "The Lenz brothers. Franz in the Albatros dives through and climbs away; Georg in the triplane stays and turns. They " +
@@ -459,7 +459,7 @@ namespace Barnstormer.Game
                 done = "Both of the Lenz brothers are down.",
                 build = () =>
                 {
-                    MissionSpec spec = Spec(frontWinter, MissionKind.AirPatrol, FrontPatrol, FrontGuns, 0, 2, 9, 10, 12, 14, 16);
+                    MissionSpec spec = Spec(frontWinter, MissionKind.Dogfight, FrontPatrol, FrontGuns, 0, 2, 9, 10, 12, 14, 16);
                     spec.enemies.Add(Ace(AceLibrary.LenzFranz(), AircraftLibrary.AlbatrosDV()));
                     spec.enemies.Add(Ace(AceLibrary.LenzGeorg(), AircraftLibrary.FokkerDrI()));
                     return spec;
@@ -469,8 +469,8 @@ namespace Barnstormer.Game
             all.Add(new CareerMission
             {
                 title = "The Quiet Sector",
-                twists = new[] { Twist.ExtraMachine, Twist.UnmarkedBattery, Twist.OverAerodrome },
-                kind = MissionKind.AerialTargets, scenery = vosgesWinter.id,
+                twists = new[] { Twist.Company, Twist.UnmarkedGuns, Twist.Ambush },
+                kind = MissionKind.Bombing, scenery = vosgesWinter.id,
                 weather = "clear", weatherName = "Clear and cold",
                 sunStart = 12f, sunEnd = 9f, exposure = 12.2f,
                 targetLook = TargetLook.Depot,
@@ -482,7 +482,7 @@ namespace Barnstormer.Game
                 done = "The depot at the sawmill is gone.",
                 build = () =>
                 {
-                    MissionSpec spec = Spec(vosgesWinter, MissionKind.AerialTargets, SawmillDepot, VosgesGuns, 0, 2, 3, 9, 10, 11);
+                    MissionSpec spec = Spec(vosgesWinter, MissionKind.Bombing, SawmillDepot, VosgesGuns, 0, 2, 3, 9, 10, 11);
                     spec.target = Target("the supply depot", SawmillDepot, 55f);
                     spec.enemies.Add(Later(AircraftLibrary.AlbatrosDV(), AsPlanned));
                     return spec;
@@ -493,8 +493,8 @@ namespace Barnstormer.Game
             all.Add(new CareerMission
             {
                 title = "Shepherd",
-                twists = new[] { Twist.LostOne, Twist.ExtraMachine, Twist.Wind },
-                kind = MissionKind.EscortBombers, scenery = vosgesWinter.id,
+                twists = new[] { Twist.BomberTurnsBack, Twist.Company, Twist.WindShift },
+                kind = MissionKind.Escort, scenery = vosgesWinter.id,
                 weather = "overcast", weatherName = "Overcast", windSpeed = 4f,
                 targetLook = TargetLook.RailYard,
                 briefing = "Two D.H.4s are going to bomb the rail yard at Thannweiler. You will take them there and bring them back. They come " +
@@ -505,7 +505,7 @@ namespace Barnstormer.Game
                 done = "The rail yard at Thannweiler is bombed, and the bombers are home.",
                 build = () =>
                 {
-                    MissionSpec spec = Spec(vosgesWinter, MissionKind.EscortBombers, Val(1500f, 215f, BomberHeight), VosgesGuns,
+                    MissionSpec spec = Spec(vosgesWinter, MissionKind.Escort, Val(1500f, 215f, BomberHeight), VosgesGuns,
                         0, 6, 5, 7, 8, 9, 10);
                     spec.bomber = AircraftLibrary.DH4();
                     spec.bombers = 2;
@@ -531,8 +531,8 @@ namespace Barnstormer.Game
             all.Add(new CareerMission
             {
                 title = "The Castle",
-                twists = new[] { Twist.ExtraMachine, Twist.UnmarkedBattery, Twist.EngineSick },
-                kind = MissionKind.AerialPhotography, scenery = vosges.id,
+                twists = new[] { Twist.Company, Twist.UnmarkedGuns, Twist.EngineTrouble },
+                kind = MissionKind.Reconnaissance, scenery = vosges.id,
                 weather = "storm", weatherName = "Thunderstorm", windSpeed = 5f,
                 briefing = "The German staff have moved into the castle above Thannweiler. Six plates of it, below 3,000 feet. There are " +
                     "thunderstorms in the valley. Fly under a storm cell or round it; fly into one and it will break the machine up in four " +
@@ -543,7 +543,7 @@ namespace Barnstormer.Game
                 build = () =>
                 {
                     Vec3 castle = new Vec3(VosgesLayout.Castle.x, 0f, VosgesLayout.Castle.z);
-                    MissionSpec spec = Spec(vosges, MissionKind.AerialPhotography, castle, VosgesGuns, 1, 0, 3, 5, 9, 10, 14);
+                    MissionSpec spec = Spec(vosges, MissionKind.Reconnaissance, castle, VosgesGuns, 1, 0, 3, 5, 9, 10, 14);
                     // The castle is given a radius of 70, larger than the default 55.
                     spec.target = Target("the castle", castle, 70f);
                     spec.enemies.Add(Later(AircraftLibrary.FokkerDVII(), 0.30f));
@@ -555,8 +555,8 @@ namespace Barnstormer.Game
             all.Add(new CareerMission
             {
                 title = "Flight Commander",
-                twists = new[] { Twist.LostOne, Twist.ExtraMachine, Twist.OverAerodrome },
-                kind = MissionKind.EscortBombers, scenery = vosges.id,
+                twists = new[] { Twist.BomberTurnsBack, Twist.Company, Twist.Ambush },
+                kind = MissionKind.Escort, scenery = vosges.id,
                 weather = "clear", weatherName = "Clear",
                 sunStart = 20f, sunEnd = 15f, exposure = 12.9f,
                 briefing = "Your first show as a flight commander, Captain. Three D.H.4s for the German strip above Thannweiler. Hauptmann " +
@@ -570,7 +570,7 @@ namespace Barnstormer.Game
                     Vec3 strip = new Vec3(VosgesLayout.EnemyField.centre.x, 0f, VosgesLayout.EnemyField.centre.z);
                     // The objective keeps the bomber height, while the target below uses the same
                     // strip flattened to the ground.
-                    MissionSpec spec = Spec(vosges, MissionKind.EscortBombers, new Vec3(strip.x, BomberHeight, strip.z), VosgesGuns,
+                    MissionSpec spec = Spec(vosges, MissionKind.Escort, new Vec3(strip.x, BomberHeight, strip.z), VosgesGuns,
                         4, 3, 0, 2, 6, 11, 12, 13);
                     spec.bomber = AircraftLibrary.DH4();
                     spec.bombers = 3;
@@ -593,8 +593,8 @@ namespace Barnstormer.Game
             CareerMission raid = new CareerMission
             {
                 title = "The Raid",
-                twists = new[] { Twist.FourthRaider, Twist.Wind, Twist.EngineSick },
-                kind = MissionKind.IntruderDefence, scenery = vosges.id,
+                twists = new[] { Twist.MoreRaiders, Twist.WindShift, Twist.EngineTrouble },
+                kind = MissionKind.Intercept, scenery = vosges.id,
                 weather = "clear", weatherName = "Clear, early morning",
                 sunStart = 9f, sunEnd = 13f, exposure = 12f,
                 targetLook = TargetLook.Hangars,
@@ -609,7 +609,7 @@ namespace Barnstormer.Game
                 done = "The raid is broken, and the hangars are standing.",
                 build = () =>
                 {
-                    MissionSpec spec = Spec(vosges, MissionKind.IntruderDefence, Val(-2300f, 0f, RaidHeight), VosgesGuns,
+                    MissionSpec spec = Spec(vosges, MissionKind.Intercept, Val(-2300f, 0f, RaidHeight), VosgesGuns,
                         6, 1, 7, 8, 14);
                     spec.target = Target("the hangars", HomeHangars, 60f);
                     // fullHealth is set along with health so the target starts undamaged at 200.
@@ -635,7 +635,7 @@ namespace Barnstormer.Game
                     escort.id = "escort";
                     escort.name = "The escort’s leader";
                     escort.usesClouds = false;
-                    // The three escorts are marked escort, which lets a FourthRaider twist remove
+                    // The three escorts are marked escort, which lets a MoreRaiders twist remove
                     // one. mustFall is false, so none of them has to be brought down.
                     spec.enemies.Add(new MissionEnemy
                     {
@@ -658,8 +658,8 @@ namespace Barnstormer.Game
             all.Add(new CareerMission
             {
                 title = "Last Light",
-                twists = new[] { Twist.OverAerodrome, Twist.Wind, Twist.EngineSick },
-                kind = MissionKind.AirPatrol, scenery = vosges.id,
+                twists = new[] { Twist.Ambush, Twist.WindShift, Twist.EngineTrouble },
+                kind = MissionKind.Dogfight, scenery = vosges.id,
                 weather = "clear", weatherName = "Clear, last light",
                 sunStart = 3.4f, sunEnd = 1.6f, exposure = 10.8f,
                 briefing = "Rittmeister von Adlerhorst. Sixty-one victories. He flies at the end of the day, out of the sun, with a wing man to " +
@@ -670,7 +670,7 @@ namespace Barnstormer.Game
                 done = "Von Adlerhorst is down. So is his wing man.",
                 build = () =>
                 {
-                    MissionSpec spec = Spec(vosges, MissionKind.AirPatrol, VosgesPatrol, VosgesGuns, 5, 0, 1, 2, 6, 7, 8, 9, 14);
+                    MissionSpec spec = Spec(vosges, MissionKind.Dogfight, VosgesPatrol, VosgesGuns, 5, 0, 1, 2, 6, 7, 8, 9, 14);
                     spec.enemies.Add(Ace(AceLibrary.Adlerhorst(), AircraftLibrary.FokkerDVII()));
                     // The wing man reuses Kehl's profile under his own id and name, with cloud use
                     // turned off. Unlike the raid escorts he goes in through Ace(), so the
@@ -813,7 +813,7 @@ namespace Barnstormer.Game
         {
             // A late enemy with no ace given gets a novice. mustFall is false, so he can appear
             // without being part of the objective.
-            return new MissionEnemy { ace = ace ?? AceLibrary.Novice(), aircraft = aircraft, arrive = Arrive.Appear, progress = progress,
+            return new MissionEnemy { ace = ace ?? AceLibrary.Novice(), aircraft = aircraft, arrive = Arrive.AfterProgress, progress = progress,
                 huntsBombers = huntsBombers, mustFall = false };
         }
 

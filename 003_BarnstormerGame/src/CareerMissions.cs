@@ -27,10 +27,10 @@ namespace Barnstormer.Game
         /// <summary>The display name for this mission kind.</summary>
         public string KindName => kind switch
         {
-            MissionKind.Recon => "Reconnaissance",
+            MissionKind.Reconnaissance => "Reconnaissance",
             MissionKind.Bombing => "Bombing",
             MissionKind.Escort => "Escort",
-            MissionKind.Interception => "Interception",
+            MissionKind.Intercept => "Interception",
             _ => "Dogfight",
         };
 

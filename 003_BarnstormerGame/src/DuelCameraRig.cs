@@ -220,13 +220,13 @@ namespace Barnstormer.Game
             {
                 // Only the player's own firing shakes the camera, id 0 being taken as the player
                 // here.
-                case SimEventType.GunsFired: if (e.aircraftId == 0) AddTrauma(0.035f); break;
-                case SimEventType.RocketsFired: if (e.aircraftId == 0) AddTrauma(0.22f); break;
+                case SimEventType.Fired: if (e.aircraftId == 0) AddTrauma(0.035f); break;
+                case SimEventType.BombDropped: if (e.aircraftId == 0) AddTrauma(0.22f); break;
                 case SimEventType.Destroyed: AddTrauma(0.6f); break;
-                case SimEventType.HeavyLanding: AddTrauma(0.8f); break;
+                case SimEventType.CrashLanded: AddTrauma(0.8f); break;
                 // Trauma falls with the event value: 0.5 at 20 or below, 0.05 at 160 or above,
                 // about 0.275 at 90.
-                case SimEventType.RadioCheck: AddTrauma(Mathf.Lerp(0.5f, 0.05f, Mathf.InverseLerp(20f, 160f, e.value))); break;
+                case SimEventType.FlakBurst: AddTrauma(Mathf.Lerp(0.5f, 0.05f, Mathf.InverseLerp(20f, 160f, e.value))); break;
             }
         }
 

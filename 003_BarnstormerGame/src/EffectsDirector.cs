@@ -141,8 +141,8 @@ namespace Barnstormer.Game
             Vector3 p = V3(e.pos);
             switch (e.type)
             {
-                case SimEventType.GunFired:
-                case SimEventType.CannonFired:
+                case SimEventType.Fired:
+                case SimEventType.GunnerFired:
                     Emit(_flash, p + Random.insideUnitSphere * 0.1f, V3(e.vel), Random.Range(0.7f, 1.2f), 0.045f, Color.white);
                     break;
 
@@ -152,7 +152,7 @@ namespace Barnstormer.Game
                         // the fragments travel with.
                         var a = g.Sim.Get(e.aircraftId);
                         bool critical = e.zone == HitZone.Engine;
-                        bool wing = e.zone == HitZone.WingTip;
+                        bool wing = e.zone == HitZone.Wing;
                         Vector3 tailWind = V3(a.vel);
                         Vector3 dir = V3(e.vel).normalized; // shot direction
                         // Flash + a few sparks or debris flicked off the strike point.
@@ -173,7 +173,7 @@ namespace Barnstormer.Game
                         Emit(_smoke, p, tailWind * 0.7f, Random.Range(0.8f, 1.4f), 0.7f, new Color(1f, 1f, 1f, 0.5f));
                         break;
                     }
-                case SimEventType.Bailout:
+                case SimEventType.Collision:
                     {
                         Vector3 wind = V3(g.Sim.Get(e.aircraftId).vel);
                         Emit(_flash, p, wind, 1.6f, 0.08f, new Color(1f, 0.9f, 0.7f, 0.6f));
@@ -186,20 +186,20 @@ namespace Barnstormer.Game
                 case SimEventType.GroundHit:
                     Emit(_dust, p + Vector3.up * 0.5f, new Vector3(Random.Range(-1f, 1f), Random.Range(2f, 5f), Random.Range(-1f, 1f)), Random.Range(1.5f, 3f), 1.4f, Color.white);
                     break;
-                case SimEventType.ExplodedAir:
+                case SimEventType.Destroyed:
                     // Collision kills get no air burst here.
-                    if (e.cause == DestroyCause.Collision) break;
-                    // Fuel kills get a burst at 40% scale: 10 fire particles instead of 26 and a
-                    // smaller flash. Smoke, debris and spark counts are not scaled.
-                    AirBurst(p, V3(e.vel), e.cause == DestroyCause.FuelMixtureHit || e.cause == DestroyCause.FuelTank ? 0.4f : 1f);
+                    if (e.cause == DestroyCause.Collided) break;
+                    // Engine and fire kills get a burst at 40% scale: 10 fire particles instead of 26
+                    // and a smaller flash. Smoke, debris and spark counts are not scaled.
+                    AirBurst(p, V3(e.vel), e.cause == DestroyCause.ShotDown || e.cause == DestroyCause.Burned ? 0.4f : 1f);
                     break;
-                case SimEventType.ExplodedGround:
+                case SimEventType.Crash:
                     GroundExplosion(p);
                     break;
-                case SimEventType.AAGunFired:
+                case SimEventType.FlakBurst:
                     Flak(p);
                     break;
-                case SimEventType.OnFire:
+                case SimEventType.FireStart:
                     for (int i = 0; i < 6; i++)
                         Emit(_fire, p + Random.insideUnitSphere * 0.5f, V3(e.vel) * 0.8f + Random.insideUnitSphere * 4f, Random.Range(1.5f, 3f), 0.5f, Color.white);
                     break;
@@ -390,9 +390,9 @@ namespace Barnstormer.Game
             // used below.
             float dmg = Mathf.Max(engineBad, frameBad * 0.6f);
             if (a.destroyed) dmg = 1f;
-            // Fuel-mixture and fuel-tank kills are left out here, so those wrecks trail smoke but
-            // no fire, which fits the smaller air burst they get.
-            bool firing = a.onFire || (a.destroyed && a.cause != DestroyCause.FuelMixtureHit && a.cause != DestroyCause.FuelTank);
+            // Engine (ShotDown) and fire (Burned) kills are left out here; an engine kill's wreck
+            // trails smoke but no fire, which fits the smaller air burst it gets.
+            bool firing = a.onFire || (a.destroyed && a.cause != DestroyCause.ShotDown && a.cause != DestroyCause.Burned);
 
             // Exhaust/damage trail: density scales with damage state. On the ground or
             // parked, no trail; just keep the last position current.

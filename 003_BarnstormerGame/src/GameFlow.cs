@@ -160,7 +160,7 @@ namespace Barnstormer.Game
             // The mode flag takes the argument after it; anything other than "2d" means 3D, and a
             // trailing "-mode" with no value is ignored.
             if (mode >= 0 && mode + 1 < args.Length)
-                GameSettings.Current.flightMode = args[mode + 1] == "2d" ? FlightMode.TwoD : FlightMode.ThreeD;
+                GameSettings.Current.flightMode = args[mode + 1] == "2d" ? FlightMode.SideView : FlightMode.Full3D;
             Controls = new PlayerControls();
             Controls.PausePressed += OnPausePressed;
             Controls.RestartHeld += () =>
@@ -299,7 +299,7 @@ namespace Barnstormer.Game
             _homeLegSet = false;
             _bombersTurned = false;
             _outLegSet = false;
-            LastOutcome = DuelOutcome.Playing;
+            LastOutcome = DuelOutcome.None;
             LastFailReason = "";
             LastBombersLost = 0;
             LastVictories = 0;
@@ -394,8 +394,8 @@ namespace Barnstormer.Game
             }
         }
 
-        /// <summary>Where the leg is taking you: the home field inbound, the bombers on an intercept, the lead
-        /// raider on a bomber mission, otherwise the outbound course towards the guide point.</summary>
+        /// <summary>Where the leg is taking you: the home field inbound, the bombers on an escort, the lead
+        /// raider on an intercept, otherwise the outbound course towards the guide point.</summary>
         void UpdateLeg()
         {
             if (Run == null) return;
@@ -416,7 +416,7 @@ namespace Barnstormer.Game
             // Dropping off the home leg (for example, the objective state changes) lets the home
             // bearing be set fresh next time.
             _homeLegSet = false;
-            if (spec.kind == MissionKind.Intercept && Run.BombersUp)
+            if (spec.kind == MissionKind.Escort && Run.BombersUp)
             {
                 // once the bombers turn for home, follow them to the end of their route
                 Aircraft friend = null;
@@ -433,7 +433,7 @@ namespace Barnstormer.Game
                 }
                 return;
             }
-            if (spec.kind == MissionKind.Bomber && Run.RaidUp)
+            if (spec.kind == MissionKind.Intercept && Run.RaidUp)
             {
                 var lead = Run.LeadRaider;
                 if (lead == null) return;
@@ -472,7 +472,7 @@ namespace Barnstormer.Game
 
         /// <summary>A sortie still being flown and not won.</summary>
         bool SortieFailingIfLeft => Sim != null
-            && Sim.outcome != DuelOutcome.Victory
+            && Sim.outcome != DuelOutcome.PlayerWon
             && (State == FlowState.Duel || State == FlowState.DuelIntro || State == FlowState.DuelEnd);
 
         /// <summary>An Ironman sortie left underway when the game closed posts the pilot missing.</summary>
@@ -495,7 +495,7 @@ namespace Barnstormer.Game
             if (!SortieAtStake) { QuitToTitle(); return; }
             // A verdict already in is recorded as it stands; CareerEndedBy is cleared because the
             // result screen it was meant for is skipped.
-            if (Sim != null && Sim.outcome != DuelOutcome.Playing) { CompleteDuel(); CareerEndedBy = ""; EnterTitle(); return; }
+            if (Sim != null && Sim.outcome != DuelOutcome.None) { CompleteDuel(); CareerEndedBy = ""; EnterTitle(); return; }
             ForgetTheFixes();
             PostMissing(MissionIndex);
             EnterTitle();
@@ -549,7 +549,7 @@ namespace Barnstormer.Game
             Time.timeScale = 1f;
         }
 
-        /// <summary>The aircraft the camera and marks follow. On a bomber mission: the nearest enemy still in
+        /// <summary>The aircraft the camera and marks follow. On an intercept: the nearest enemy still in
         /// the fight and in the air; otherwise the nearest enemy, unless it is parked.</summary>
         public Aircraft Target
         {
@@ -557,7 +557,7 @@ namespace Barnstormer.Game
             {
                 if (Sim == null) return null;
                 var run = Run;
-                if (run != null && run.spec.kind == MissionKind.Bomber)
+                if (run != null && run.spec.kind == MissionKind.Intercept)
                 {
                     Aircraft best = null; float bestSq = float.MaxValue;
                     foreach (var f in Sim.enemies)
@@ -593,8 +593,8 @@ namespace Barnstormer.Game
             return Sim != null && Sim.enemy2 != null && ReferenceEquals(a, Sim.enemy2) ? enemy2View : enemyView;
         }
 
-        /// <summary>The position the guide symbol points at: home when inbound, the bombers on an intercept,
-        /// the lead raider on a bomber mission, otherwise the mission's objective.</summary>
+        /// <summary>The position the guide symbol points at: home when inbound, the bombers on an escort,
+        /// the lead raider on an intercept, otherwise the mission's objective.</summary>
         public Vec3 GuidePoint
         {
             get
@@ -605,7 +605,7 @@ namespace Barnstormer.Game
                 if (run == null) return Sim == null ? Vec3.Zero : Sim.player.pos;
                 var spec = run.spec;
                 if (GuideHome) return spec.home.centre;
-                if (spec.kind == MissionKind.Intercept)
+                if (spec.kind == MissionKind.Escort)
                 {
                     // Before the bombers are up, the guide points at the route's start, where they
                     // will form.
@@ -614,7 +614,7 @@ namespace Barnstormer.Game
                     // the objective.
                     foreach (var f in Sim.friends) if (!f.destroyed && !f.parked) return f.pos;
                 }
-                if (spec.kind == MissionKind.Bomber && run.RaidUp)
+                if (spec.kind == MissionKind.Intercept && run.RaidUp)
                 {
                     var lead = run.LeadRaider;
                     if (lead != null) return lead.pos;
@@ -893,7 +893,7 @@ namespace Barnstormer.Game
             Sim.player.fullModel = FullModelFor(level);
             Sim.player.aimAssistConeDeg = AimAssist.ConeForSkill(level);
             BindViews(data.playerAircraft, duel.aircraft, duel.Pair ? duel.aircraft2 : null, true);
-            LastOutcome = DuelOutcome.Playing;
+            LastOutcome = DuelOutcome.None;
             SetState(FlowState.DuelIntro);
         }
 
@@ -931,7 +931,7 @@ namespace Barnstormer.Game
                         // An Ironman ending goes straight back to the title, and the flag is
                         // cleared so the next career starts clean.
                         if (CareerEndedBy.Length > 0) { CareerEndedBy = ""; EnterTitle(); break; }
-                        if (LastOutcome == DuelOutcome.Victory) ShowLetter(Career.LetterAfter(MissionIndex));
+                        if (LastOutcome == DuelOutcome.PlayerWon) ShowLetter(Career.LetterAfter(MissionIndex));
                         else BeginMission(false);
                         break;
                     case FlowState.Letter:
@@ -952,7 +952,7 @@ namespace Barnstormer.Game
             if (State == FlowState.DuelResult)
             {
                 if (FreeDuel) { BeginDuel(); return; }
-                if (LastOutcome == DuelOutcome.Victory)
+                if (LastOutcome == DuelOutcome.PlayerWon)
                 {
                     if (DuelIndex + 1 < data.duels.Length)
                     {
@@ -1154,9 +1154,9 @@ namespace Barnstormer.Game
                     }
                     // A career waits for the mission's verdict; a duel also ends as soon as the
                     // enemy is down.
-                    if ((CareerSortie || !Sim.EnemyDown) && Sim.outcome == DuelOutcome.Playing) break;
+                    if ((CareerSortie || !Sim.EnemyDown) && Sim.outcome == DuelOutcome.None) break;
                     // Reduced motion, or a career win, skips the kill-cam.
-                    bool instant = GameSettings.Current.reducedMotion || (CareerSortie && Sim.outcome == DuelOutcome.Victory);
+                    bool instant = GameSettings.Current.reducedMotion || (CareerSortie && Sim.outcome == DuelOutcome.PlayerWon);
                     _slowMoTimer = instant ? 0f : KillCamSeconds;
                     if (!instant && !Paused) Time.timeScale = 0.4f;
                     SetState(FlowState.DuelEnd);
@@ -1167,8 +1167,8 @@ namespace Barnstormer.Game
                         _slowMoTimer -= Time.unscaledDeltaTime;   // unscaled: slow-mo must not stretch itself
                         if (_slowMoTimer <= 0f && !Paused) Time.timeScale = 1f;
                     }
-                    if (Sim.outcome != DuelOutcome.Playing
-                        && StateTime > (Sim.outcome == DuelOutcome.Victory ? 1.2f : 3.5f) && _slowMoTimer <= 0f)
+                    if (Sim.outcome != DuelOutcome.None
+                        && StateTime > (Sim.outcome == DuelOutcome.PlayerWon ? 1.2f : 3.5f) && _slowMoTimer <= 0f)
                         CompleteDuel();
                     break;
                 case FlowState.DuelResult:
@@ -1191,7 +1191,7 @@ namespace Barnstormer.Game
             LastPlayerCause = Sim.player.cause;
             LastDuelStats = new DuelStats
             {
-                time = Mathf.Max(0f, Sim.time - (CareerSortie ? 0f : IntroSeconds + (LastOutcome == DuelOutcome.Victory ? 3f : 0f))),
+                time = Mathf.Max(0f, Sim.time - (CareerSortie ? 0f : IntroSeconds + (LastOutcome == DuelOutcome.PlayerWon ? 3f : 0f))),
                 roundsFired = Sim.player.roundsFired,
                 roundsHit = Sim.player.roundsHit
             };
@@ -1199,7 +1199,7 @@ namespace Barnstormer.Game
             RunStats.roundsFired += LastDuelStats.roundsFired;
             RunStats.roundsHit += LastDuelStats.roundsHit;
 
-            bool won = LastOutcome == DuelOutcome.Victory;
+            bool won = LastOutcome == DuelOutcome.PlayerWon;
             if (CareerSortie && !CareerHeld) GameSettings.Current.career.sortieUnderway = false;
             if (CareerSortie && Sim.mission != null)
             {
@@ -1216,7 +1216,7 @@ namespace Barnstormer.Game
                 LastFailReason = Sim.mission != null ? Sim.mission.failReason : "";
                 LastTwist = Sim.mission != null && Sim.mission.twistShown ? Sim.mission.spec.twist : Barnstormer.Flight.Twist.None;
                 LastBombersLost = Sim.mission == null ? 0
-                    : Sim.mission.spec.kind == MissionKind.Bomber ? Sim.mission.wingmenLost : Sim.mission.bombersLost;
+                    : Sim.mission.spec.kind == MissionKind.Intercept ? Sim.mission.wingmenLost : Sim.mission.bombersLost;
                 LastVictories = 0;
                 // Parked enemies never count as victories.
                 foreach (var e in Sim.enemies) if (e.destroyed && !e.parked) LastVictories++;

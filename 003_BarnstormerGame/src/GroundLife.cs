@@ -102,7 +102,7 @@ namespace Barnstormer.Game
             {
                 _windowLook = 2f;
                 _windowed.Clear();
-                foreach (var r in Object.FindObjectsByType<MeshRenderer>(FindObjectsInactive.Exclude))
+                foreach (var r in Object.FindObjectsByType<MeshRenderer>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
                 {
                     var m = r.sharedMaterial;
                     // Renderers are picked by material name prefix, so a building material renamed

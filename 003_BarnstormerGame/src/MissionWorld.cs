@@ -110,7 +110,7 @@ namespace Barnstormer.Game
         {
             // The scene's own windsock, not one of ours, lends its materials.
             Windsock existing = null;
-            Windsock[] dummies = FindObjectsByType<Windsock>();
+            Windsock[] dummies = FindObjectsByType<Windsock>(FindObjectsSortMode.None);
             for (int i = 0; i < dummies.Length; i++)
             {
                 // Windsocks under this object, such as an earlier start sock, are skipped so the
@@ -584,20 +584,20 @@ namespace Barnstormer.Game
                 case SimEventType.BombBurst:
                     effects.BombBurst(V3(e.pos));
                     break;
-                case SimEventType.AABurst:
+                case SimEventType.BalloonDestroyed:
                     effects.BalloonBurst(V3(e.pos));
                     break;
-                case SimEventType.BurnedOut:
+                case SimEventType.GunDestroyed:
                     effects.BombBurst(V3(e.pos));
                     break;
                 case SimEventType.TargetDestroyed:
                     effects.TargetGoesUp(V3(e.pos));
                     break;
-                case SimEventType.SprogTouchdown:
+                case SimEventType.Touchdown:
                     // the bump and the run, straight off the wheels
                     effects.WheelsDown(V3(e.pos), e.value);
                     break;
-                case SimEventType.Prang:
+                case SimEventType.CrashLanded:
                     // a harder contact with the ground
                     effects.WheelsDown(V3(e.pos), 8f + 6f * e.value);
                     break;

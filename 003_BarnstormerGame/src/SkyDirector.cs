@@ -100,7 +100,7 @@ namespace Barnstormer.Game
                 };
                 flow.SimEventRaised += e =>
                 {
-                    if (e.type != SimEventType.LightningStrike) return;
+                    if (e.type != SimEventType.Lightning) return;
                     _flash = 0.33f;
                     // The flash source sits 1500 m above the strike so the light falls down onto
                     // the scene.
@@ -229,7 +229,7 @@ namespace Barnstormer.Game
             // Target sun elevation and exposure for the current phase: the title's, or the
             // sortie's sun path and exposure plus the weather's offset.
             float elev = titleElevation, exposure = titleExposure + (look.winter ? look.exposureOffset : 0f);
-            if (flow != null && flow.State != FlowState.Title && flow.State != FlowState.Menu)
+            if (flow != null && flow.State != FlowState.Title)
             {
                 elev     = Mathf.Lerp(flow.SortieSunStart, flow.SortieSunEnd, flow.SunProgress);
                 exposure = flow.SortieExposure + look.exposureOffset;

@@ -52,7 +52,7 @@ namespace Barnstormer.UI
             side.Add(Text("GUN HEAT", "hud-label"));      // gun heat
             Bar(side, out _heatFill);
 
-            var mission = Block(0f, 22f, 0f);
+            var mission = Block(0f, 22f, 0f, null);
             mission.style.alignItems = Align.Center;
             _duelTitle = Text("", "hud-label");
             mission.Add(_duelTitle);

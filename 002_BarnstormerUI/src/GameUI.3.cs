@@ -175,7 +175,7 @@ namespace Barnstormer.UI
                 bool show = _flow.CuesShown
                     && a != null && !a.destroyed && !a.onGround && !a.parked && sim.CanSee(p, a);
                 // On a raid, a bomber already out of the fight gets no marker.
-                MissionRun stop = _flow.Run != null && _flow.Run.spec.kind == MissionKind.BomberRaid
+                MissionRun stop = _flow.Run != null && _flow.Run.spec.kind == MissionKind.Intercept
                     ? _flow.Run : null;
                 // Raid markers skip bombers that are out of the fight; the doubled diamond marks a
                 // raider.
@@ -282,17 +282,17 @@ namespace Barnstormer.UI
 
         private string ObjectiveText(DuelSim sim, MissionRun run)
         {
-            if (run.phase == SortiePhase.LeftBehind) return "DOWN SAFELY";
+            if (run.phase == SortiePhase.Complete) return "DOWN SAFELY";
             if (run.objectiveComplete) return "RETURN TO BASE AND LAND";
             string t = _flow.Mission.hud;
             switch (run.spec.kind)
             {
-                case MissionKind.Recon:
+                case MissionKind.Reconnaissance:
                     t += $" — PLATES {run.platesExposed}/{run.spec.plates}";
                     if (run.overTarget) t += Mathf.Abs(sim.player.Bank) < run.spec.reconBankLimitDeg * Mathf.Deg2Rad
                         ? " · EXPOSING" : " · HOLD HER LEVEL";
                     break;
-                case MissionKind.Strike:
+                case MissionKind.Bombing:
                     t += $" — BOMBS {sim.player.bombs}";
                     break;
                 case MissionKind.Escort:
@@ -304,7 +304,7 @@ namespace Barnstormer.UI
                     }
                     else t += " — JOIN THEM OVER THE VALLEY MOUTH";
                     break;
-                case MissionKind.BomberRaid:
+                case MissionKind.Intercept:
                     // The count of bombers to go, and how many have been taken out
                     // of it one way or the other. Patrol until they appear.
                     if (run.RaidUp) t += $" — BOMBERS {run.raidersComing} COMING · {run.raidersDown + run.raidersTurned} STOPPED";
@@ -328,7 +328,7 @@ namespace Barnstormer.UI
             MissionRun run = _flow.Run;
             // A raid has its own wording: it is our flight that goes down, and our
             // hangars that burn.
-            bool raid = run != null && run.spec.kind == MissionKind.BomberRaid;
+            bool raid = run != null && run.spec.kind == MissionKind.Intercept;
             switch (e.type)
             {
                 case SimEventType.ObjectiveComplete:
@@ -337,15 +337,15 @@ namespace Barnstormer.UI
                 case SimEventType.Rearmed:
                     Notice("RE-ARMED", 5f);
                     break;
-                case SimEventType.BomberDestroyed:
+                case SimEventType.FriendLost:
                     Notice(raid ? "ONE OF YOUR FLIGHT IS DOWN" : "BOMBER LOST", 6f);
                     break;
                 // Only the event with index 0 is announced, so the message comes once and not for
                 // every joining bomber.
-                case SimEventType.PlayerJoined when e.index == 0:
+                case SimEventType.FriendArrived when e.index == 0:
                     Notice(raid ? "YOUR FLIGHT IS WITH YOU" : "THE BOMBERS ARE COMING UP — STAY WITH THEM", raid ? 5f : 7f);
                     break;
-                case SimEventType.EnemyCommitted:
+                case SimEventType.EnemySighted:
                     Notice(raid ? "THE RAID IS COMING DOWN THE VALLEY — GO FOR THE BOMBERS" : "ENEMY AIRCRAFT", raid ? 8f : 4f);
                     break;
                 // Only indices below the plate count are shown.
@@ -358,20 +358,20 @@ namespace Barnstormer.UI
                 case SimEventType.RaiderTurnedBack:
                     Notice("A BOMBER HAS TURNED BACK", 5f);
                     break;
-                case SimEventType.MapTwist:
+                case SimEventType.Twist:
                     Notice(Career.TwistNotice((Twist)e.index), 9f);
                     break;
                 case SimEventType.BalloonDestroyed:
                     Notice("BALLOON DOWN", 4f);
                     break;
-                case SimEventType.Kill:   // on a raid, only a raider's loss is told
-                    // An id of 0 carries no aircraft; on a raid only a raider's kill is announced.
+                case SimEventType.Destroyed:   // on a raid, only a raider's loss is told
+                    // Id 0 is the player's own machine; on a raid only a raider's kill is announced.
                     if (!raid || e.aircraftId == 0 || _flow.Sim == null) break;
                     Aircraft gone = _flow.Sim.Get(e.aircraftId);
                     if (gone == null || !run.IsRaider(gone)) break;
                     Notice("BOMBER DOWN", 5f);
                     break;
-                case SimEventType.TargetHit:   // the raid's bombs on our aerodrome
+                case SimEventType.BombBurst:   // the raid's bombs on our aerodrome
                     // Hits on a target that is already destroyed are not announced again.
                     if (!raid || run.spec.target == null || run.spec.target.destroyed) break;
                     Notice("BOMBS ON THE AERODROME", 5f);
@@ -389,15 +389,15 @@ namespace Barnstormer.UI
             float w = _root.resolvedStyle.width, h = _root.resolvedStyle.height;
             bool show = run != null && rig != null && !float.IsNaN(w) && w > 0f
                 && !sim.player.destroyed
-                && run.phase != SortiePhase.Returning
-                && run.phase != SortiePhase.LeftBehind;
+                && run.phase != SortiePhase.Failed
+                && run.phase != SortiePhase.Complete;
             if (show && !_flow.GuideHome && run.spec.kind == MissionKind.Escort && run.BombersUp)
                 show = false;                                       // the bombers are up
-            if (show && !_flow.GuideHome && run.spec.kind == MissionKind.Patrol && _flow.Target != null)
+            if (show && !_flow.GuideHome && run.spec.kind == MissionKind.Dogfight && _flow.Target != null)
                 show = false;                                       // the gate is up
             // The raid's way in: patrol to the valley mouth, and once the raid is
             // up the arrow goes to the lead bomber until he is in sight and close.
-            if (show && !_flow.GuideHome && run.spec.kind == MissionKind.BomberRaid && run.RaidUp)
+            if (show && !_flow.GuideHome && run.spec.kind == MissionKind.Intercept && run.RaidUp)
             {
                 Aircraft lead = run.LeadRaider;
                 // Hide only when he is BOTH seen and close.
@@ -426,8 +426,8 @@ namespace Barnstormer.UI
                 : (hd > MapSide ? $"{hd / MapSide:0.0} km" : $"{Mathf.RoundToInt(hd / 10f) * 10} m");
             string word = _flow.GuideHome ? "HOME"
                 : run.spec.kind == MissionKind.Escort ? "BOMBERS"
-                : run.spec.kind == MissionKind.Patrol ? "PATROL"
-                : run.spec.kind == MissionKind.BomberRaid ? (run.RaidUp ? "THE RAID" : "PATROL")
+                : run.spec.kind == MissionKind.Dogfight ? "PATROL"
+                : run.spec.kind == MissionKind.Intercept ? (run.RaidUp ? "THE RAID" : "PATROL")
                 : "TARGET";
             Vector3 v = rig.WorldToViewport(AircraftView.ToUnity(aim));
             bool behind = v.z <= 0f;
@@ -468,7 +468,7 @@ namespace Barnstormer.UI
             // the target's motion, and two passes refine it.
             for (int i = 0; i < 2; i++) lead = (e.pos + e.vel * lead - (p.MuzzlePosition + p.vel * lead)).Length / v;
 
-            bool pipOn = !p.destroyed && _flow.State == FlowState.InSortie && sim.planar;
+            bool pipOn = !p.destroyed && _flow.State == FlowState.Duel && sim.planar;
             // The pipper's time of flight is held to what 60 to 320 m of shot would take. At an
             // illustrative 800 m/s that is 0.075 to 0.4 s. With no live target it sits at the 150
             // m time, so the sight never runs off to an absurd distance.
@@ -518,8 +518,8 @@ namespace Barnstormer.UI
         private void UpdateMist()
         {
             // Only in active play, so the quiet screens stay clean.
-            bool inMist = (_flow.State == FlowState.InSortie || _flow.State == FlowState.ObjectiveComplete
-                || _flow.State == FlowState.ReturnLanded) && _flow.Sim != null
+            bool inMist = (_flow.State == FlowState.Duel
+                || _flow.State == FlowState.DuelEnd) && _flow.Sim != null
                 && (_flow.Sim.player.inCloud || _flow.Sim.player.inMist) && !_flow.Sim.player.destroyed;
             // Unscaled time, so the mist still fades while the game is paused or slowed. At 1.4
             // per second it takes about 0.36 s to reach its 0.5 cap.

@@ -393,6 +393,14 @@ namespace Barnstormer.UI
         /// </summary>
         float MapScale => 830f / MapSheet.Extent(_flow.Scenery).width;
 
+        // The map square a point lies in, as its words name it.
+        string MapRing(Vec3 at) => MapSheet.SquareOf(_flow.Scenery, at.x, at.z);
+
+        // How wide a word written on the sheet comes out, in the sheet's pixels: each letter at
+        // 0.6 of the font size, as PlaceWord reckons it. No face is measured, so the style does
+        // not change it.
+        static float MapText(string text, float size, FontStyle style) => text.Length * size * 0.6f;
+
         // The sortie's words on the sheet, once per run: home, the objective,
         // balloons and the marked guns.
         void MarkMapWords(MissionRun run)
@@ -417,26 +425,26 @@ namespace Barnstormer.UI
             Vec3 flyAt = spec.target != null ? spec.target.pos : spec.objective;
             switch (spec.kind)
             {
-                case MissionKind.Recon: rings.Add((OnMap(spec.objective), spec.meetRadius * MapScale)); break;
-                case MissionKind.Photograph: rings.Add((OnMap(flyAt), Mathf.Max(14f, spec.reconRadius * MapScale))); break;
-                case MissionKind.Strafe: rings.Add((OnMap(flyAt), 16f)); break;
-                case MissionKind.Bombing:
+                case MissionKind.Dogfight: rings.Add((OnMap(spec.objective), spec.meetRadius * MapScale)); break;
+                case MissionKind.Reconnaissance: rings.Add((OnMap(flyAt), Mathf.Max(14f, spec.reconRadius * MapScale))); break;
+                case MissionKind.Bombing: rings.Add((OnMap(flyAt), 16f)); break;
+                case MissionKind.Escort:
                     if (spec.route.Count > 0) rings.Add((OnMap(spec.route[0]), Mathf.Max(14f, spec.joinRadius * MapScale))); break;
-                case MissionKind.Interception:
+                case MissionKind.Intercept:
                     if (spec.target != null) rings.Add((OnMap(spec.target.pos), 16f)); break;
             }
             MapWord("Home", spec.home.centre, 38f, MapBlue, 0, 34f);
             Vec3 where = spec.target != null ? spec.target.pos : spec.objective;
             switch (spec.kind)
             {
-                case MissionKind.Recon: MapWord("O.P.  " + MapRing(spec.objective), spec.objective, spec.meetRadius * MapScale + 6f, MapRed, 0, 0); break;
-                case MissionKind.Photograph: MapWord("Photographs, " + MapRing(where), where, Mathf.Max(14f, spec.reconRadius * MapScale) + 7f, MapRed, 0, 0); break;
-                case MissionKind.Strafe: MapWord("Target, " + MapRing(where), where, 23f, MapRed, 0, 0); break;
-                case MissionKind.Bombing:
+                case MissionKind.Dogfight: MapWord("O.P.  " + MapRing(spec.objective), spec.objective, spec.meetRadius * MapScale + 6f, MapRed, 0, 0); break;
+                case MissionKind.Reconnaissance: MapWord("Photographs, " + MapRing(where), where, Mathf.Max(14f, spec.reconRadius * MapScale) + 7f, MapRed, 0, 0); break;
+                case MissionKind.Bombing: MapWord("Target, " + MapRing(where), where, 23f, MapRed, 0, 0); break;
+                case MissionKind.Escort:
                     if (spec.route.Count > 0) MapWord("R.V.  " + MapRing(spec.route[0]), spec.route[0], Mathf.Max(14f, spec.joinRadius * MapScale) + 7f, MapRed, 0, 0);
                     if (spec.bombAt >= 0 && spec.bombAt < spec.route.Count) MapWord("Objective, " + MapRing(spec.route[spec.bombAt]), spec.route[spec.bombAt], 16f, MapRed, 0, 0);
                     break;
-                case MissionKind.Interception: if (spec.route.Count > 0) MapWord("Hostile raid", spec.route[0], 16f, MapRed, 0, 0); break;
+                case MissionKind.Intercept: if (spec.route.Count > 0) MapWord("Hostile raid", spec.route[0], 16f, MapRed, 0, 0); break;
             }
             foreach (Vec3 b in spec.balloons) MapWord("K.B.", b, 13f, MapRed, 21f, 9f, inked: true);
             for (int i = 0; i < gunsLive; i++) MapWord("A.A.", spec.guns[i], 8f, MapRed, 20f, 0, inked: true);
@@ -475,7 +483,8 @@ namespace Barnstormer.UI
                     taken.Add(box);
                     _mapWordBoxes.Add(box);
                 }
-                float h = HandTilt(el, ground);
+                HandTilt(el, ground);
+                const float h = 26f;   // the word's height: its box above, less the pad
                 const float cushion = 6f;
                 float m = cushion + hand * (h * sy + w * 0.125f);
                 el.style.left = ground.x + d.x + (sx * (w + lift) + sy * drop + sx * drop + sy * m) * 0.5f;
@@ -542,22 +551,22 @@ namespace Barnstormer.UI
             Color c = new Color(MapRed.r, MapRed.g, MapRed.b, dim);
             switch (spec.kind)
             {
-                case MissionKind.Recon:
+                case MissionKind.Dogfight:
                 {
                     Cross(p, OnMap(spec.objective), 12f, c, 3f);
                     DashedRing(p, OnMap(spec.objective), spec.meetRadius * MapScale, c, 2.2f);
                     break;
                 }
-                case MissionKind.Photograph:
-                case MissionKind.Strafe:
+                case MissionKind.Reconnaissance:
+                case MissionKind.Bombing:
                 {
                       Vec3 hostile = spec.target != null ? spec.target.pos : spec.objective;
                       Cross(p, OnMap(hostile), 10f, c, 3f);
-                      Ring(p, OnMap(hostile), spec.kind == MissionKind.Photograph
+                      Ring(p, OnMap(hostile), spec.kind == MissionKind.Reconnaissance
                           ? Mathf.Max(14f, spec.reconRadius * MapScale) : 16f, c, 3f);
                       break;
                 }
-                case MissionKind.Bombing:
+                case MissionKind.Escort:
                 {
                     if (spec.route.Count > 0)
                         Ring(p, OnMap(spec.route[0]), Mathf.Max(14f, spec.joinRadius * MapScale), c, 2.6f);
@@ -565,7 +574,7 @@ namespace Barnstormer.UI
                         Cross(p, OnMap(spec.route[spec.bombAt]), 10f, c, 3f);
                     break;
                 }
-                case MissionKind.Interception:
+                case MissionKind.Intercept:
                 {
                     if (spec.target != null) Ring(p, OnMap(spec.target.pos), 16f, c, 3f);
                     break;

@@ -119,7 +119,7 @@ namespace Barnstormer.UI
             if (!restore) return;   // cross-fade hands focus to the new decision, not the menu we left
             // Focus is given back to whichever menu the flow is in. In any other state, nothing is
             // shown or focused.
-            if (_flow.State == FlowState.MainMenu)
+            if (_flow.State == FlowState.Title)
             {
                 Show(_title, true);
                 FocusQuietly(TitleFirst);
@@ -159,15 +159,15 @@ namespace Barnstormer.UI
             var panel = new VisualElement();
             panel.AddToClassList("bs-panel");
             screen.Add(panel);
-            panel.Add(Text("FREE DUEL", "bs-heading", shout: true));
+            panel.Add(Text("FREE DUEL", "bs-heading", titleFace: true));
 
-            var first = Choice(panel, "Scenery", () => Sceneries.All[_fdScenery].title, () => _fdScenery = (_fdScenery + 1) % Sceneries.All.Length);
+            var first = Choice(panel, "Scenery", () => Sceneries.All[_fdScenery].displayName, () => _fdScenery = (_fdScenery + 1) % Sceneries.All.Length);
             Choice(panel, "Weather", () => weathers[_fdWeather], () => _fdWeather = (_fdWeather + 1) % weathers.Length);
             Button second = null;
-            Choice(panel, "Opponent", () => aces[_fdAce].profile.title, () => _fdAce = (_fdAce + 1) % aces.Length);
+            Choice(panel, "Opponent", () => aces[_fdAce].profile.rank + " " + aces[_fdAce].profile.name, () => _fdAce = (_fdAce + 1) % aces.Length);
             // There are aces.Length + 1 positions here: 0 means no second opponent, and n means
             // aces[n - 1]. With 3 aces it cycles 0, 1, 2, 3, 0.
-            second = Choice(panel, "Second opponent", () => _fdSecond == 0 ? "None" : aces[_fdSecond - 1].profile.title, () => _fdSecond = (_fdSecond + 1) % (aces.Length + 1));
+            second = Choice(panel, "Second opponent", () => _fdSecond == 0 ? "None" : aces[_fdSecond - 1].profile.rank + " " + aces[_fdSecond - 1].profile.name, () => _fdSecond = (_fdSecond + 1) % (aces.Length + 1));
 
             var note = Text("Free duels do not count toward decorations.", "bs-small");
             note.style.marginTop = 14f;
@@ -178,7 +178,7 @@ namespace Barnstormer.UI
             panel.Add(actions);
             // CloseOverlay(false) skips putting focus back on a menu, because the duel is
             // starting.
-            actions.Add(Btn("Fly", () => { CloseOverlay(false); _flow.StartFreeDuel(); }, true));
+            actions.Add(Btn("Fly", () => { CloseOverlay(false); string[] c = FreeDuelChoice; _flow.StartFreeDuel(c[0], c[1], c[2], c[3]); }, true));
             actions.Add(Btn("Back", () => CloseOverlay(true), true));
             // Take the focus once the screen is mounted, so a controller pilot arrives at the scenery (#32).
             first.schedule.Execute(() => first.Focus()).StartingIn(50);
@@ -213,7 +213,7 @@ namespace Barnstormer.UI
             var panel = new VisualElement();
             panel.AddToClassList("bs-panel");
             screen.Add(panel);
-            panel.Add(Text("HOW WILL YOU FLY IT?", "bs-kicker", shout: true));
+            panel.Add(Text("HOW WILL YOU FLY IT?", "bs-kicker", titleFace: true));
 
             var normal = Btn("Standard", () => { CloseOverlay(false); _flow.StartCareer(false); }, false);
             normal.style.marginTop = 22f;
@@ -236,7 +236,7 @@ namespace Barnstormer.UI
             var panel = new VisualElement();
             panel.AddToClassList("bs-panel");
             screen.Add(panel);
-            panel.Add(Text("ABANDON THE SORTIE?", "bs-kicker", shout: true));
+            panel.Add(Text("ABANDON THE SORTIE?", "bs-kicker", titleFace: true));
             var words = Text("A pilot who does not come back from a sortie is posted missing. With one life, that is the end of the campaign.", "bs-line");
             words.style.marginTop = 16f;
             words.style.marginBottom = 22f;

@@ -7,6 +7,7 @@ using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
 using Barnstormer.Flight;
 using Barnstormer.Game;
+using MacPlugins;
 
 namespace Barnstormer.UI
 {
@@ -121,8 +122,8 @@ namespace Barnstormer.UI
             VisualElement rows = scroll.contentContainer;
 
             var first = Cycle(rows, "Graphics", new[] { "Performance", "Balanced", "Cinematic" },
-                () => st.graphics,
-                i => { st.graphics = i; GameSettings.Save(); });
+                () => (int)st.graphics,
+                i => { st.graphics = (GraphicsTier)i; GameSettings.Save(); });
 
             // "Native" first, then every distinct screen size at least 1280 wide.
             var sizes = new List<Vector2Int> { new Vector2Int(0, 0) };
@@ -140,8 +141,8 @@ namespace Barnstormer.UI
                 }
             }
             Cycle(rows, "Resolution", names.ToArray(),
-                () => Mathf.Max(0, sizes.IndexOf(new Vector2Int(st.width, st.height))),
-                i => { st.width = sizes[i].x; st.height = sizes[i].y; GameSettings.Save(); });
+                () => Mathf.Max(0, sizes.IndexOf(new Vector2Int(st.resolutionWidth, st.resolutionHeight))),
+                i => { st.resolutionWidth = sizes[i].x; st.resolutionHeight = sizes[i].y; GameSettings.Save(); });
             Toggle(rows, "Fullscreen", () => st.fullscreen, v => { st.fullscreen = v; GameSettings.Save(); });
 
             // Every setter saves at once, so there is no Apply step. The label shows the 0 to 1
@@ -156,7 +157,7 @@ namespace Barnstormer.UI
                 v => { st.voiceVolume = v; GameSettings.Save(); }, v => Mathf.RoundToInt(v * 100f) + "%");
 
             if (TestMode.Active)
-                Toggle(rows, "Arrow to the enemy", () => st.enemyArrow, v => { st.enemyArrow = v; GameSettings.Save(); });
+                Toggle(rows, "Arrow to the enemy", () => st.enemyPointer, v => { st.enemyPointer = v; GameSettings.Save(); });
             Toggle(rows, "Cockpit window", () => st.cockpitWindow, v => { st.cockpitWindow = v; GameSettings.Save(); });
             if (TestMode.Active)
                 Cycle(rows, "Cockpit window shape", new[] { "Rectangle", "Circle", "Half circle" },
@@ -166,21 +167,21 @@ namespace Barnstormer.UI
             SliderRow(rows, "Camera: furthest distance", 50f, 350f, () => st.cameraMaxDistance,
                 v => { st.cameraMaxDistance = v; GameSettings.Save(); }, v => Mathf.RoundToInt(v) + " m");
             // Shown to one decimal, for example 2.45 shows "2.5 s".
-            SliderRow(rows, "Trace length", 0f, 10f, () => st.traceLength,
-                v => { st.traceLength = v; GameSettings.Save(); }, v => v.ToString("0.0") + " s");
+            SliderRow(rows, "Trace length", 0f, 10f, () => st.traceSeconds,
+                v => { st.traceSeconds = v; GameSettings.Save(); }, v => v.ToString("0.0") + " s");
 
             Cycle(rows, "Difficulty", new[] { "Cadet", "Pilot", "Ace" },
                 () => st.difficulty,
                 i => { st.difficulty = i; GameSettings.Save(); });
             Cycle(rows, "Distances", new[] { "Metric", "Imperial" },
-                () => st.imperialUnits ? 1 : 0,
-                i => { st.imperialUnits = i == 1; GameSettings.Save(); });
+                () => st.imperial ? 1 : 0,
+                i => { st.imperial = i == 1; GameSettings.Save(); });
             Toggle(rows, "Invert pitch", () => st.invertPitch, v => { st.invertPitch = v; GameSettings.Save(); });
             Toggle(rows, "Toggle fire", () => st.toggleFire, v => { st.toggleFire = v; GameSettings.Save(); });
             Toggle(rows, "Camera shake", () => st.cameraShake, v => { st.cameraShake = v; GameSettings.Save(); });
             Toggle(rows, "Reduced motion", () => st.reducedMotion, v => { st.reducedMotion = v; GameSettings.Save(); });
-            SliderRow(rows, "Interface size", 0.8f, 1.5f, () => st.interfaceScale,
-                v => { st.interfaceScale = v; GameSettings.Save(); }, v => Mathf.RoundToInt(v * 100f) + "%");
+            SliderRow(rows, "Interface size", 0.8f, 1.5f, () => st.uiScale,
+                v => { st.uiScale = v; GameSettings.Save(); }, v => Mathf.RoundToInt(v * 100f) + "%");
 
             Label flight = Text("Ace flies her as she was: the rotary's torque and gyroscope (she turns quicker to the right, nose down, and wants left rudder both ways), spins, wings and an engine that can be broken, and a take-off that swings.", "bs-small");
             flight.style.maxWidth = 860f;
@@ -197,7 +198,7 @@ namespace Barnstormer.UI
             def.style.flexDirection = FlexDirection.Row;
             def.style.marginTop = 12;
             // The overlay is reopened after a reset so every row is rebuilt from the fresh values.
-            def.Add(Btn("Reset to defaults", () => { GameSettings.ResetDefaults(); OpenOverlay(Overlay.Settings); }, small: true));
+            def.Add(Btn("Reset to defaults", () => { GameSettings.ResetToDefaults(); OpenOverlay(Overlay.Settings); }, small: true));
             def.Add(Btn("Back", () => CloseOverlay(false), small: true));
             panel.Add(def);
 
@@ -304,8 +305,8 @@ namespace Barnstormer.UI
             if (tab == ControlsTab.Joystick)
             {
                 Cycle(scroll.contentContainer, "Throttle lever reads", new[] { "Forward is full", "Back is full" },
-                    () => _flow.Controls.LeverForwardIsFull ? 0 : 1,
-                    i => _flow.Controls.SetLeverForwardIsFull(i == 0));
+                    () => GameSettings.Current.throttleLeverReversed ? 1 : 0,
+                    i => { GameSettings.Current.throttleLeverReversed = i == 1; GameSettings.Save(); });
                 // The lever row is added to the test list by hand, since it is not a binding row.
                 _controlRows.Add("Throttle lever reads");
                 if (!PlayerControls.JoystickPresent)
@@ -318,7 +319,7 @@ namespace Barnstormer.UI
             var def = new VisualElement();
             def.style.flexDirection = FlexDirection.Row;
             def.style.marginTop = 12;
-            def.Add(Btn("Reset to defaults", () => { _flow.Controls.ResetDefaults(); OpenOverlay(Overlay.Controls); }, small: true));
+            def.Add(Btn("Reset to defaults", () => { _flow.Controls.ResetBindings(); OpenOverlay(Overlay.Controls); }, small: true));
             def.Add(Btn("Back", () => CloseOverlay(false), small: true));
             panel.Add(def);
 

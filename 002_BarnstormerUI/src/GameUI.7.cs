@@ -81,9 +81,9 @@ namespace Barnstormer.UI
             _title.Add(Text("VALIANT SKIES", "bs-title", true));
             _title.Add(Text("THE WESTERN FRONT 1917-1918", "bs-subtitle", true));
 
-            // One button serves both cases: with a career in progress it opens the career overlay,
-            // otherwise the new-career overlay.
-            _titleCampaign = Btn("Campaign", () => OpenOverlay(_flow.CareerInProgress ? Overlay.CareerBrand : Overlay.CareerNew), false);
+            // One button serves both cases: with a career in progress it asks before overwriting it,
+            // otherwise it goes straight to choosing how to fly the new one.
+            _titleCampaign = Btn("Campaign", () => OpenOverlay(_flow.CareerInProgress ? Overlay.NewCampaign : Overlay.CampaignMode), false);
             _title.Add(_titleCampaign);
             _titleContinue = Btn("Continue", () => _flow.ContinueCareer(), false);
             _title.Add(_titleContinue);

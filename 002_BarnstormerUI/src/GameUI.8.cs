@@ -180,7 +180,7 @@ namespace Barnstormer.UI
             Show(_resSecondary, true);
             var run = _flow.Run;
 
-            if (_flow.LastOutcome == DuelOutcome.EnemyDown)
+            if (_flow.LastOutcome == DuelOutcome.PlayerWon)
             {
                 // With no run record, both flags count as false and the heading reads "DOWN
                 // SAFELY".
@@ -192,9 +192,9 @@ namespace Barnstormer.UI
                 AudioDirector.Instance?.ReadNarration($"done_{mission.number:00}");
                 // Shows the running victory total, but only when this sortie added at least one.
                 _resStats.text = stats + (_flow.LastVictories > 0 ? $" · Victories {_flow.Victories}" : "");
-                // Dawn missions speak of the pilot's own flight. Other missions count the lost
-                // aircraft as bombers.
-                if (mission.kind == MissionKind.Dawn)
+                // The dawn raid (an interception) speaks of the pilot's own flight. Other missions
+                // count the lost aircraft as bombers.
+                if (mission.kind == MissionKind.Intercept)
                     _resExtra.text = _flow.LastBombersLost > 0
                         ? (_flow.LastBombersLost == 1 ? "One of your flight did not come back." : $"{_flow.LastBombersLost} of your flight did not come back.") : "";
                 else
@@ -247,11 +247,11 @@ namespace Barnstormer.UI
             else
             switch (_flow.LastPlayerCause)
             {
-                case DestroyCause.Ground: _resHeading.text = "CRASHED"; break;
-                case DestroyCause.WingsFailed: _resHeading.text = "BROKE UP IN THE DIVE"; break;
+                case DestroyCause.Crashed: _resHeading.text = "CRASHED"; break;
+                case DestroyCause.BrokeUp: _resHeading.text = "BROKE UP IN THE DIVE"; break;
                 case DestroyCause.Storm: _resHeading.text = "TORN APART IN THE STORM"; break;
                 case DestroyCause.Flak: _resHeading.text = "BROUGHT DOWN BY ARCHIE"; break;
-                case DestroyCause.Collision: _resHeading.text = "COLLIDED IN THE AIR"; break;
+                case DestroyCause.Collided: _resHeading.text = "COLLIDED IN THE AIR"; break;
                 default: _resHeading.text = "SHOT DOWN"; break;
             }
             _resLine.text = $"Mission {mission.number} still stands. Another machine is waiting on the field.";
@@ -264,12 +264,12 @@ namespace Barnstormer.UI
         {
             switch (cause)
             {
-                case DestroyCause.Ground: return "Killed when your machine went into the ground";
-                case DestroyCause.WingsFailed: return "Killed when your machine broke up in the dive";
-                case DestroyCause.Fire: return "Killed when your machine went down in flames";
+                case DestroyCause.Crashed: return "Killed when your machine went into the ground";
+                case DestroyCause.BrokeUp: return "Killed when your machine broke up in the dive";
+                case DestroyCause.Burned: return "Killed when your machine went down in flames";
                 case DestroyCause.Flak: return "Brought down by Archie";
                 case DestroyCause.Storm: return "Killed when the storm tore your machine apart";
-                case DestroyCause.Collision: return "Killed in a collision in the air";
+                case DestroyCause.Collided: return "Killed in a collision in the air";
                 default: return "Shot down";
             }
         }
@@ -303,7 +303,7 @@ namespace Barnstormer.UI
 
             switch (_flow.LastOutcome)
             {
-                case DuelOutcome.EnemyDown:
+                case DuelOutcome.PlayerWon:
                 {
                     _resHeading.text = "VICTORY";
                     var duel = _flow.CurrentDuel;
@@ -346,8 +346,8 @@ namespace Barnstormer.UI
                     break;
                 default:
                     _resHeading.AddToClassList("bs-heading-alert");
-                    _resHeading.text = _flow.LastPlayerCause == DestroyCause.Ground ? "CRASHED"
-                        : _flow.LastPlayerCause == DestroyCause.WingsFailed ? "BROKE UP IN THE DIVE"
+                    _resHeading.text = _flow.LastPlayerCause == DestroyCause.Crashed ? "CRASHED"
+                        : _flow.LastPlayerCause == DestroyCause.BrokeUp ? "BROKE UP IN THE DIVE"
                         : _flow.LastPlayerCause == DestroyCause.Storm ? "TORN APART IN THE STORM"
                         : "SHOT DOWN";
                     _resLine.text = "Another machine is waiting on the field.";
@@ -409,12 +409,12 @@ namespace Barnstormer.UI
         {
             // A screen changing underneath (the sortie's over, say) drops any settings panel that was up.
             CloseOverlay(false);
-            // The hero sequence is kept only on the title and campaign screens.
-            if (to != FlowState.Title && to != FlowState.Campaign) EndHero();
+            // The hero sequence is kept only on the title screen.
+            if (to != FlowState.Title) EndHero();
             Show(_title, to == FlowState.Title && !HeroHolding);
-            Show(_intro, to == FlowState.Intro);
-            Show(_hud, to == FlowState.Flying);
-            Show(_result, to == FlowState.Result || to == FlowState.Run);
+            Show(_intro, to == FlowState.DuelIntro);
+            Show(_hud, to == FlowState.Duel);
+            Show(_result, to == FlowState.DuelResult || to == FlowState.RunResult);
             Show(_loading, to == FlowState.Loading);
             Show(_briefing, to == FlowState.Briefing);
             Show(_letter, to == FlowState.Letter);
@@ -427,7 +427,7 @@ namespace Barnstormer.UI
                     // delay is used for each screen below.
                     if (!HeroHolding) _title.schedule.Execute(() => FocusQuietly(TitleFirst)).StartingIn(50);
                     break;
-                case FlowState.Intro:
+                case FlowState.DuelIntro:
                     FillIntro();
                     break;
                 case FlowState.Briefing:
@@ -438,16 +438,16 @@ namespace Barnstormer.UI
                     FillLetter();
                     _letterNext.schedule.Execute(() => FocusQuietly(_letterNext)).StartingIn(50);
                     break;
-                case FlowState.Flying:
+                case FlowState.Duel:
                     ResetHud();
                     break;
-                case FlowState.Result:
+                case FlowState.DuelResult:
                     // Set here so a duel result has this label. The run screen sets its own.
                     _resSecondary.text = "Quit to title";
                     FillDuelResult();
                     _resPrimary.schedule.Execute(() => FocusQuietly(_resPrimary)).StartingIn(50);
                     break;
-                case FlowState.Run:
+                case FlowState.RunResult:
                     FillRunResult();
                     _resPrimary.schedule.Execute(() => FocusQuietly(_resPrimary)).StartingIn(50);
                     break;
@@ -462,9 +462,9 @@ namespace Barnstormer.UI
             // Restarting is pointless when one death is the end of it.
             Show(_pauseRestart, !_flow.Ironman);
             // Pausing hides the intro, the briefing and the HUD; resuming puts them back.
-            Show(_intro, !paused && _flow.State == FlowState.Intro);
+            Show(_intro, !paused && _flow.State == FlowState.DuelIntro);
             Show(_briefing, !paused && _flow.State == FlowState.Briefing);
-            Show(_hud, !paused && _flow.State == FlowState.Flying);
+            Show(_hud, !paused && _flow.State == FlowState.Duel);
             if (paused) _pauseFirst.schedule.Execute(() => FocusQuietly(_pauseFirst)).StartingIn(50);
         }
 
@@ -481,9 +481,9 @@ namespace Barnstormer.UI
             ScrollOverlayWithStick();
             // Paused in flight keeps the airframe alarm held rather than silenced. Off the flying
             // screen it is silenced.
-            if (_flow.State == FlowState.Flying && !_flow.Paused)
+            if (_flow.State == FlowState.Duel && !_flow.Paused)
                 UpdateHud();
-            else if (_flow.State != FlowState.Flying)
+            else if (_flow.State != FlowState.Duel)
                 SilenceAirframeAlarm();
             else
                 HoldAirframeAlarm();

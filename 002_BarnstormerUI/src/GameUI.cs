@@ -341,7 +341,6 @@ namespace Barnstormer.UI
         Vector2 _pinAt;
         Rect _fixRect;
         bool _writeTimes;
-        Font _mapHand;
 
         Overlay _overlay;
         InputActionRebindingExtensions.RebindingOperation _rebind;
@@ -408,9 +407,9 @@ namespace Barnstormer.UI
             VisualElement words = new VisualElement();
             words.pickingMode = PickingMode.Ignore;
             words.AddToClassList("bs-hero-words");
-            words.Add(Text("Jonas Halvard’s", "bs-hero-byline", ink: true));
-            words.Add(Text("VALIANT SKIES", "bs-hero-title", ink: true));
-            words.Add(Text("THE WESTERN FRONT 1917-1918", "bs-hero-subtitle", ink: true));
+            words.Add(Text("Jonas Halvard’s", "bs-hero-byline", titleFace: true));
+            words.Add(Text("VALIANT SKIES", "bs-hero-title", titleFace: true));
+            words.Add(Text("THE WESTERN FRONT 1917-1918", "bs-hero-subtitle", titleFace: true));
             _hero.Add(words);
 
             _heroHint = Text("PRESS ANY KEY", "bs-hero-hint");
@@ -523,7 +522,7 @@ namespace Barnstormer.UI
             // the picture simply fades over whatever is there.
             if (_flow.State == FlowState.Title)
             {
-                Show(_title);
+                Show(_title, true);
                 RefreshBest();
                 // Focus is given after a short delay rather than at once, which gives the
                 // just-shown title a moment before its first button is focused.

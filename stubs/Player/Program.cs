@@ -1,0 +1,115 @@
+// Stands in for Unity's player: opens the main scene, runs the frames, shows the screen as text
+// and takes typed lines in place of the keyboard and the mouse.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.StandIn;
+using UnityEngine.UIElements;
+using UnityEngine.UIElements.StandIn;
+
+namespace Barnstormer.Player
+{
+    public static class Program
+    {
+        const float FrameSeconds = 1f / 60f;
+
+        static int Main()
+        {
+            Scenes.BuildMain();
+            Run(0.5f);
+            string line;
+            while (!Engine.QuitRequested && (line = Console.ReadLine()) != null)
+            {
+                string[] words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                if (words.Length == 0 || words[0].StartsWith("#")) continue;
+                string rest = line.Trim().Substring(words[0].Length).Trim();
+                switch (words[0])
+                {
+                    case "wait": Run(Seconds(words, 1, 1f)); break;
+                    case "press": Hold(words.Length > 1 ? words[1] : "", FrameSeconds); break;
+                    case "hold": Hold(words.Length > 1 ? words[1] : "", Seconds(words, 2, 1f)); break;
+                    case "click": Click(rest); break;
+                    case "screen": Screen(); break;
+                    case "quit": Engine.Quit(); return 0;
+                    default: Console.WriteLine("? wait SECONDS | press KEY[+KEY] | hold KEY[+KEY] SECONDS | click TEXT | screen | quit"); break;
+                }
+            }
+            Engine.Quit();
+            return 0;
+        }
+
+        static float Seconds(string[] words, int at, float otherwise) =>
+            words.Length > at && float.TryParse(words[at], NumberStyles.Float, CultureInfo.InvariantCulture, out float s) ? s : otherwise;
+
+        public static void Run(float seconds)
+        {
+            for (float t = 0f; t < seconds && !Engine.QuitRequested; t += FrameSeconds) Engine.Frame(FrameSeconds);
+        }
+
+        /// <summary>A key name is a keyboard key ("w", "escape", "leftCommand") or a whole control path ("&lt;Gamepad&gt;/buttonSouth").</summary>
+        static string Control(string key) => key.StartsWith("<") ? key : "<Keyboard>/" + key;
+
+        /// <summary>Keys down together for a while, then up. Enter and Esc also reach the screen, as submit and cancel.</summary>
+        public static void Hold(string keys, float seconds)
+        {
+            string[] controls = keys.Split('+', StringSplitOptions.RemoveEmptyEntries).Select(Control).ToArray();
+            try
+            {
+                foreach (string c in controls) Engine.Press(c);
+            }
+            catch (ArgumentException e)
+            {
+                Console.WriteLine("? " + e.Message);
+                return;
+            }
+            VisualElement root = Root();
+            if (root != null && controls.Contains("<Keyboard>/enter")) UiDriver.Submit(root);
+            if (root != null && controls.Contains("<Keyboard>/escape")) UiDriver.Cancel(root);
+            Run(Math.Max(seconds, FrameSeconds));
+            foreach (string c in controls) Engine.Release(c);
+            Engine.Frame(FrameSeconds);
+        }
+
+        public static VisualElement Root() => UnityEngine.Object.FindAnyObjectByType<UIDocument>()?.rootVisualElement;
+
+        /// <summary>Clicks the visible button whose text is the one typed, or begins with it.</summary>
+        public static bool Click(string text)
+        {
+            VisualElement root = Root();
+            var buttons = root == null ? new List<Button>() : root.Query<Button>().Where(UiDriver.Visible).ToList();
+            Button button = buttons.FirstOrDefault(b => string.Equals(b.text.Trim(), text, StringComparison.OrdinalIgnoreCase))
+                            ?? buttons.FirstOrDefault(b => b.text.Trim().StartsWith(text, StringComparison.OrdinalIgnoreCase));
+            if (button == null)
+            {
+                Console.WriteLine("? no button \"" + text + "\" on the screen");
+                return false;
+            }
+            UiDriver.Click(button);
+            Engine.Frame(FrameSeconds);
+            return true;
+        }
+
+        /// <summary>The visible words of the screen, in order; buttons in brackets.</summary>
+        public static List<string> ScreenLines()
+        {
+            var lines = new List<string>();
+            VisualElement root = Root();
+            if (root != null)
+                foreach (TextElement e in root.Query<TextElement>().Where(UiDriver.Visible).ToList())
+                {
+                    string text = e.text.Trim();
+                    if (text.Length > 0) lines.Add(e is Button ? "[" + text + "]" : text);
+                }
+            return lines;
+        }
+
+        static void Screen()
+        {
+            Console.WriteLine("--- screen ---");
+            foreach (string line in ScreenLines()) Console.WriteLine(line);
+            Console.WriteLine("--------------");
+        }
+    }
+}

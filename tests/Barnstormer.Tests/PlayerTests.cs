@@ -1,0 +1,74 @@
+using System.IO;
+using System.Linq;
+using Barnstormer.Flight;
+using Barnstormer.Game;
+using Barnstormer.Player;
+using Xunit;
+
+namespace Barnstormer.Tests
+{
+    /// <summary>The game from its start, through the scene the player builds and the buttons on the screen.</summary>
+    public class PlayerTests : EngineTest
+    {
+        public PlayerTests()
+        {
+            Scenes.BuildMain();
+            Program.Run(0.5f);
+            Program.Hold("space", 0.1f);   // Past the picture, if it is up.
+            Program.Run(1f);
+        }
+
+        static GameFlow Flow => GameFlow.Instance;
+
+        [Fact]
+        public void TheGameReachesTheTitleWithItsButtons()
+        {
+            Assert.Equal(FlowState.Title, Flow.State);
+            var lines = Program.ScreenLines();
+            foreach (string button in new[] { "[Campaign]", "[Free duel]", "[Settings]", "[Controls]", "[Quit]" })
+                Assert.Contains(button, lines);
+        }
+
+        [Fact]
+        public void FreeDuelFliesTheChosenAceToTheResult()
+        {
+            Assert.True(Program.Click("Free duel"));
+            Assert.True(Program.Click("Leutnant Emil Brandt"));   // The next ace.
+            Assert.True(Program.Click("Fly"));
+            Assert.Equal(FlowState.DuelIntro, Flow.State);
+            Assert.Equal(Flow.data.aces[1].profile.id, Flow.Sim.enemy.pilot is AcePilot ace ? ace.profile.id : null);
+            Flow.Sim.playerPilot = new AcePilot(AceLibrary.Autopilot(), 5u);
+            for (int i = 0; i < 40 && Flow.State != FlowState.DuelResult; i++) Program.Run(10f);
+            Assert.Equal(FlowState.DuelResult, Flow.State);
+            Assert.NotEqual(DuelOutcome.None, Flow.LastOutcome);
+        }
+
+        [Fact]
+        public void CampaignStandardOpensWithTheFirstLetterAndThenTheBriefing()
+        {
+            Assert.True(Program.Click("Campaign"));
+            Assert.True(Program.Click("Standard"));
+            Program.Run(1f);
+            Assert.Equal(FlowState.Letter, Flow.State);
+            Assert.True(Program.Click("Start"));
+            Program.Run(1f);
+            Assert.Equal(FlowState.Letter, Flow.State);
+            Assert.Contains("My dearest Meg,", Program.ScreenLines());
+            Assert.True(Program.Click("To the aerodrome"));
+            Program.Run(2f);
+            Assert.Equal(FlowState.Briefing, Flow.State);
+            Assert.Contains("First Patrol", Program.ScreenLines());
+            Assert.True(GameSettings.Current.career.inProgress);
+        }
+
+        [Fact]
+        public void ASettingsRowChangesTheSettingsAndIsSaved()
+        {
+            Assert.True(Program.Click("Settings"));
+            Assert.True(Program.Click("Pilot"));
+            Assert.Equal(2, GameSettings.Current.difficulty);
+            Assert.Contains("[Ace]", Program.ScreenLines());
+            Assert.Contains("\"difficulty\": 2", File.ReadAllText(Path.Combine(dataPath, "settings.json")));
+        }
+    }
+}

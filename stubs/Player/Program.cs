@@ -25,15 +25,24 @@ namespace Barnstormer.Player
                 string[] words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 if (words.Length == 0 || words[0].StartsWith("#")) continue;
                 string rest = line.Trim().Substring(words[0].Length).Trim();
-                switch (words[0])
+                try
                 {
-                    case "wait": Run(Seconds(words, 1, 1f)); break;
-                    case "press": Hold(words.Length > 1 ? words[1] : "", FrameSeconds); break;
-                    case "hold": Hold(words.Length > 1 ? words[1] : "", Seconds(words, 2, 1f)); break;
-                    case "click": Click(rest); break;
-                    case "screen": Screen(); break;
-                    case "quit": Engine.Quit(); return 0;
-                    default: Console.WriteLine("? wait SECONDS | press KEY[+KEY] | hold KEY[+KEY] SECONDS | click TEXT | screen | quit"); break;
+                    switch (words[0])
+                    {
+                        case "wait": Run(Seconds(words, 1, 1f)); break;
+                        case "press": Hold(words.Length > 1 ? words[1] : "", FrameSeconds); break;
+                        case "hold": Hold(words.Length > 1 ? words[1] : "", Seconds(words, 2, 1f)); break;
+                        case "down": Engine.Press(Control(rest)); Engine.Frame(FrameSeconds); break;
+                        case "up": Engine.Release(Control(rest)); Engine.Frame(FrameSeconds); break;
+                        case "click": Click(rest); break;
+                        case "screen": Screen(); break;
+                        case "quit": Engine.Quit(); return 0;
+                        default: Console.WriteLine("? wait SECONDS | press KEY[+KEY] | hold KEY[+KEY] SECONDS | down KEY | up KEY | click TEXT | screen | quit"); break;
+                    }
+                }
+                catch (ArgumentException e)
+                {
+                    Console.WriteLine("? " + e.Message);
                 }
             }
             Engine.Quit();
@@ -55,15 +64,7 @@ namespace Barnstormer.Player
         public static void Hold(string keys, float seconds)
         {
             string[] controls = keys.Split('+', StringSplitOptions.RemoveEmptyEntries).Select(Control).ToArray();
-            try
-            {
-                foreach (string c in controls) Engine.Press(c);
-            }
-            catch (ArgumentException e)
-            {
-                Console.WriteLine("? " + e.Message);
-                return;
-            }
+            foreach (string c in controls) Engine.Press(c);
             VisualElement root = Root();
             if (root != null && controls.Contains("<Keyboard>/enter")) UiDriver.Submit(root);
             if (root != null && controls.Contains("<Keyboard>/escape")) UiDriver.Cancel(root);

@@ -26,18 +26,12 @@ namespace Barnstormer.Flight
         const float PhotoHeight = 300f, BombHeight = 250f;
 
         readonly AcePilot _fighter;
-        readonly RoutePilot _leg = new RoutePilot();
         WingPilot _wing;
         Aircraft _foe;
         /// <summary>The heading the machine had when its wheels met the ground, held on the ground.</summary>
         float _rollHeading = -1f;
 
-        public SortiePilot(uint seed)
-        {
-            _fighter = new AcePilot(AceLibrary.Autopilot(), seed);
-            _leg.route.Add(Vec3.Zero);
-            _leg.route.Add(Vec3.Zero);
-        }
+        public SortiePilot(uint seed) { _fighter = new AcePilot(AceLibrary.Autopilot(), seed); }
 
         public void Reset()
         {
@@ -141,8 +135,8 @@ namespace Barnstormer.Flight
         static float Ground(DuelSim world, Vec3 p) => world.terrain.HeightAt(p.x, p.z);
 
         /// <summary>
-        /// Flies towards a point at a height, never lower than the cruise height over the ground
-        /// ahead, and under any cloud deck.
+        /// Flies towards a point at a height: under any cloud deck, over any mist, and never lower
+        /// than 80 m over the highest ground ahead.
         /// </summary>
         ControlInput Fly(Aircraft self, DuelSim world, Vec3 to, float height, float throttle)
         {
@@ -188,17 +182,14 @@ namespace Barnstormer.Flight
             return input;
         }
 
-        static float TurnTo(Aircraft self, float headingDeg)
-        {
-            float err = (headingDeg - self.HeadingDeg) % 360f;
-            if (err > 180f) err -= 360f; else if (err < -180f) err += 360f;
-            return err;
-        }
+        /// <summary>The turn to a heading, the short way round, in degrees.</summary>
+        static float TurnTo(Aircraft self, float headingDeg) =>
+            FMath.WrapAngle((headingDeg - self.HeadingDeg) * FMath.Deg2Rad) * FMath.Rad2Deg;
 
         /// <summary>
         /// Home and down: out to the start of the final approach along the field's long axis,
         /// into the wind, then down the slope to a touchdown in the first part of the field, with
-        /// the throttle closed and the nose raised in the last few metres.
+        /// the throttle back and the nose raised in the last few metres.
         /// </summary>
         ControlInput Land(Aircraft self, DuelSim world, Airfield field)
         {

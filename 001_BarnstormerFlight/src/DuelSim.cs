@@ -703,7 +703,7 @@ namespace Barnstormer.Flight {
 				axis = (axis + across * ( rng.Gaussian * spread ) + up * ( rng.Gaussian * spread )).Normalized;
 				SpawnProjectile( a, muzzle, a.vel + axis * gun.muzzleVelocity, a.gunnerCount % gun.tracerEvery == 0 );
 			}
-			if (fired > 0) Emit( SimEventType.Fired, a, muzzle, HitZone.Airframe, DestroyCause.None, fired );
+			if (fired > 0) Emit( SimEventType.GunnerFired, a, muzzle, HitZone.Airframe, DestroyCause.None, fired );
 		}
 
 		public bool Landable( Vec3 p ) {

@@ -70,6 +70,7 @@ namespace Barnstormer.UI
             _flow.FixesForgotten += ForgetFixes;
             if (TestMode.Instance != null) TestMode.Instance.Said += words => Toast(words, 3f);
             GameSettings.Changed += ApplyScale;
+            GameSettings.Changed += ApplyDisplay;
             // Called once here as well as on change, so the saved interface size applies before
             // any change event fires.
             ApplyScale();
@@ -85,6 +86,7 @@ namespace Barnstormer.UI
             if (_alarmPicture != null) Destroy(_alarmPicture);
             EndHero();
             GameSettings.Changed -= ApplyScale;
+            GameSettings.Changed -= ApplyDisplay;
         }
 
         // Test hooks: the rows of the controls screen and the tab it shows.
@@ -199,7 +201,7 @@ namespace Barnstormer.UI
             def.style.marginTop = 12;
             // The overlay is reopened after a reset so every row is rebuilt from the fresh values.
             def.Add(Btn("Reset to defaults", () => { GameSettings.ResetToDefaults(); OpenOverlay(Overlay.Settings); }, small: true));
-            def.Add(Btn("Back", () => CloseOverlay(false), small: true));
+            def.Add(Btn("Back", () => CloseOverlay(), small: true));
             panel.Add(def);
 
             // Focus is delayed 50 ms rather than set while the panel is still being built. It is
@@ -320,7 +322,7 @@ namespace Barnstormer.UI
             def.style.flexDirection = FlexDirection.Row;
             def.style.marginTop = 12;
             def.Add(Btn("Reset to defaults", () => { _flow.Controls.ResetBindings(); OpenOverlay(Overlay.Controls); }, small: true));
-            def.Add(Btn("Back", () => CloseOverlay(false), small: true));
+            def.Add(Btn("Back", () => CloseOverlay(), small: true));
             panel.Add(def);
 
             // Focus the active tab when asked to, otherwise the first binding.

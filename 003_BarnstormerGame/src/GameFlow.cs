@@ -1277,7 +1277,7 @@ namespace Barnstormer.Game
         // Debug affordances driven by the automated checks, not by players.
         public static System.Nullable<Barnstormer.Flight.Twist> DebugTwist;
         public static bool Unattended { get; private set; }
-        public static bool SideViewChosen => false;
+        public static bool SideViewChosen => GameSettings.Current.flightMode == FlightMode.SideView;
         public bool SideView => Sim != null && Sim.planar;
         public static bool DebugCuesAlways;
         public static string DebugLandAt = "";

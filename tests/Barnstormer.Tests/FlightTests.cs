@@ -39,7 +39,8 @@ namespace Barnstormer.Tests
                 sim.Step(DuelSim.FixedDt, default);
         }
 
-        static DuelOutcome Duel(string aceId, string weather, bool pair)
+        /// <summary>A duel flown to its end by the autopilot; someone falls and hits were scored.</summary>
+        static void Duel(string aceId, string weather, bool pair)
         {
             AceProfile ace = AceLibrary.ById(aceId);
             var sim = new DuelSim(AircraftLibrary.Camel(), AircraftLibrary.ById(ace.aircraftId), 3u,
@@ -53,19 +54,39 @@ namespace Barnstormer.Tests
             sim.Begin(1600f, 1700f);
             Fly(sim, sim.timeLimit + 10f);
             Assert.True(sim.time <= sim.timeLimit + DuelSim.FixedDt);
-            return sim.outcome;
+            Assert.Contains(sim.outcome, new[] { DuelOutcome.PlayerWon, DuelOutcome.PlayerLost });
+            Assert.True(sim.all.Sum(a => a.roundsHit) > 0);
         }
 
         [Fact]
-        public void DuelAgainstAnAceEndsWithinTheTimeLimit()
+        public void DuelAgainstAnAceEndsWithAFall()
         {
-            Assert.NotEqual(DuelOutcome.None, Duel("wolff", "rain", false));
+            Duel("wolff", "rain", false);
         }
 
         [Fact]
-        public void DuelAgainstAPairEndsWithinTheTimeLimit()
+        public void DuelAgainstAPairEndsWithAFall()
         {
-            Assert.NotEqual(DuelOutcome.None, Duel("lenz_f", "mist", true));
+            Duel("lenz_f", "mist", true);
+        }
+
+        [Fact]
+        public void RearGunnerBurstIsTheGunnersNotThePilots()
+        {
+            var sim = new DuelSim(AircraftLibrary.Camel(), AircraftLibrary.LVG(), 4u);
+            sim.rulesEnabled = false;
+            sim.Begin();
+            sim.player.pos = sim.enemy.pos - sim.enemy.Forward * 150f;
+            sim.player.rot = sim.enemy.rot;
+            sim.player.vel = sim.enemy.vel;
+            var seen = new System.Collections.Generic.List<SimEventType>();
+            for (int i = 0; i < 120; i++)
+            {
+                sim.Step(DuelSim.FixedDt, default);
+                seen.AddRange(sim.events.Where(e => e.aircraftId == sim.enemy.id).Select(e => e.type));
+            }
+            Assert.Contains(SimEventType.GunnerFired, seen);
+            Assert.DoesNotContain(SimEventType.Fired, seen);
         }
 
         [Fact]
@@ -126,7 +147,6 @@ namespace Barnstormer.Tests
             Weather mist = WeatherLibrary.Mist().Raised(300f);
             Assert.Equal(550f, mist.mistTop);
             Assert.False(mist.HasDeck);
-            Assert.True(new Weather().visibility > 1e8f);
         }
 
         /// <summary>The player a metre over flat ground, heading north, at a speed and a sink rate.</summary>

@@ -34,13 +34,24 @@ namespace Barnstormer.Tests
         {
             Assert.True(Program.Click("Free duel"));
             Assert.True(Program.Click("Leutnant Emil Brandt"));   // The next ace.
+            UnityEngine.Random.InitState(1);   // The duel draws its seed from here.
             Assert.True(Program.Click("Fly"));
             Assert.Equal(FlowState.DuelIntro, Flow.State);
             Assert.Equal(Flow.data.aces[1].profile.id, Flow.Sim.enemy.pilot is AcePilot ace ? ace.profile.id : null);
             Flow.Sim.playerPilot = new AcePilot(AceLibrary.Autopilot(), 5u);
             for (int i = 0; i < 40 && Flow.State != FlowState.DuelResult; i++) Program.Run(10f);
             Assert.Equal(FlowState.DuelResult, Flow.State);
-            Assert.NotEqual(DuelOutcome.None, Flow.LastOutcome);
+            Assert.Contains(Flow.LastOutcome, new[] { DuelOutcome.PlayerWon, DuelOutcome.PlayerLost });
+            Assert.True(Flow.Sim.all.Sum(a => a.roundsHit) > 0);
+        }
+
+        [Fact]
+        public void FreeDuelInTheSideViewIsFlownOnThePlane()
+        {
+            GameSettings.Current.flightMode = FlightMode.SideView;
+            Assert.True(Program.Click("Free duel"));
+            Assert.True(Program.Click("Fly"));
+            Assert.True(Flow.Sim.planar);
         }
 
         [Fact]
@@ -69,6 +80,8 @@ namespace Barnstormer.Tests
             Assert.Equal(2, GameSettings.Current.difficulty);
             Assert.Contains("[Ace]", Program.ScreenLines());
             Assert.Contains("\"difficulty\": 2", File.ReadAllText(Path.Combine(dataPath, "settings.json")));
+            Assert.True(Program.Click("Back"));
+            Assert.Contains("[Campaign]", Program.ScreenLines());
         }
     }
 }

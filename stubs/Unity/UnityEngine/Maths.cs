@@ -137,6 +137,8 @@ namespace UnityEngine
     {
         static System.Random _rng = new System.Random();
 
+        public static void InitState(int seed) => _rng = new System.Random(seed);
+
         public static float value => (float)_rng.NextDouble();
 
         /// <summary>A float between min and max, both included.</summary>

@@ -35,9 +35,10 @@ namespace Barnstormer.Player
                         case "down": Engine.Press(Control(rest)); Engine.Frame(FrameSeconds); break;
                         case "up": Engine.Release(Control(rest)); Engine.Frame(FrameSeconds); break;
                         case "click": Click(rest); break;
+                        case "slide": Slide(rest.Substring(0, Math.Max(0, rest.LastIndexOf(' '))).Trim(), Seconds(words, words.Length - 1, float.NaN)); break;
                         case "screen": Screen(); break;
                         case "quit": Engine.Quit(); return 0;
-                        default: Console.WriteLine("? wait SECONDS | press KEY[+KEY] | hold KEY[+KEY] SECONDS | down KEY | up KEY | click TEXT | screen | quit"); break;
+                        default: Console.WriteLine("? wait SECONDS | press KEY[+KEY] | hold KEY[+KEY] SECONDS | down KEY | up KEY | click TEXT | slide LABEL VALUE | screen | quit"); break;
                     }
                 }
                 catch (ArgumentException e)
@@ -60,14 +61,26 @@ namespace Barnstormer.Player
         /// <summary>A key name is a keyboard key ("w", "escape", "leftCommand") or a whole control path ("&lt;Gamepad&gt;/buttonSouth").</summary>
         static string Control(string key) => key.StartsWith("<") ? key : "<Keyboard>/" + key;
 
-        /// <summary>Keys down together for a while, then up. Enter and Esc also reach the screen, as submit and cancel.</summary>
+        /// <summary>Keys down together for a while, then up. The keys and pad buttons that Unity's UI input
+        /// reads also reach the screen: the arrows, Tab and the d-pad move the focus, Enter and the south
+        /// button submit, Esc and the east button cancel.</summary>
         public static void Hold(string keys, float seconds)
         {
             string[] controls = keys.Split('+', StringSplitOptions.RemoveEmptyEntries).Select(Control).ToArray();
             foreach (string c in controls) Engine.Press(c);
             VisualElement root = Root();
-            if (root != null && controls.Contains("<Keyboard>/enter")) UiDriver.Submit(root);
-            if (root != null && controls.Contains("<Keyboard>/escape")) UiDriver.Cancel(root);
+            if (root != null)
+                foreach (string c in controls)
+                    switch (c.ToLowerInvariant())
+                    {
+                        case "<keyboard>/downarrow": case "<keyboard>/rightarrow": case "<gamepad>/dpad/down": case "<gamepad>/dpad/right":
+                            UiDriver.Move(root, 1); break;
+                        case "<keyboard>/uparrow": case "<keyboard>/leftarrow": case "<gamepad>/dpad/up": case "<gamepad>/dpad/left":
+                            UiDriver.Move(root, -1); break;
+                        case "<keyboard>/tab": UiDriver.Move(root, controls.Any(k => k.EndsWith("Shift")) ? -1 : 1); break;
+                        case "<keyboard>/enter": case "<gamepad>/buttonsouth": UiDriver.Submit(root); break;
+                        case "<keyboard>/escape": case "<gamepad>/buttoneast": UiDriver.Cancel(root); break;
+                    }
             Run(Math.Max(seconds, FrameSeconds));
             foreach (string c in controls) Engine.Release(c);
             Engine.Frame(FrameSeconds);
@@ -90,6 +103,21 @@ namespace Barnstormer.Player
             UiDriver.Click(button);
             Engine.Frame(FrameSeconds);
             return true;
+        }
+
+        /// <summary>Drags the visible slider of the row with that label (or a label beginning with it) to the value.</summary>
+        static void Slide(string label, float value)
+        {
+            VisualElement root = Root();
+            Slider slider = root?.Query<Slider>().Where(UiDriver.Visible).ToList().FirstOrDefault(x => x.parent.Query<TextElement>().First() is TextElement t
+                && t.text.Trim().StartsWith(label, StringComparison.OrdinalIgnoreCase));
+            if (slider == null || label.Length == 0 || float.IsNaN(value))
+            {
+                Console.WriteLine("? no slider \"" + label + "\" on the screen, or no value");
+                return;
+            }
+            UiDriver.Slide(slider, value);
+            Engine.Frame(FrameSeconds);
         }
 
         /// <summary>The visible words of the screen, in order; buttons in brackets.</summary>

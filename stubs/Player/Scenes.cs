@@ -3,6 +3,8 @@ using Barnstormer.Game;
 using Barnstormer.UI;
 using Unity.Cinemachine;
 using UnityEngine;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.HighDefinition;
 using UnityEngine.StandIn;
 using UnityEngine.UIElements;
 
@@ -31,6 +33,17 @@ namespace Barnstormer.Player
             var sun = new GameObject("Sun").AddComponent<Light>();
             var sky = new GameObject("SkyDirector").AddComponent<SkyDirector>();
             sky.sun = sun;
+            sky.lightning = new GameObject("Lightning").AddComponent<Light>();
+            sky.volume = new GameObject("Sky and Fog Volume").AddComponent<Volume>();
+            VolumeProfile profile = sky.volume.profile;
+            profile.Add<Exposure>();
+            profile.Add<VolumetricClouds>();
+            profile.Add<Fog>();
+            profile.Add<MotionBlur>();
+            profile.Add<ScreenSpaceAmbientOcclusion>();
+            profile.Add<HDShadowSettings>();
+            profile.Add<ColorAdjustments>();
+            profile.Add<PhysicallyBasedSky>();
 
             // The flow wakes last, once everything it finds is in place.
             var flowObject = new GameObject("GameFlow");
@@ -54,8 +67,11 @@ namespace Barnstormer.Player
             new GameObject("CockpitView").AddComponent<CockpitView>();
 
             var ui = new GameObject("GameUI");
-            ui.AddComponent<UIDocument>();
-            ui.AddComponent<GameUI>().rig = rig;
+            var panel = ScriptableObject.CreateInstance<PanelSettings>();
+            ui.AddComponent<UIDocument>().panelSettings = panel;
+            var gameUI = ui.AddComponent<GameUI>();
+            gameUI.rig = rig;
+            gameUI.panelSettings = panel;
 
             flowObject.SetActive(true);
         }

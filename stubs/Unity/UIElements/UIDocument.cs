@@ -29,6 +29,8 @@ namespace UnityEngine.UIElements
     {
         private VisualElement _root;
 
+        public PanelSettings panelSettings { get; set; }
+
         public VisualElement rootVisualElement => _root ??= new VisualElement { ownPanel = new Panel() };
 
         private void LateUpdate()

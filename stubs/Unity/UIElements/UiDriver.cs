@@ -37,6 +37,22 @@ namespace UnityEngine.UIElements.StandIn
             return p?.focused != null && p.focused.panel == p ? p.focused : null;
         }
 
+        /// <summary>The move action (arrow keys, Tab, the pad's d-pad): focus to the next (step 1) or previous
+        /// (step -1) visible focusable element of the panel in tree order, or to the first when none has it.</summary>
+        public static void Move(VisualElement anyInPanel, int step)
+        {
+            if (anyInPanel?.panel == null)
+                return;
+            var root = anyInPanel;
+            while (root.parent != null)
+                root = root.parent;
+            var ring = root.Query<VisualElement>().Where(e => e.canGrabFocus && Visible(e)).ToList();
+            if (ring.Count == 0)
+                return;
+            int at = ring.IndexOf(Focused(root));
+            ring[at < 0 ? 0 : (at + step + ring.Count) % ring.Count].Focus();
+        }
+
         /// <summary>The submit action (Enter, the pad's south button): clicks the focused button.</summary>
         public static void Submit(VisualElement anyInPanel)
         {
@@ -44,7 +60,7 @@ namespace UnityEngine.UIElements.StandIn
                 b.Click();
         }
 
-        /// <summary>The cancel action (Esc): a NavigationCancelEvent to the focused element, or to the
+        /// <summary>The cancel action (Esc, the pad's east button): a NavigationCancelEvent to the focused element, or to the
         /// panel's root when nothing is focused, bubbling up.</summary>
         public static void Cancel(VisualElement anyInPanel)
         {

@@ -19,6 +19,13 @@ namespace UnityEngine.Rendering
     {
         internal readonly List<VolumeComponent> components = new List<VolumeComponent>();
 
+        public T Add<T>() where T : VolumeComponent, new()
+        {
+            var component = new T();
+            components.Add(component);
+            return component;
+        }
+
         public bool TryGet<T>(out T component) where T : VolumeComponent
         {
             foreach (var c in components)

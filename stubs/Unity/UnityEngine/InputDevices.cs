@@ -82,7 +82,11 @@ namespace UnityEngine.InputSystem
         internal readonly Dictionary<string, InputControl> controls = new Dictionary<string, InputControl>(StringComparer.OrdinalIgnoreCase);
         internal abstract string layout { get; }
 
-        /// <summary>A control by its path below the device, made the first time it is asked for.</summary>
+        /// <summary>Whether the device's layout has a key or button of that name.</summary>
+        internal abstract bool Has(string button);
+
+        /// <summary>A control by its path below the device, made the first time it is asked for; null when
+        /// the layout has no such control.</summary>
         internal InputControl Control(string relative)
         {
             if (controls.TryGetValue(relative, out var found)) return found;
@@ -110,6 +114,7 @@ namespace UnityEngine.InputSystem
                     c = new AxisControl();
                     break;
                 default:
+                    if (!Has(relative)) return null;
                     c = this is Keyboard ? new KeyControl() : new ButtonControl();
                     break;
             }
@@ -126,6 +131,10 @@ namespace UnityEngine.InputSystem
         }
 
         internal ButtonControl Button(string name) => (ButtonControl)Control(name);
+
+        protected static bool Numbered(string name, string stem, int first, int last) =>
+            name.StartsWith(stem, StringComparison.OrdinalIgnoreCase) && int.TryParse(name.AsSpan(stem.Length), out int n)
+            && n >= first && n <= last && name.Length == stem.Length + n.ToString().Length;
     }
 
     public sealed class Keyboard : InputDevice
@@ -134,6 +143,22 @@ namespace UnityEngine.InputSystem
         public static Keyboard current => InputDevices.keyboard;
 
         internal Keyboard() => controls["anyKey"] = new AnyKeyControl { name = "anyKey", device = this };
+
+        static readonly HashSet<string> Keys = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        {
+            "space", "enter", "tab", "backquote", "quote", "semicolon", "comma", "period", "slash", "backslash",
+            "leftBracket", "rightBracket", "minus", "equals", "leftShift", "rightShift", "leftAlt", "rightAlt",
+            "leftCtrl", "rightCtrl", "leftMeta", "rightMeta", "leftCommand", "rightCommand", "leftWindows",
+            "rightWindows", "contextMenu", "escape", "leftArrow", "rightArrow", "upArrow", "downArrow", "backspace",
+            "pageDown", "pageUp", "home", "end", "insert", "delete", "capsLock", "numLock", "printScreen",
+            "scrollLock", "pause", "numpadEnter", "numpadDivide", "numpadMultiply", "numpadPlus", "numpadMinus",
+            "numpadPeriod", "numpadEquals",
+        };
+
+        // Letters and digits are named by themselves ("a", "6"); the function keys f1 to f12; numpad0 to numpad9.
+        internal override bool Has(string button) =>
+            button.Length == 1 && char.IsAsciiLetterOrDigit(button[0]) || Keys.Contains(button)
+            || Numbered(button, "f", 1, 12) || Numbered(button, "numpad", 0, 9);
 
         public ButtonControl anyKey => (ButtonControl)controls["anyKey"];
         public KeyControl this[Key key] => (KeyControl)Control(key >= Key.Numpad0 ? "numpad" + (key - Key.Numpad0) : ((int)(key - Key.Digit0)).ToString());
@@ -151,6 +176,9 @@ namespace UnityEngine.InputSystem
         internal override string layout => "Mouse";
         public static Mouse current => InputDevices.mouse;
 
+        internal override bool Has(string button) =>
+            button is "leftButton" or "rightButton" or "middleButton" or "forwardButton" or "backButton";
+
         public ButtonControl leftButton => Button("leftButton");
         public ButtonControl rightButton => Button("rightButton");
     }
@@ -160,6 +188,10 @@ namespace UnityEngine.InputSystem
         internal override string layout => "Gamepad";
         public static Gamepad current => InputDevices.gamepads.Count > 0 ? InputDevices.gamepads[InputDevices.gamepads.Count - 1] : null;
         public static IReadOnlyList<Gamepad> all => InputDevices.gamepads;
+
+        internal override bool Has(string button) =>
+            button is "buttonSouth" or "buttonEast" or "buttonWest" or "buttonNorth" or "leftShoulder" or "rightShoulder"
+                or "leftTrigger" or "rightTrigger" or "start" or "select" or "leftStickPress" or "rightStickPress";
 
         public ButtonControl buttonSouth => Button("buttonSouth");
         public ButtonControl buttonEast => Button("buttonEast");
@@ -174,6 +206,9 @@ namespace UnityEngine.InputSystem
     {
         internal override string layout => "Joystick";
         public static Joystick current => InputDevices.joysticks.Count > 0 ? InputDevices.joysticks[InputDevices.joysticks.Count - 1] : null;
+
+        // The trigger, then button2, button3 and on.
+        internal override bool Has(string button) => button == "trigger" || Numbered(button, "button", 2, 32);
     }
 
     // The devices the player drives, and what follows each change: press edges, actions, rebinding.

@@ -77,7 +77,7 @@ namespace Barnstormer.Player
                             UiDriver.Move(root, 1); break;
                         case "<keyboard>/uparrow": case "<keyboard>/leftarrow": case "<gamepad>/dpad/up": case "<gamepad>/dpad/left":
                             UiDriver.Move(root, -1); break;
-                        case "<keyboard>/tab": UiDriver.Move(root, controls.Any(k => k.EndsWith("Shift")) ? -1 : 1); break;
+                        case "<keyboard>/tab": UiDriver.Move(root, controls.Any(k => k.EndsWith("shift", StringComparison.OrdinalIgnoreCase)) ? -1 : 1); break;
                         case "<keyboard>/enter": case "<gamepad>/buttonsouth": UiDriver.Submit(root); break;
                         case "<keyboard>/escape": case "<gamepad>/buttoneast": UiDriver.Cancel(root); break;
                     }

@@ -176,8 +176,10 @@ namespace UnityEngine.InputSystem
         internal override string layout => "Mouse";
         public static Mouse current => InputDevices.mouse;
 
-        internal override bool Has(string button) =>
-            button is "leftButton" or "rightButton" or "middleButton" or "forwardButton" or "backButton";
+        static readonly HashSet<string> Buttons = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+            { "leftButton", "rightButton", "middleButton", "forwardButton", "backButton" };
+
+        internal override bool Has(string button) => Buttons.Contains(button);
 
         public ButtonControl leftButton => Button("leftButton");
         public ButtonControl rightButton => Button("rightButton");
@@ -189,9 +191,13 @@ namespace UnityEngine.InputSystem
         public static Gamepad current => InputDevices.gamepads.Count > 0 ? InputDevices.gamepads[InputDevices.gamepads.Count - 1] : null;
         public static IReadOnlyList<Gamepad> all => InputDevices.gamepads;
 
-        internal override bool Has(string button) =>
-            button is "buttonSouth" or "buttonEast" or "buttonWest" or "buttonNorth" or "leftShoulder" or "rightShoulder"
-                or "leftTrigger" or "rightTrigger" or "start" or "select" or "leftStickPress" or "rightStickPress";
+        static readonly HashSet<string> Buttons = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        {
+            "buttonSouth", "buttonEast", "buttonWest", "buttonNorth", "leftShoulder", "rightShoulder",
+            "leftTrigger", "rightTrigger", "start", "select", "leftStickPress", "rightStickPress",
+        };
+
+        internal override bool Has(string button) => Buttons.Contains(button);
 
         public ButtonControl buttonSouth => Button("buttonSouth");
         public ButtonControl buttonEast => Button("buttonEast");
@@ -208,7 +214,8 @@ namespace UnityEngine.InputSystem
         public static Joystick current => InputDevices.joysticks.Count > 0 ? InputDevices.joysticks[InputDevices.joysticks.Count - 1] : null;
 
         // The trigger, then button2, button3 and on.
-        internal override bool Has(string button) => button == "trigger" || Numbered(button, "button", 2, 32);
+        internal override bool Has(string button) =>
+            string.Equals(button, "trigger", StringComparison.OrdinalIgnoreCase) || Numbered(button, "button", 2, 32);
     }
 
     // The devices the player drives, and what follows each change: press edges, actions, rebinding.

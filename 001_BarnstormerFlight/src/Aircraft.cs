@@ -684,9 +684,10 @@ namespace Barnstormer.Flight
                     {
                         float before = engineHealth;
                         // Over-revving wears the engine down to no less than 15 percent of full
-                        // health, so it never kills the engine by itself.
-                        engineHealth = MathF.Max(0.15f * s.engineHealth,
-                                                 engineHealth - (3f + 60f * (revsNow - OverRev)) * dt);
+                        // health, so it never kills the engine by itself, and never raises it when
+                        // health is already lower.
+                        engineHealth = MathF.Min(engineHealth, MathF.Max(0.15f * s.engineHealth,
+                                                 engineHealth - (3f + 60f * (revsNow - OverRev)) * dt));
                         engineWorn += before - engineHealth;
                     }
                 }

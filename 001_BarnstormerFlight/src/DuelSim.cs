@@ -200,6 +200,7 @@ namespace Barnstormer.Flight {
 			events.Clear();
 			for (int i = 0; i < DuelSim.MaxAircraft; i++) { _flakTimer[ i ] = 0; _flakExposure[ i ] = 0; _gust[ i ] = Vec3.Zero; }
 			bombs.Clear();
+			_lastClip.Clear();
 			_shells.Clear();
 			_shellsAtPlayer = 0;
 			_bombCooldown = 0;

@@ -287,7 +287,8 @@ public sealed class MissionRun
         atWrongField = !atHome;
         if (!atHome)
         {
-            if (!_wrongFieldTold && _stopTimer > 0.5f)
+            // As above, only a stop on some field is announced.
+            if (!_wrongFieldTold && _stopTimer > 0.5f && FieldAt(sim, me.pos))
             {
                 _wrongFieldTold = true;
                 sim.Raise(SimEventType.WrongField, me.pos, 0, 0f);

@@ -190,11 +190,13 @@ namespace Barnstormer.Flight
         public float throttle = 0.72f;
         public bool arrived;
         public Action<int> passed;
+        private int _first = -1;   // the point the route was first flown from
 
-        public void Reset() => arrived = false;
+        public void Reset() { arrived = false; if (_first >= 0) next = _first; }
 
         public ControlInput Think(Aircraft self, Aircraft target, DuelSim world, float dt)
         {
+            if (_first < 0) _first = next;
             if (route.Count == 0)
                 return FlightControl.HoldCourse(self, self.HeadingDeg, self.pos.y, throttle);
 

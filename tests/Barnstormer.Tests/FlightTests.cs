@@ -233,6 +233,31 @@ namespace Barnstormer.Tests
             var sick = new Aircraft(AircraftLibrary.Camel(), 0);
             sick.EngineTrouble(0.9f);
             Assert.Equal(0.25f * sick.spec.engineHealth, sick.engineHealth, 3);
+
+            // Over-revving in a dive wears an engine down to its floor, and never lifts one already under it.
+            var worn = new Aircraft(AircraftLibrary.Camel(), 0) { fullModel = true };
+            worn.Reset(new Vec3(0f, 2000f, 0f), 0f, 1.3f * worn.spec.topSpeed);
+            worn.throttle = worn.enginePower01 = 1f;
+            worn.engineHealth = 0.1f * worn.spec.engineHealth;
+            worn.Step(0.01f, new ControlInput { throttleAxis = 1f });
+            Assert.True(worn.overRevving);
+            Assert.True(worn.engineHealth <= 0.1f * worn.spec.engineHealth);
+            Assert.True(worn.engineWorn >= 0f);
+        }
+
+        [Fact]
+        public void ARoutePilotFliesItsRouteAgainAfterAReset()
+        {
+            var plane = new Aircraft(AircraftLibrary.Camel(), 0);
+            plane.Reset(new Vec3(0f, 1000f, 0f), 0f, 50f);
+            var passed = new System.Collections.Generic.List<int>();
+            var pilot = new RoutePilot { route = { plane.pos, plane.pos }, next = 0, passed = passed.Add };
+            pilot.Think(plane, null, null, 0.01f);
+            pilot.Think(plane, null, null, 0.01f);
+            Assert.True(pilot.arrived);
+            pilot.Reset();
+            pilot.Think(plane, null, null, 0.01f);
+            Assert.Equal(new[] { 0, 1, 0 }, passed);
         }
 
         [Fact]

@@ -59,9 +59,9 @@ namespace Barnstormer.UI
             float eng = Mathf.Clamp01(p.engineHealth / p.spec.engineHealth);
             float air = Mathf.Clamp01(p.airframeHealth / p.spec.airframeHealth);
             _engineFill.style.width = Length.Percent(100f * eng);
-            _engineFill.EnableInClassList("hud-bar-alert", eng < HeroDeafSeconds);
+            _engineFill.EnableInClassList("hud-bar-alert", eng < 0.4f);
             _airframeFill.style.width = Length.Percent(100f * air);
-            _airframeFill.EnableInClassList("hud-bar-alert", air < HeroDeafSeconds);
+            _airframeFill.EnableInClassList("hud-bar-alert", air < 0.4f);
             Warn("STALL", p.stalled && !p.destroyed);
             Warn("JAM — PRESS R", p.jammed && p.clearTimer <= 0f);
             Warn("OVERSPEED", p.airspeed > p.spec.neverExceed);
@@ -423,7 +423,7 @@ namespace Barnstormer.UI
             // Imperial switches from yards to miles above 1600 m; yards are rounded to tens.
             string rng = imperial
                 ? (hd > 1600f ? $"{hd / 1609.34f:0.0} mi" : $"{Mathf.RoundToInt(hd * 1.09361f / 10f) * 10} yd")
-                : (hd > MapSide ? $"{hd / MapSide:0.0} km" : $"{Mathf.RoundToInt(hd / 10f) * 10} m");
+                : (hd > 1000f ? $"{hd / 1000f:0.0} km" : $"{Mathf.RoundToInt(hd / 10f) * 10} m");
             string word = _flow.GuideHome ? "HOME"
                 : run.spec.kind == MissionKind.Escort ? "BOMBERS"
                 : run.spec.kind == MissionKind.Dogfight ? "PATROL"

@@ -224,7 +224,7 @@ namespace Barnstormer.Game
                     // Pitch is negated for the Euler X axis, where positive tips down; the gun
                     // elevates up to 60 and depresses 12.
                     float gp = -Mathf.Clamp(Mathf.Asin(Mathf.Clamp(local.y, -1f, 1f)) * Mathf.Rad2Deg, -12f, 60f);
-                    aim = Quaternion.Euler(gp, gy, 0f);
+                    aim = _gunRest * Quaternion.Euler(gp, gy, 0f);
                 }
                 gun.localRotation = Quaternion.Slerp(gun.localRotation, aim, 1f - Mathf.Exp(-4f * dt));
             }

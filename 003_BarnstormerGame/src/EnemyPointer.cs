@@ -61,7 +61,8 @@ namespace Barnstormer.Game
             TailThreat = 0f;
             Guiding = false;
             var gf = GameFlow.Instance;
-            if (gf == null || gf.Sim is null || rig == null || !GameSettings.Current.enemyPointer || !TestMode.Active
+            // The arrow's setting is offered, and read, in test mode only.
+            if (gf == null || gf.Sim is null || rig == null || (TestMode.Active && !GameSettings.Current.enemyPointer)
                 || !gf.CuesShown || gf.SideView) { _mesh.Clear(); return; }
             bool inDuel = gf.State == FlowState.Duel || gf.State == FlowState.DuelIntro;
             if (inDuel)

@@ -21,9 +21,10 @@ namespace Barnstormer.Game
                 else if (second < 0 || distances[i] < distances[second]) second = i;
             }
             if (best < 0) return -1;
-            // With only one candidate, the rival is the best distance itself, so the present one
-            // is kept if it lies within 1.35 times that.
-            float rival = (second >= 0 ? distances[second] : distances[best]) * Keep;
+            // The rival is the nearest other than the present one; with only one candidate, the
+            // rival is the best distance itself, so the present one is kept if it lies within
+            // 1.35 times that.
+            float rival = (present == best && second >= 0 ? distances[second] : distances[best]) * Keep;
             if (present >= 0 && present < count && !float.IsInfinity(distances[present]) && present != other
                 && distances[present] <= rival) return present;
             // If best is other, the second-nearest is used, which may be -1.

@@ -37,13 +37,13 @@ namespace Barnstormer.Game
         /// <summary>
         /// A trail's length along its centre line as last drawn — zero when its aircraft drew none.
         /// </summary>
-        public float DrawnLength(int trail) => _drawnLength[Mathf.Clamp(trail, 0, 3)];
+        public float DrawnLength(int trail) => _drawnLength[Mathf.Clamp(trail, 0, 5)];
         private readonly float[] _drawnLength = new float[6];
 
         /// <summary>
         /// The fill colour each drawn trail currently has at its head.
         /// </summary>
-        public Color HeadColour(int trail) => _headColour[Mathf.Clamp(trail, 0, 3)];
+        public Color HeadColour(int trail) => _headColour[Mathf.Clamp(trail, 0, 5)];
         private readonly Color[] _headColour = new Color[6];
         public const float MaxSeconds = 10f;
 

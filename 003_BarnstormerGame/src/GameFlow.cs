@@ -1096,7 +1096,7 @@ namespace Barnstormer.Game
 
         void FixedUpdate()
         {
-            if (Sim == null || Paused || State == FlowState.Loading || State == FlowState.Title) return;
+            if (Sim == null || Paused || State == FlowState.Loading) return;
             if (State == FlowState.Briefing) return;   // the world waits while the briefing is read
 
             // The previous transforms are stored before stepping so StepAlpha has two states to

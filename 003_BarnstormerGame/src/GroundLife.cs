@@ -102,6 +102,7 @@ namespace Barnstormer.Game
             {
                 _windowLook = 2f;
                 _windowed.Clear();
+                _windowBlock = null;   // so the renderers found now are given the glow
                 foreach (var r in Object.FindObjectsByType<MeshRenderer>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
                 {
                     var m = r.sharedMaterial;
@@ -112,8 +113,8 @@ namespace Barnstormer.Game
             }
             var sky = Object.FindAnyObjectByType<SkyDirector>();
             float target = sky != null ? WindowGlow(sky.SunElevation, sky.ExposureValue) : 0f;
-            // Small changes are skipped to spare the property-block writes; the first call always
-            // goes through because _windowBlock is still null.
+            // Small changes are skipped to spare the property-block writes; the first call, and the
+            // first after a rescan, always go through because _windowBlock is then null.
             if (Mathf.Abs(target - WindowGlowNow) < 0.002f && _windowBlock != null) return;
             WindowGlowNow = target;
             if (_windowBlock == null) _windowBlock = new MaterialPropertyBlock();

@@ -62,6 +62,12 @@ namespace Barnstormer.Game
             }
         }
 
+        private void OnDestroy()
+        {
+            var flow = GameFlow.Instance;
+            if (flow != null) flow.SimEventRaised -= OnSimEvent;
+        }
+
         // ---- building -------------------------------------------------------
 
         private Transform Part(Transform parent, Mesh mesh, string name,

@@ -93,12 +93,12 @@ namespace Barnstormer.Game
             {
                 // Entering title, duel intro or briefing snaps the sun and exposure and cancels
                 // any flash still showing.
-                flow.StateChanged += (_, to) =>
+                flow.StateChanged += _onState = (_, to) =>
                 {
                     if (to == FlowState.Title || to == FlowState.DuelIntro || to == FlowState.Briefing)
                     { _snap = true; _flash = 0f; }
                 };
-                flow.SimEventRaised += e =>
+                flow.SimEventRaised += _onSimEvent = e =>
                 {
                     if (e.type != SimEventType.Lightning) return;
                     _flash = 0.33f;
@@ -111,7 +111,14 @@ namespace Barnstormer.Game
             GameSettings.Changed += ApplyTier;
             ApplyTier();
         }
-        void OnDestroy() { GameSettings.Changed -= ApplyTier; }
+        Action<FlowState, FlowState> _onState;
+        Action<SimEvent> _onSimEvent;
+        void OnDestroy()
+        {
+            GameSettings.Changed -= ApplyTier;
+            var flow = GameFlow.Instance;
+            if (flow != null) { flow.StateChanged -= _onState; flow.SimEventRaised -= _onSimEvent; }
+        }
 
         /// <summary>
         /// Starts at an undefined tier value so the first ApplyTier always writes, whatever the

@@ -143,7 +143,7 @@ namespace Barnstormer.Game
         {
             // dir is along the valley and side is across it, toward the far side, matching the
             // turn used by At.
-            Vector3 s = Sawmill, dir = new Vector3(K, 0f, K), side = new Vector3(-K, 0f, K);
+            Vector3 s = Sawmill, dir = new Vector3(K, 0f, K), side = new Vector3(K, 0f, -K);
             return new[] { s + side * 20f, s + side * 170f - dir * 150f, s + side * 320f - dir * 40f, s + side * 460f - dir * 170f };
         }
         static float SegmentDistance(float x, float z, float ax, float az, float bx, float bz)

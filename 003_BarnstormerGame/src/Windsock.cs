@@ -37,7 +37,7 @@ namespace Barnstormer.Game
         public Vector3 Tip => _swivel != null ? _swivel.TransformPoint(_tipLocal) : transform.position;
 
         Transform _swivel;
-        Mesh _sock;
+        Mesh _sock, _mast, _frame;
         Vector3 _tipLocal;
         float _yaw, _yawVel;
         float _clock;
@@ -54,10 +54,12 @@ namespace Barnstormer.Game
 
         void OnDestroy()
         {
-            // The sleeve mesh is made at runtime and owned here, so it is destroyed along with the
+            // The meshes are made at runtime and owned here, so they are destroyed along with the
             // component.
             if (_sock != null)
                 Destroy(_sock);
+            if (_mast != null) Destroy(_mast);
+            if (_frame != null) Destroy(_frame);
         }
 
         // ------------------------------------------------------------------ build
@@ -121,7 +123,7 @@ namespace Barnstormer.Game
             var tris = new System.Collections.Generic.List<int>();
             Tube(verts, tris, Vector3.zero, new Vector3(0f, mastHeight, 0f), 0.085f, 0.05f, 10);
             Tube(verts, tris, new Vector3(0f, mastHeight, 0f), new Vector3(0f, mastHeight + 0.14f, 0f), 0.07f, 0.02f, 10);
-            Part("Mast", transform, Solid("Windsock mast", verts, tris), mastMaterial);
+            Part("Mast", transform, _mast = Solid("Windsock mast", verts, tris), mastMaterial);
 
             // Swivel: turns the frame and the sleeve downwind.
             var swivelGo = new GameObject("Swivel");
@@ -143,7 +145,7 @@ namespace Barnstormer.Game
                     new Vector3(Mathf.Cos(a1) * mouthRadius, Mathf.Sin(a1) * mouthRadius, HoopOut),
                     0.020f, 0.020f, 6);
             }
-            Part("Frame", _swivel, Solid("Windsock frame", verts, tris), mastMaterial);
+            Part("Frame", _swivel, _frame = Solid("Windsock frame", verts, tris), mastMaterial);
 
             // Sleeve: two surfaces (outer, then the inner skin) sharing the ring grid.
             _sock = new Mesh { name = "Windsock sleeve" };

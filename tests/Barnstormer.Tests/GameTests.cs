@@ -21,6 +21,8 @@ namespace Barnstormer.Tests
         {
             Engine.Reset();
             Engine.PersistentDataPath = dataPath;
+            GameSettings.Persist = false;
+            GameSettings.Load();   // The defaults, as at a first start.
             GameSettings.Persist = true;
             GameSettings.Load();
         }
@@ -108,6 +110,28 @@ namespace Barnstormer.Tests
             Assert.All(data.aces, a => Assert.Contains(data.aircraft, c => c.spec.id == a.profile.aircraftId));
             Assert.Equal("camel", data.playerAircraft.spec.id);
             Assert.Same(data.aces[0], data.Ace(data.aces[0].profile.id));
+        }
+
+        [Fact]
+        public void TheEngineHeardIsKeptOnlyWhileItIsNearlyTheNearest()
+        {
+            Assert.Equal(1, EngineEars.Choose(1, -1, new[] { 100f, 120f }, 2));
+            Assert.Equal(0, EngineEars.Choose(1, -1, new[] { 100f, 500f }, 2));
+        }
+
+        [Fact]
+        public void ACrewGunTrainsFromItsRestPose()
+        {
+            var crew = new GameObject("Gunner").AddComponent<CrewAnimator>();
+            crew.gun = new GameObject("Gun").transform;
+            crew.gun.SetParent(crew.transform, false);
+            Quaternion rest = Quaternion.Euler(0f, 90f, 0f);
+            crew.gun.localRotation = rest;
+            var plane = new Aircraft(AircraftLibrary.Camel(), 0);
+            Vector3 watch = new Vector3(100f, 0f, 100f);   // 45 degrees to the right, level.
+            for (int i = 0; i < 200; i++) crew.Animate(plane, true, watch, Vector3.zero, 0.05f);
+            Vector3 want = rest * Quaternion.Euler(0f, 45f, 0f) * Vector3.forward;
+            Assert.True(Vector3.Angle(want, crew.gun.localRotation * Vector3.forward) < 1f);
         }
 
         static DuelSim Fly(CareerMission mission, IPilot pilot)

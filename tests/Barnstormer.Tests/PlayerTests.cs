@@ -27,6 +27,10 @@ namespace Barnstormer.Tests
             var lines = Program.ScreenLines();
             foreach (string button in new[] { "[Campaign]", "[Free duel]", "[Settings]", "[Controls]", "[Quit]" })
                 Assert.Contains(button, lines);
+            // The autopiloted patrol behind it flies on.
+            Vec3 at = Flow.Sim.player.pos;
+            Program.Run(1f);
+            Assert.True((Flow.Sim.player.pos - at).Length > 10f);
         }
 
         [Fact]
@@ -43,6 +47,22 @@ namespace Barnstormer.Tests
             Assert.Equal(FlowState.DuelResult, Flow.State);
             Assert.Contains(Flow.LastOutcome, new[] { DuelOutcome.PlayerWon, DuelOutcome.PlayerLost });
             Assert.True(Flow.Sim.all.Sum(a => a.roundsHit) > 0);
+        }
+
+        [Fact]
+        public void ThePresentationFollowsADuelAgainstAPair()
+        {
+            GameSettings.Current.difficulty = 0;   // Cadet: the cues are shown.
+            Assert.True(Program.Click("Free duel"));
+            Assert.True(Program.Click("None"));                  // A second opponent,
+            Assert.True(Program.Click("Leutnant Emil Brandt"));  // and another first one.
+            Assert.True(Program.Click("Fly"));
+            Program.Run(8f);
+            Assert.NotNull(Flow.Sim.enemy2);
+            Assert.True(UnityEngine.Object.FindAnyObjectByType<EnemyPointer>().Visible);
+            var traces = UnityEngine.Object.FindAnyObjectByType<FlightTraces>();
+            Assert.True(traces.DrawnLength(4) > 0f);
+            Assert.NotEqual(traces.DrawnLength(3), traces.DrawnLength(4));   // The second enemy's own trail.
         }
 
         [Fact]

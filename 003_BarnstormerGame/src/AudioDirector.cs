@@ -308,7 +308,7 @@ namespace Barnstormer.Game
                     if (mine) Shot(_hits, gunJam, 0f, 0.9f, 0.02f);
                     break;
                 case SimEventType.JamCleared:
-                    Shot(_hits, gunClear, 0f, 0.7f, 0.02f);
+                    if (mine) Shot(_hits, gunClear, 0f, 0.7f, 0.02f);
                     break;
                 case SimEventType.Destroyed:
                     if (e.cause != DestroyCause.Crashed) Shot(_world, explosionAir, pan, 1f * pres, 0.05f);

@@ -140,6 +140,7 @@ namespace Barnstormer.Game
         {
             // This unsubscribes so the flow does not call into a destroyed component.
             if (_flow != null) _flow.Stepped -= OnStepped;
+            if (_mesh != null) Destroy(_mesh);
         }
 
         // wingtip offsets as fractions of span, wing gap and length

@@ -145,7 +145,7 @@ namespace Barnstormer.Game
             _chimneys = Chimneys(place.summerId);
             _puffAt = new float[_chimneys.Length];
             // Staggered first puffs keep every chimney from puffing on the same frame.
-            for (int i = 0; i < _puffAt.Length; i++) _puffAt[i] = Random.Range(0f, 1.5f);
+            for (int i = 0; i < _puffAt.Length; i++) _puffAt[i] = Time.time + Random.Range(0f, 1.5f);
             _chooseTimer = 0f;
         }
 

@@ -139,12 +139,19 @@ namespace Barnstormer.Game
                 OnState(FlowState.Boot, flow.State);
             }
             if (effects != null)
-                effects.ArtilleryFired += p => StartCoroutine(DelayedArtillery(p));
+                effects.ArtilleryFired += _onArtillery = p => StartCoroutine(DelayedArtillery(p));
             var ear = FindAnyObjectByType<AudioListener>();
             if (ear != null && ear.GetComponent<MixWatch>() == null) ear.gameObject.AddComponent<MixWatch>();
         }
 
-        void OnDestroy() { if (Instance == this) Instance = null; }
+        Action<Vector3> _onArtillery;
+        void OnDestroy()
+        {
+            if (Instance == this) Instance = null;
+            var flow = GameFlow.Instance;
+            if (flow != null) { flow.SimEventRaised -= OnSimEvent; flow.StateChanged -= OnState; flow.Stepped -= OnStep; }
+            if (effects != null) effects.ArtilleryFired -= _onArtillery;
+        }
 
         // ------------------------------------------------------------------ Music and mode transitions
 

@@ -89,7 +89,7 @@ namespace Barnstormer.Flight
             var tv = _lastSeen.vel;
 
             float v = MathF.Max(self.airspeed, 1f), agl = world.AltitudeAboveGround(self);
-            float vs = mine.stallSpeed * MathF.Sqrt(1.225f / Atmosphere.Density(self.pos.y));
+            float vs = mine.stallSpeed * MathF.Sqrt(Atmosphere.SeaLevelDensity / Atmosphere.Density(self.pos.y));
             float throttle = 1f;
 
             var heading = self.Forward;
@@ -136,20 +136,20 @@ namespace Barnstormer.Flight
             float descendFrac = FMath.Clamp(descend / v, 0f, 1f);
             // Cosine of the dive angle. turnR*(1-cos) below is the height lost pulling out of the
             // current dive along a circle.
-            float descendAll = MathF.Sqrt(MathF.Max(0f, 1f - descendFrac * descendFrac));
+            float diveCos = MathF.Sqrt(MathF.Max(0f, 1f - descendFrac * descendFrac));
             float cl = mine.cl0 + mine.clAlpha * profile.alphaUse * mine.alphaStall;
-            float aoa = FMath.Clamp(MathF.Min(
+            float loadFactor = FMath.Clamp(MathF.Min(
                 mine.maxLoadFactor, self.dynamicPressure * mine.wingAreaM2 * cl / mine.weightN), 1.15f, 8f);
             // Turn radius v^2/(g(n-1)), where n is the achievable load factor clamped to 1.15..8.
             // The floor of 0.3 on n-1 keeps the radius finite when little lift is available; at
             // 100 m/s with n=4 it is about 340 m.
-            float turnR = v * v / (9.80665f * MathF.Max(aoa - 1f, 0.3f));
+            float turnR = v * v / (FMath.G * MathF.Max(loadFactor - 1f, 0.3f));
             float rollAlt = MathF.Abs(self.Bank) > 1f ? v * descendFrac * 1.4f : 0f;
             // Planar: only a near-inverted aircraft has to roll out first.
             if (self.planar) rollAlt = self.Up.y < 0.2f ? v * descendFrac * (self.HalfRollSeconds + 0.5f) : 0f;
             // Altitude needed to recover: arc loss scaled by groundMargin, sink during reaction
             // time, roll-out sink, plus a fixed 60 m buffer.
-            float avoidAlt = (turnR * (1f - descendAll) * profile.groundMargin + v * descendFrac * (0.5f + profile.reactionTime) + rollAlt + 60f);
+            float avoidAlt = (turnR * (1f - diveCos) * profile.groundMargin + v * descendFrac * (0.5f + profile.reactionTime) + rollAlt + 60f);
             // Flight-path ground check 2 s and 4 s ahead along the current velocity.
             float minPath = float.MaxValue;
             // Samples the projected path at 2 s and 4 s only, so rising ground between or beyond
@@ -323,8 +323,8 @@ namespace Barnstormer.Flight
                 // Break toward the threat's side, diving a little when high; hide in a nearby cloud bank if
                 // the profile allows.
                 float side = Vec3.Dot(self.Right, tp - self.pos) >= 0f ? 1f : -1f;
-                var vertical = Vec3.Cross(Vec3.Up, heading) * side;
-                _evadeDir = (vertical + heading * 0.2f - Vec3.Up * (agl > 400f ? 0.25f : 0f)).Normalized;
+                var lateral = Vec3.Cross(Vec3.Up, heading) * side;
+                _evadeDir = (lateral + heading * 0.2f - Vec3.Up * (agl > 400f ? 0.25f : 0f)).Normalized;
                 // Cloud hiding is skipped while storm cells are active, so the pilot does not
                 // steer into a storm.
                 if (profile.usesClouds && world.weather.cellBreakSeconds <= 0f && world.clouds is CloudBankField cb
@@ -445,18 +445,17 @@ namespace Barnstormer.Flight
                 bent = true;
                 var away = new Vec3(self.pos.x - current.x, 0f, self.planar ? 0f : self.pos.z - current.z);
                 away = away.SqrLength > 1f ? away.Normalized : self.vel.Horizontal.SqrLength > 1f ? self.vel.Horizontal.Normalized : self.Forward;
-                // The variable named high is true in the lower half of the cell, which sends the
-                // aircraft downward there. Planar aircraft climb or dive at 0.9, others at 0.35
-                // down or 0.1 up.
-                bool high = self.pos.y - current.baseY < 0.5f * current.height;
-                return (away + Vec3.Up * (self.planar ? (high ? -0.9f : 0.9f) : (high ? -0.35f : 0.1f))).Normalized;
+                // In the lower half of the cell the aircraft is sent downward. Planar aircraft
+                // climb or dive at 0.9, others at 0.35 down or 0.1 up.
+                bool low = self.pos.y - current.baseY < 0.5f * current.height;
+                return (away + Vec3.Up * (self.planar ? (low ? -0.9f : 0.9f) : (low ? -0.35f : 0.1f))).Normalized;
             }
             for (int i = 1; i <= 4; i++)
             {
-                float distance = StormLookAhead * i / 4f;
+                float ahead = StormLookAhead * i / 4f;
                 // The probe path blends 60% wanted direction with 40% current velocity and looks
                 // out to 6 s in quarter steps.
-                var path = self.pos + (want * 0.6f + self.vel.Normalized * 0.4f) * (speed * distance);
+                var path = self.pos + (want * 0.6f + self.vel.Normalized * 0.4f) * (speed * ahead);
                 if (!world.StormCellAt(path, StormMargin, out var bank)) continue;
                 bent = true;
                 if (self.planar)
@@ -500,7 +499,7 @@ namespace Barnstormer.Flight
             {
                 // Gravity drop is compensated by aiming above the target by g*t^2/2; three passes
                 // refine the flight time.
-                interceptPoint = relative + relVel * t + new Vec3(0f, 0.5f * 9.80665f * t * t, 0f);
+                interceptPoint = relative + relVel * t + new Vec3(0f, 0.5f * FMath.G * t * t, 0f);
                 t = interceptPoint.Length / muzzleSpeed;
             }
             return interceptPoint.Normalized;

@@ -138,7 +138,7 @@ namespace Barnstormer.Flight
             get
             {
                 Vec3 f = Forward;
-                float h = MathF.Atan2(f.x, f.z) * (180f / MathF.PI);
+                float h = MathF.Atan2(f.x, f.z) * FMath.Rad2Deg;
                 return h < 0f ? h + 360f : h;
             }
         }
@@ -235,7 +235,7 @@ namespace Barnstormer.Flight
             groundSpeed = 0f;
             // Parked aircraft rest tail-down until lift builds up at the start of the takeoff run.
             groundPitch = TailDownPitch;
-            _groundHeading = headingDeg * (MathF.PI / 180f);
+            _groundHeading = headingDeg * FMath.Deg2Rad;
             _landed = false;
             throttle = 0f;
             enginePower01 = 0.06f;
@@ -361,7 +361,7 @@ namespace Barnstormer.Flight
         float GroundSwing(float dt, float rudderYaw, float bite, float pitchChange, Vec3 flat)
         {
             var s = spec;
-            const float yawHeadroom = 0.4f * 9.80665f;
+            const float yawHeadroom = 0.4f * FMath.G;
             // Yaw rate is capped so sideways acceleration stays within 0.4 g; at 20 m/s the cap is
             // about 0.196 rad/s.
             float yawLimit = yawHeadroom / MathF.Max(groundSpeed, 1f);
@@ -377,7 +377,7 @@ namespace Barnstormer.Flight
             _swing *= MathF.Exp(-dt / 0.7f);
             float total = rudderYaw + (torque + _swing) * MathF.Min(1f, groundSpeed / 2f);
             float sideways = MathF.Abs(total) * groundSpeed;
-            const float gear = 0.5f * 9.80665f;
+            const float gear = 0.5f * FMath.G;
             // A turn beyond 0.5 g sideways becomes a ground loop: the swing grows, speed bleeds
             // off, and past 1.7 times the limit the airframe takes damage.
             if (sideways > gear)
@@ -498,10 +498,10 @@ namespace Barnstormer.Flight
             // cannot overstress through full deflection.
             float stressScale = q > manoeuvreQ ? manoeuvreQ / q : 1f;
             float airframeAuthority = 0.5f + 0.5f * airframe01;
-            float beta2 = MathF.Sin(beta);
+            float sinBeta = MathF.Sin(beta);
             // Lost airframe health adds up to 1.5 times cd0 of drag; a windmilling engine,
             // sideslip and destruction add more.
-            float cd0eff = s.cd0 * LandedBrake * (1f - airframe01) + 0.008f * (1f - enginePower01) + 0.9f * beta2 * beta2
+            float cd0eff = s.cd0 * 1.5f * (1f - airframe01) + 0.008f * (1f - enginePower01) + 0.9f * sinBeta * sinBeta
                 + (destroyed ? 0.08f : 0f);
 
             Vec3 aeroAccel;
@@ -554,8 +554,8 @@ namespace Barnstormer.Flight
             else
             {
                 float cl = s.LiftCoefficient(alpha) * (0.75f + 0.25f * airframe01);
-                float cd = s.DragCoefficient(alpha, cl) + s.cd0 * LandedBrake * (1f - airframe01)
-                    + 0.008f * (1f - enginePower01) + 0.9f * beta2 * beta2
+                float cd = s.DragCoefficient(alpha, cl) + s.cd0 * 1.5f * (1f - airframe01)
+                    + 0.008f * (1f - enginePower01) + 0.9f * sinBeta * sinBeta
                     + (destroyed ? 0.08f : 0f);
                 Vec3 liftDir = Vec3.Cross(airDir, right);
                 liftDir = liftDir.SqrLength > 1e-6f ? liftDir.Normalized : up;
@@ -654,7 +654,7 @@ namespace Barnstormer.Flight
                 if (loadFactor < -0.3f) { _negGTimer += dt; _posGTimer = 0f; }
                 else if (loadFactor > 0.1f) { _posGTimer += dt; _negGTimer = 0f; }
                 if (!engineCut && _negGTimer > 0.5f) engineCut = true;
-                else if (engineCut && _posGTimer > FullStrengthMargin) engineCut = false;
+                else if (engineCut && _posGTimer > 0.4f) engineCut = false;
 
                 if (airspeed > s.neverExceed)
                 {

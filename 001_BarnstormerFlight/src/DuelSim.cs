@@ -292,7 +292,7 @@ namespace Barnstormer.Flight {
 			float limit = 0.5f * (MathF.Max( a.spec.spanM, a.spec.lengthM ) + MathF.Max( b.spec.spanM, b.spec.lengthM )) + 2;
 			float relSqr = rel.SqrLength;
 			// Time of closest approach within this step, clamped to [0, dt]. The positions are
-			// wound back by that amount at 285, so two planes that passed through each other
+			// wound back by that amount below, so two planes that passed through each other
 			// during one step still meet. Zero relative speed gives a window of 0, which tests the
 			// current positions.
 			float window = relSqr > 1e-6f ? FMath.Clamp( Vec3.Dot( lead, rel ) / relSqr, 0f, dt ) : 0f;
@@ -531,11 +531,11 @@ namespace Barnstormer.Flight {
 			_leadAwayTime = leadAway ? _leadAwayTime + dt : 0;
 			// The lead counts as hurt after losing more than 25 combined airframe and engine
 			// health since it took the lead.
-			bool leadTurned = lead.airframeHealth + lead.engineHealth < _leadHealth - 25f;
+			bool leadHurt = lead.airframeHealth + lead.engineHealth < _leadHealth - 25f;
 			// Roles swap only after the lead has held them for 9 s, and then only if it was hurt
 			// or has spent more than 1.5 s running away (extending, recovering, avoiding ground or
 			// evading).
-			if (_leadTime > 9 && (leadTurned || _leadAwayTime > 1.5f)) {
+			if (_leadTime > 9 && (leadHurt || _leadAwayTime > 1.5f)) {
 				_lead = _lead == EnemyId ? Enemy2Id : EnemyId;
 				_leadTime = 0;
 				_leadAwayTime = 0;
@@ -558,24 +558,24 @@ namespace Barnstormer.Flight {
 			if (a.parked) return;
 			a.airMass = AirAt( a, dt );
 			if (a.taxiing) {
-				float tarGround = terrain.HeightAt( a.pos.x, a.pos.z );
-				bool base_ = FieldAt( a.pos ) != null;
+				float groundY = terrain.HeightAt( a.pos.x, a.pos.z );
+				bool onField = FieldAt( a.pos ) != null;
 				// Friction is lower on an airfield (0.09) than off one (0.32).
-				a.StepOnGround( dt, in input, tarGround, base_ ? 0.09f : 0.32f );
+				a.StepOnGround( dt, in input, groundY, onField ? 0.09f : 0.32f );
 				// The lift by 0.02 m keeps the plane clear of the ground, so the contact test
 				// below does not treat the plane as touching down again on the step it lifted off.
 				if (!a.taxiing) { Emit( SimEventType.LiftOff, a, a.pos ); a.pos.y += 0.02f; }
-				else if (!base_ && a.gradedArrivals) {
+				else if (!onField && a.gradedArrivals) {
 					bool rough = !Landable( a.pos );
 					// Off-field rollout for graded planes: faster than 1.4 times stall speed, or
 					// faster than 5 m/s on rough or steep ground, wrecks the plane rather than
 					// destroying it.
 					if (a.groundSpeed > DuelSim.NoseOverSpeedFactor * a.spec.stallSpeed || (rough && a.groundSpeed > 5)) {
 						float sev = rough ? 0.5f : DuelSim.SteepGround;
-						a.Wreck( sev ); a.pos.y = tarGround + 0.8f;
+						a.Wreck( sev ); a.pos.y = groundY + 0.8f;
 						Emit( SimEventType.CrashLanded, a, a.pos, HitZone.Airframe, DestroyCause.None, sev ); return;
 					}
-				} else if (!base_ && a.groundSpeed > DuelSim.WreckMaxDrift) {
+				} else if (!onField && a.groundSpeed > DuelSim.WreckMaxDrift) {
 					a.taxiing = false; a.Destroy( DestroyCause.Crashed ); a.onGround = true; a.vel = Vec3.Zero;
 					Emit( SimEventType.Crash, a, a.pos, HitZone.Airframe, a.cause ); Emit( SimEventType.Destroyed, a, a.pos, HitZone.Airframe, a.cause ); return;
 				}
@@ -744,12 +744,12 @@ namespace Barnstormer.Flight {
 			}
 			// Speed is judged against the air rather than the ground, so a landing into a headwind
 			// may roll faster over the ground.
-			float grounded = (along - Wind.Horizontal).Length / MathF.Max( 1, a.spec.stallSpeed );
+			float speedFactor = (along - Wind.Horizontal).Length / MathF.Max( 1, a.spec.stallSpeed );
 			// Severity is the worst of the six exceedances. 0 means a clean landing, values in (0,
 			// 1) mean a wreck, and 1 or more means a crash.
 			severity = MathF.Max( MathF.Max( Past( sink, DuelSim.LandMaxSink * full, DuelSim.WreckMaxSink ), Past( bank, DuelSim.LandMaxBankDeg * full, DuelSim.WreckMaxBankDeg ) ),
 				MathF.Max( MathF.Max( Past( -pitch, 4, 25 ), Past( pitch, DuelSim.LandMaxNoseUpDeg, DuelSim.WreckMaxNoseUpDeg ) ),
-					MathF.Max( Past( grounded, a.fullModel ? DuelSim.FullModelLandSpeedFactor : DuelSim.LandMaxSpeedFactor, DuelSim.WreckMaxSpeedFactor ), Past( drift, 6 * full, DuelSim.WreckMaxDrift ) ) ) );
+					MathF.Max( Past( speedFactor, a.fullModel ? DuelSim.FullModelLandSpeedFactor : DuelSim.LandMaxSpeedFactor, DuelSim.WreckMaxSpeedFactor ), Past( drift, 6 * full, DuelSim.WreckMaxDrift ) ) ) );
 			// Touching down past 90° of bank forces severity to at least 1.5, which is always a
 			// crash.
 			if (bank > 90) severity = MathF.Max( severity, DuelSim.FullModelLandSpeedFactor );

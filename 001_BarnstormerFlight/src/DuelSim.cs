@@ -421,7 +421,7 @@ namespace Barnstormer.Flight {
 			// Below 250 m above ground, the escape direction is forced to climb at least 0.35 in
 			// its vertical component, so an avoidance turn never dives into terrain.
 			if (AltitudeAboveGround( self ) < DuelSim.AvoidNoDiveBelow) { away = away.Normalized; away.y = MathF.Max( away.y, 0.35f ); }
-			Vec3 desired = self.vel.Normalized + away.Normalized * DuelSim.NoseOverSpeedFactor + Vec3.Up * 0.25f;
+			Vec3 desired = self.vel.Normalized + away.Normalized * 1.4f + Vec3.Up * 0.25f;
 			Vec3 dir = desired.Normalized;
 			ControlInput v = FlightControl.SteerTo( self, dir, 0.85f, false, default );
 			// Only the steering is overridden. Throttle, guns, jam clearing and bomb release still
@@ -435,7 +435,7 @@ namespace Barnstormer.Flight {
 			if (weather.lightningEvery > 0) {
 				_lightningTimer -= dt;
 				if (_lightningTimer <= 0) {
-					_lightningTimer = weather.lightningEvery * rng.Range( 0.6f, DuelSim.NoseOverSpeedFactor );
+					_lightningTimer = weather.lightningEvery * rng.Range( 0.6f, 1.4f );
 					_flash = DuelSim.FlashSeconds;
 					// The strike position defaults to a random point within the square around the
 					// origin at 2200 m. When banked clouds exist, it moves to the centre of a
@@ -464,7 +464,7 @@ namespace Barnstormer.Flight {
 				float r = 0.75f * c.radius + margin;
 				float dx = p.x - c.x, dz = p.z - c.z;
 				if (dx * dx + dz * dz > r * r) continue;
-				if (p.y < c.baseY + DuelSim.WreckMaxBankDeg - margin || p.y > c.baseY + c.height + margin) continue;
+				if (p.y < c.baseY + 40 - margin || p.y > c.baseY + c.height + margin) continue;
 				cell = c; return true;
 			}
 			return false;
@@ -752,7 +752,7 @@ namespace Barnstormer.Flight {
 					MathF.Max( Past( speedFactor, a.fullModel ? DuelSim.FullModelLandSpeedFactor : DuelSim.LandMaxSpeedFactor, DuelSim.WreckMaxSpeedFactor ), Past( drift, 6 * full, DuelSim.WreckMaxDrift ) ) ) );
 			// Touching down past 90° of bank forces severity to at least 1.5, which is always a
 			// crash.
-			if (bank > 90) severity = MathF.Max( severity, DuelSim.FullModelLandSpeedFactor );
+			if (bank > 90) severity = MathF.Max( severity, 1.5f );
 			// Unlandable ground adds 0.3 of severity, so an otherwise clean touchdown there
 			// becomes a wreck.
 			if (!Landable( a.pos )) severity = severity <= 0 ? DuelSim.SteepGround : severity + DuelSim.SteepGround;
@@ -787,7 +787,7 @@ namespace Barnstormer.Flight {
 			if (a.bombs <= 0 || !a.Airborne || a.destroyed || _bombCooldown > 0) return false;
 			a.bombs--;
 			_bombCooldown = 0.35f;
-			bombs.Add( new Bomb { pos = a.pos - a.Up * DuelSim.WingThickness, vel = a.vel, ownerId = a.id } );
+			bombs.Add( new Bomb { pos = a.pos - a.Up * 0.9f, vel = a.vel, ownerId = a.id } );
 			Emit( SimEventType.BombDropped, a, a.pos, HitZone.Airframe, DestroyCause.None, a.bombs );
 			return true;
 		}
@@ -804,7 +804,7 @@ namespace Barnstormer.Flight {
 		/// last position, if it has not reached the ground by then.
 		/// </summary>
 		public bool PredictBombImpact( Aircraft a, out Vec3 point ) {
-			Bomb probe = new Bomb { pos = a.pos - a.Up * DuelSim.WingThickness, vel = a.vel };
+			Bomb probe = new Bomb { pos = a.pos - a.Up * 0.9f, vel = a.vel };
 			for (int i = 0; i < 400; i++) {
 				StepBomb( ref probe, 0.05f );
 				float g = terrain.HeightAt( probe.pos.x, probe.pos.z );
@@ -1073,7 +1073,7 @@ namespace Barnstormer.Flight {
 			float exposure = _flakExposure[ id ];
 			// The longer the exposure, the faster and more accurate the flak: the interval shrinks
 			// from 1.2 s to 0.4 s over 12 s, and the error from 160 m to 28 m over 14 s.
-			_flakTimer[ id ] = FMath.Lerp( DuelSim.AvoidSecondsHeadOn, 0.4f, FMath.Clamp01( exposure / 12f ) );
+			_flakTimer[ id ] = FMath.Lerp( 1.2f, 0.4f, FMath.Clamp01( exposure / 12f ) );
 			float error = FMath.Lerp( 160, 28, FMath.Clamp01( exposure / 14f ) );
 			Vec3 lead = a.pos + a.vel * 0.4f;
 			Vec3 at = lead + new Vec3( rng.Gaussian * error, rng.Gaussian * error * 0.6f, rng.Gaussian * error );

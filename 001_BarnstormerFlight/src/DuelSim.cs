@@ -148,7 +148,7 @@ namespace Barnstormer.Flight {
 		}
 
 		public Airfield FieldAt( Vec3 p ) {
-			for (int i = 0; i < airfields.Count; i++) if (airfields[ i ].Contains( p, 35 )) return airfields[ i ];
+			for (int i = 0; i < airfields.Count; i++) if (airfields[ i ].Contains( p, Airfield.Apron )) return airfields[ i ];
 			return null;
 		}
 
@@ -350,7 +350,7 @@ namespace Barnstormer.Flight {
 		private static void Rod( Aircraft a, Vec3 p, bool wings, out Vec3 from, out Vec3 to ) {
 			Vec3 half = wings
 				? a.Right * MathF.Max( 0, 0.5f * a.spec.spanM - DuelSim.WingThickness )
-				: a.Forward * MathF.Max( 0, 0.5f * a.spec.lengthM - 0.55f );
+				: a.Forward * MathF.Max( 0, 0.5f * a.spec.lengthM - DuelSim.BodyThickness );
 			from = p - half; to = p + half;
 		}
 
@@ -561,7 +561,7 @@ namespace Barnstormer.Flight {
 				float groundY = terrain.HeightAt( a.pos.x, a.pos.z );
 				bool onField = FieldAt( a.pos ) != null;
 				// Friction is lower on an airfield (0.09) than off one (0.32).
-				a.StepOnGround( dt, in input, groundY, onField ? 0.09f : 0.32f );
+				a.StepOnGround( dt, in input, groundY, onField ? Airfield.GrassFriction : 0.32f );
 				// The lift by 0.02 m keeps the plane clear of the ground, so the contact test
 				// below does not treat the plane as touching down again on the step it lifted off.
 				if (!a.taxiing) { Emit( SimEventType.LiftOff, a, a.pos ); a.pos.y += 0.02f; }
@@ -732,8 +732,8 @@ namespace Barnstormer.Flight {
 			// Planes with the full flight model get 70% of the sink, bank and drift allowances.
 			float full = a.fullModel ? DuelSim.FullModelLanding : 1;
 			float sink = -a.vel.y;
-			float bank = MathF.Abs( a.Bank ) * (180 / MathF.PI);
-			float pitch = a.Pitch * (180 / MathF.PI);
+			float bank = MathF.Abs( a.Bank ) * FMath.Rad2Deg;
+			float pitch = a.Pitch * FMath.Rad2Deg;
 			Vec3 along = a.vel.Horizontal;
 			float drift = 0;
 			Vec3 nose = a.Forward.Horizontal;
@@ -748,8 +748,8 @@ namespace Barnstormer.Flight {
 			// Severity is the worst of the six exceedances. 0 means a clean landing, values in (0,
 			// 1) mean a wreck, and 1 or more means a crash.
 			severity = MathF.Max( MathF.Max( Past( sink, DuelSim.LandMaxSink * full, DuelSim.WreckMaxSink ), Past( bank, DuelSim.LandMaxBankDeg * full, DuelSim.WreckMaxBankDeg ) ),
-				MathF.Max( MathF.Max( Past( -pitch, 4, 25 ), Past( pitch, DuelSim.LandMaxNoseUpDeg, DuelSim.WreckMaxNoseUpDeg ) ),
-					MathF.Max( Past( speedFactor, a.fullModel ? DuelSim.FullModelLandSpeedFactor : DuelSim.LandMaxSpeedFactor, DuelSim.WreckMaxSpeedFactor ), Past( drift, 6 * full, DuelSim.WreckMaxDrift ) ) ) );
+				MathF.Max( MathF.Max( Past( -pitch, DuelSim.LandMaxNoseDownDeg, DuelSim.WreckMaxNoseDownDeg ), Past( pitch, DuelSim.LandMaxNoseUpDeg, DuelSim.WreckMaxNoseUpDeg ) ),
+					MathF.Max( Past( speedFactor, a.fullModel ? DuelSim.FullModelLandSpeedFactor : DuelSim.LandMaxSpeedFactor, DuelSim.WreckMaxSpeedFactor ), Past( drift, DuelSim.LandMaxDrift * full, DuelSim.WreckMaxDrift ) ) ) );
 			// Touching down past 90° of bank forces severity to at least 1.5, which is always a
 			// crash.
 			if (bank > 90) severity = MathF.Max( severity, 1.5f );
@@ -768,16 +768,16 @@ namespace Barnstormer.Flight {
 			if (FieldAt( a.pos ) == null) return false;
 			float full = a.fullModel ? DuelSim.FullModelLanding : 1;
 			if (-a.vel.y > DuelSim.LandMaxSink * full) return false;
-			if (MathF.Abs( a.Bank ) > DuelSim.LandMaxBankDeg * full * (MathF.PI / 180)) return false;
-			float pitch = a.Pitch * (180 / MathF.PI);
-			if (pitch < -4 || pitch > DuelSim.LandMaxNoseUpDeg) return false;
+			if (MathF.Abs( a.Bank ) > DuelSim.LandMaxBankDeg * full * FMath.Deg2Rad) return false;
+			float pitch = a.Pitch * FMath.Rad2Deg;
+			if (pitch < -DuelSim.LandMaxNoseDownDeg || pitch > DuelSim.LandMaxNoseUpDeg) return false;
 			Vec3 along = a.vel.Horizontal;
 			Vec3 nose = a.Forward.Horizontal;
 			if (nose.SqrLength < 1e-4f) return false;
 			nose = nose.Normalized;
 			float forward = Vec3.Dot( along, nose );
 			Vec3 sideways = along - nose * forward;
-			if (sideways.Length > 6 * full) return false;
+			if (sideways.Length > DuelSim.LandMaxDrift * full) return false;
 			Vec3 overWing = along - Wind.Horizontal;
 			return overWing.Length <= (a.fullModel ? DuelSim.FullModelLandSpeedFactor : DuelSim.LandMaxSpeedFactor) * a.spec.stallSpeed;
 		}
@@ -794,8 +794,8 @@ namespace Barnstormer.Flight {
 
 		private static void StepBomb( ref Bomb b, float dt ) {
 			// Quadratic drag at 0.0004 per metre, then gravity.
-			b.vel -= b.vel * (0.0004f * b.vel.Length * dt);
-			b.vel.y -= 9.80665f * dt;
+			b.vel -= b.vel * (Bomb.DragPerMetre * b.vel.Length * dt);
+			b.vel.y -= FMath.G * dt;
 			b.pos += b.vel * dt;
 		}
 
@@ -840,9 +840,9 @@ namespace Barnstormer.Flight {
 				float dist = d.HorizontalLength;
 				// Damage is full inside 55% of the target radius and falls linearly to zero over a
 				// further 0.45·radius + 22 m.
-				float mult = 1 - FMath.Clamp01( (dist - 0.55f * tgt.radius) / (0.45f * tgt.radius + 22) );
+				float mult = 1 - FMath.Clamp01( (dist - 0.55f * tgt.radius) / (0.45f * tgt.radius + Bomb.Reach) );
 				if (mult <= 0) continue;
-				tgt.health -= 60 * mult;
+				tgt.health -= Bomb.Damage * mult;
 				if (tgt.health <= 0) {
 					tgt.health = 0; tgt.destroyed = true;
 					Raise( SimEventType.TargetDestroyed, tgt.pos, i );
@@ -883,8 +883,8 @@ namespace Barnstormer.Flight {
 					// Only the player takes damage from these shells.
 					if (a != player || a.destroyed || a.taxiing) continue;
 					float dist = Vec3.Distance( a.pos, s.at );
-					if (dist >= 38) continue;
-					float mult = 1 - dist / 38;
+					if (dist >= AAGun.BurstRadius) continue;
+					float mult = 1 - dist / AAGun.BurstRadius;
 					bool dead = a.destroyed;
 					a.ApplyDamage( HitZone.Airframe, 20 * mult * mult, true );
 					// A close burst, with mult above 0.6 (under about 15 m), has a 35% chance of
@@ -901,23 +901,23 @@ namespace Barnstormer.Flight {
 				g.cooldown -= dt;
 				if (g.cooldown > 0) continue;
 				Aircraft best = null;
-				float bestDist = 1900;
+				float bestDist = AAGun.Range;
 				for (int k = 0; k < all.Count; k++) {
 					Aircraft a = all[ k ];
 					if (a != player || a.destroyed || !a.Airborne || a.inCloud || a.inMist) continue;
 					float dist = Vec3.Distance( a.pos, g.pos );
 					if (dist >= bestDist || dist > weather.visibility) continue;
 					// Guns ignore targets below 120 m above ground.
-					if (a.pos.y - terrain.HeightAt( a.pos.x, a.pos.z ) < 120) continue;
+					if (a.pos.y - terrain.HeightAt( a.pos.x, a.pos.z ) < AAGun.MinHeight) continue;
 					best = a; bestDist = dist;
 				}
 				// With no target, a gun checks again after 0.5 s.
 				if (best == null) { g.cooldown = 0.5f; continue; }
-				g.cooldown = 3.8f * gunRng.Range( 0.8f, 1.25f );
+				g.cooldown = AAGun.Interval * gunRng.Range( 0.8f, 1.25f );
 				// Shells fly at 420 m/s and aim where the target will be on arrival. The spread
 				// grows with range, e.g. 19 + 0.036 × 1000 = 55 m at 1 km.
-				float flight = bestDist / 420;
-				float spread = 19 + 0.036f * bestDist;
+				float flight = bestDist / AAGun.ShellSpeed;
+				float spread = AAGun.SpreadNear + AAGun.SpreadPerMetre * bestDist;
 				Vec3 at = best.pos + best.vel * flight + new Vec3( gunRng.Gaussian * spread, gunRng.Gaussian * spread * 0.7f, gunRng.Gaussian * spread );
 				_shells.Add( new Shell { at = at, time = flight, targetId = best.id } );
 			}
@@ -933,7 +933,7 @@ namespace Barnstormer.Flight {
 					bool bodyHit = Vec3.Distance( a.pos, b.pos ) < 13;
 					// The cable is a 4 m radius column from the ground up to 10 m below the
 					// balloon. Hitting it downs the plane but leaves the balloon up.
-					bool onCable = a.pos.y < b.pos.y - 10 && a.pos.y > b.groundY && (a.pos - b.pos).HorizontalLength < 4;
+					bool onCable = a.pos.y < b.pos.y - 10 && a.pos.y > b.groundY && (a.pos - b.pos).HorizontalLength < Balloon.CableReach;
 					if (!bodyHit && !onCable) continue;
 					a.Destroy( DestroyCause.Crashed );
 					Emit( SimEventType.Destroyed, a, a.pos, HitZone.Airframe, a.cause );
@@ -978,7 +978,7 @@ namespace Barnstormer.Flight {
 				Vec3 seg = p.pos - p.prev;
 				float sqr = seg.SqrLength;
 				float t = sqr > 1e-6f ? FMath.Clamp01( Vec3.Dot( b.pos - p.prev, seg ) / sqr ) : 0f;
-				if (Vec3.Distance( p.prev + seg * t, b.pos ) > 10) continue;
+				if (Vec3.Distance( p.prev + seg * t, b.pos ) > Balloon.Radius) continue;
 				owner.roundsHit++;
 				b.health -= owner.spec.guns.damageAirframe;
 				Emit( SimEventType.Hit, owner, b.pos, HitZone.Wing, DestroyCause.None, 0, p.vel );
@@ -1017,7 +1017,7 @@ namespace Barnstormer.Flight {
 				// Drag acts on the speed relative to the air, so rounds drift with the wind.
 				mov -= mov * (spec.dragPerMeter * mov.Length * dt);
 				p.vel = mov + wind;
-				p.vel.y -= 9.80665f * dt;
+				p.vel.y -= FMath.G * dt;
 				p.pos += p.vel * dt;
 				p.life -= dt;
 				bool spent = p.life <= 0;

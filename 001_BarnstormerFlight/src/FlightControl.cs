@@ -133,8 +133,8 @@ namespace Barnstormer.Flight
             float q = MathF.Max(s.dynamicPressure, 25f);
             // Lift demand is floored at -0.25 g, then inverted through CL = cl0 + clAlpha * alpha
             // to get the angle of attack needed.
-            float cLWanted = (MathF.Max(reqY, -2.4516625f) * spec.massKg / (q * spec.wingAreaM2) - spec.cl0) / spec.clAlpha;
-            cLWanted += 0.8f * latA * c;
+            float alphaWanted = (MathF.Max(reqY, -2.4516625f) * spec.massKg / (q * spec.wingAreaM2) - spec.cl0) / spec.clAlpha;
+            alphaWanted += 0.8f * latA * c;
 
             // Near the stall speed the allowed share of the stall angle is reduced.
             float alphaStall = spec.alphaStall;
@@ -144,7 +144,7 @@ namespace Barnstormer.Flight
             float frac = FMath.Lerp(0.55f, 1f, FMath.InverseLerp(1.1f * bandVs, 1.4f * bandVs, s.airspeed));
             float alphaTarget = alphaFrac * frac * alphaStall;
             float alphaNeg = 0.6f * spec.alphaStallNeg;
-            float elevator = ElevatorForAlpha(s, FMath.Clamp(cLWanted, alphaNeg, alphaTarget));
+            float elevator = ElevatorForAlpha(s, FMath.Clamp(alphaWanted, alphaNeg, alphaTarget));
 
             // Rudder: near the wanted direction it turns the nose, otherwise it
             // co-ordinates against sideslip; a yaw damper sits under both.
@@ -213,13 +213,13 @@ namespace Barnstormer.Flight
             // is.
             float req = dxD + 9.80665f * up.y;
             float q = MathF.Max(s.dynamicPressure, 25f);
-            float law = (MathF.Max(req, -2.4516625f) * spec.massKg / (q * spec.wingAreaM2) - spec.cl0) / spec.clAlpha;
-            law += 0.8f * angle * c;
+            float alphaWanted = (MathF.Max(req, -2.4516625f) * spec.massKg / (q * spec.wingAreaM2) - spec.cl0) / spec.clAlpha;
+            alphaWanted += 0.8f * angle * c;
             float bandVs = spec.stallSpeed * MathF.Sqrt(1.225f / Atmosphere.Density(s.pos.y));
             float frac = FMath.Lerp(0.55f, 1f, FMath.InverseLerp(1.1f * bandVs, 1.4f * bandVs, s.airspeed));
             float alphaTarget = alphaFrac * frac * spec.alphaStall;
             float alphaNeg = 0.6f * spec.alphaStallNeg;
-            o.pitch = FMath.Clamp(ElevatorForAlpha(s, FMath.Clamp(law, alphaNeg, alphaTarget)), -1f, 1f);
+            o.pitch = FMath.Clamp(ElevatorForAlpha(s, FMath.Clamp(alphaWanted, alphaNeg, alphaTarget)), -1f, 1f);
             return o;
         }
 

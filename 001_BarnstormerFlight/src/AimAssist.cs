@@ -64,7 +64,7 @@ namespace Barnstormer.Flight
                 return input;
 
             Vec3 want = AcePilot.LeadDirection(self, target.pos, target.vel);
-            float offDeg = Vec3.Angle(self.Forward, want) * 57.295776f;
+            float offDeg = Vec3.Angle(self.Forward, want) * FMath.Rad2Deg;
             if (offDeg >= cone)
                 return input;
 

@@ -147,13 +147,13 @@ namespace Barnstormer.Flight
         /// </summary>
         public void Derive()
         {
-            weightN = massKg * 9.80665f;
+            weightN = massKg * FMath.G;
             topSpeed = topSpeedKmh / 3.6f;
             stallSpeed = stallSpeedKmh / 3.6f;
             neverExceed = neverExceedKmh / 3.6f;
 
             // CL at the stall speed: W = q CLmax S.
-            clMax = 2f * weightN / (1.225f * wingAreaM2 * stallSpeed * stallSpeed);
+            clMax = 2f * weightN / (Atmosphere.SeaLevelDensity * wingAreaM2 * stallSpeed * stallSpeed);
             alphaStall = (clMax - cl0) / clAlpha;
             // Negative stall sits at a smaller lift magnitude, so this angle is below zero for any
             // positive clMax and cl0.
@@ -170,7 +170,7 @@ namespace Barnstormer.Flight
             thrustKneeSpeed = propEfficiency * PowerW / staticThrust;
 
             // Solve CD0 so that at top speed, level-flight thrust equals level-flight drag.
-            float qtop = 0.5f * 1.225f * topSpeed * topSpeed;
+            float qtop = 0.5f * Atmosphere.SeaLevelDensity * topSpeed * topSpeed;
             // Lift coefficient needed for level flight at top speed.
             float req = weightN / (qtop * wingAreaM2);
             // Thrust depends only on thrustKneeSpeed, so it must be set first; altitude zero

@@ -77,7 +77,7 @@ namespace Barnstormer.Flight
             if (gentle)
             {
                 // Cadet handling keeps its demands within gentle limits.
-                dzD = FMath.Clamp(dzD, -9.80665f, 9.80665f);
+                dzD = FMath.Clamp(dzD, -FMath.G, FMath.G);
                 // Limits are asymmetric: about -0.5 g to +0.8 g laterally, against plus or minus 1
                 // g on the other axis.
                 dxD = FMath.Clamp(dxD, -4.903325f, 7.84532f);
@@ -85,7 +85,7 @@ namespace Barnstormer.Flight
 
             // Gravity in body axes; subtracting it makes reqX and reqY the force the wings must
             // supply, not the net acceleration wanted.
-            Vec3 grav = s.rot.InverseRotate(new Vec3(0f, -9.80665f, 0f));
+            Vec3 grav = s.rot.InverseRotate(new Vec3(0f, -FMath.G, 0f));
             float reqX = dzD - grav.x;
             float reqY = dxD - grav.y;
             // Unit up direction in the control plane, against gravity; straight up
@@ -112,7 +112,7 @@ namespace Barnstormer.Flight
 
             float reqMag = MathF.Sqrt(reqX * reqX + reqY * reqY);
             // Bias the roll towards upright while the demand is small.
-            float airFrac = 3.92266f * (1f - FMath.SmoothStep(2.9419951f, 9.80665f, reqMag));
+            float airFrac = 3.92266f * (1f - FMath.SmoothStep(2.9419951f, FMath.G, reqMag));
             // airFrac adds up to 0.4 g along up when reqMag is under 0.3 g, fading to zero by 1 g,
             // so a near-zero demand resolves to wings level rather than an arbitrary roll.
             float rollAngle = MathF.Atan2(reqX + upX * airFrac, reqY + upY * airFrac);
@@ -138,7 +138,7 @@ namespace Barnstormer.Flight
 
             // Near the stall speed the allowed share of the stall angle is reduced.
             float alphaStall = spec.alphaStall;
-            float bandVs = spec.stallSpeed * MathF.Sqrt(1.225f / Atmosphere.Density(s.pos.y));
+            float bandVs = spec.stallSpeed * MathF.Sqrt(Atmosphere.SeaLevelDensity / Atmosphere.Density(s.pos.y));
             // frac runs from 0.55 at 1.1 times the density-corrected stall speed to 1 at 1.4
             // times; below and above it stays at those ends.
             float frac = FMath.Lerp(0.55f, 1f, FMath.InverseLerp(1.1f * bandVs, 1.4f * bandVs, s.airspeed));
@@ -211,11 +211,11 @@ namespace Barnstormer.Flight
             float c = gentle ? 0f : 1f - FMath.SmoothStep(0.1f, 0.3f, off);
             // Adds the share of gravity the wing must carry, scaled by how upright the aircraft
             // is.
-            float req = dxD + 9.80665f * up.y;
+            float req = dxD + FMath.G * up.y;
             float q = MathF.Max(s.dynamicPressure, 25f);
             float alphaWanted = (MathF.Max(req, -2.4516625f) * spec.massKg / (q * spec.wingAreaM2) - spec.cl0) / spec.clAlpha;
             alphaWanted += 0.8f * angle * c;
-            float bandVs = spec.stallSpeed * MathF.Sqrt(1.225f / Atmosphere.Density(s.pos.y));
+            float bandVs = spec.stallSpeed * MathF.Sqrt(Atmosphere.SeaLevelDensity / Atmosphere.Density(s.pos.y));
             float frac = FMath.Lerp(0.55f, 1f, FMath.InverseLerp(1.1f * bandVs, 1.4f * bandVs, s.airspeed));
             float alphaTarget = alphaFrac * frac * spec.alphaStall;
             float alphaNeg = 0.6f * spec.alphaStallNeg;
@@ -228,7 +228,7 @@ namespace Barnstormer.Flight
         /// </summary>
         public static ControlInput HoldCourse(Aircraft s, float headingDeg, float altitude, float throttle)
         {
-            float h = headingDeg * 0.017453292f;
+            float h = headingDeg * FMath.Deg2Rad;
             Vec3 want = new Vec3(
                 MathF.Sin(h),
                 FMath.Clamp((altitude - s.pos.y) / 300f, -0.25f, 0.25f),
@@ -249,7 +249,7 @@ namespace Barnstormer.Flight
         public static float ElevatorForAlpha(Aircraft s, float alphaTarget)
         {
             AircraftSpec spec = s.spec;
-            float maxAlpha = spec.maxTrimAlphaDeg * 0.017453292f;
+            float maxAlpha = spec.maxTrimAlphaDeg * FMath.Deg2Rad;
             float q = s.dynamicPressure;
             // Above manoeuvreQ the feed-forward needed per unit alpha shrinks in proportion to q /
             // manoeuvreQ.
@@ -260,7 +260,7 @@ namespace Barnstormer.Flight
             float pi = 1.2f * (alphaTarget - s.alpha) / maxAlpha;
             // Pitch rate minus the rate a steady turn at the current load factor needs, so only
             // excess rotation is damped.
-            float pr = s.pitchRate - 9.80665f * (s.loadFactor - s.Up.y) / MathF.Max(s.airspeed, 15f);
+            float pr = s.pitchRate - FMath.G * (s.loadFactor - s.Up.y) / MathF.Max(s.airspeed, 15f);
             return FMath.Clamp(ff + pi - 0.3f * pr, -1f, 1f);
         }
     }

@@ -71,7 +71,7 @@ public sealed class MissionRun
     /// <summary>
     /// Least height above the ground at which an arriving enemy is placed.
     /// </summary>
-    public const float WingmanTurnsAt = 350f;
+    public const float MinArrivalHeight = 350f;
 
     /// <summary>
     /// How long the aircraft must be down and stopped away from home before a sortie is
@@ -713,11 +713,11 @@ public sealed class MissionRun
         }
 
         // Mid-mission losses are reported.
-        int lost2 = 0;
-        foreach (var f in sim.friends) if (f.destroyed) lost2++;
+        int friendsLost = 0;
+        foreach (var f in sim.friends) if (f.destroyed) friendsLost++;
         // FriendLost carries the total lost so far, raised only when it rises.
-        if (lost2 > wingmenLost) sim.Raise(SimEventType.FriendLost, me.pos, lost2);
-        wingmenLost = lost2;
+        if (friendsLost > wingmenLost) sim.Raise(SimEventType.FriendLost, me.pos, friendsLost);
+        wingmenLost = friendsLost;
     }
 
     /// <summary>
@@ -813,25 +813,25 @@ public sealed class MissionRun
         // Counted after this enemy was marked arrived, so the first launched has slot 1 and goes
         // right, 180 m aside.
         foreach (var o in spec.enemies) if (o.arrived) slot++;
-        var heading = quarry.pos + fwd * 1700f + right * ((slot % 2 == 0 ? 1f : -1f) * 180f * ((slot + 1) / 2));
+        var start = quarry.pos + fwd * 1700f + right * ((slot % 2 == 0 ? 1f : -1f) * 180f * ((slot + 1) / 2));
         if (e.arrive == Arrive.OnTheWayHome)
         {
             var back = (quarry.pos - spec.home.centre).Horizontal;
             back = back.SqrLength > 1 ? back.Normalized : spec.enemySide;
             // An enemy met on the way home is placed 700 m out from home along the player's line
             // back, not ahead of the enemy side.
-            heading = spec.home.centre + back * 700f + right * 250f;
+            start = spec.home.centre + back * 700f + right * 250f;
         }
-        // Above the quarry, never lower than WingmanTurnsAt above the ground, and below any
+        // Above the quarry, never lower than MinArrivalHeight above the ground, and below any
         // cloud deck.
-        float floor = sim.terrain.HeightAt(heading.x, heading.z) + WingmanTurnsAt;
-        heading.y = MathF.Max(quarry.pos.y + 80f + 40f * slot, floor);
+        float floor = sim.terrain.HeightAt(start.x, start.z) + MinArrivalHeight;
+        start.y = MathF.Max(quarry.pos.y + 80f + 40f * slot, floor);
         // The deck cap is applied last, so it can put the enemy below the height floor.
-        if (sim.weather.HasDeck) heading.y = MathF.Min(heading.y, sim.weather.deckBase - 120f);
+        if (sim.weather.HasDeck) start.y = MathF.Min(start.y, sim.weather.deckBase - 120f);
 
-        var to = (quarry.pos - heading).Horizontal;
+        var to = (quarry.pos - start).Horizontal;
         float h = MathF.Atan2(to.x, to.z) * FMath.Rad2Deg;
-        e.plane.Reset(heading, h < 0 ? h + 360 : h, 0.8f * e.plane.spec.topSpeed);
+        e.plane.Reset(start, h < 0 ? h + 360 : h, 0.8f * e.plane.spec.topSpeed);
         e.plane.vel += sim.Wind;
         // A bomber hunter is given its quarry; the others pick their own target.
         e.plane.target = e.huntsBombers ? quarry : null;
@@ -839,8 +839,8 @@ public sealed class MissionRun
         if (e.plane.pilot is AcePilot ace)
             ace.ownGround = e.arrive == Arrive.OnTheWayHome ? new Vec3(spec.home.centre.x, 0, spec.home.centre.z) : null;
 
-        sim.Raise(SimEventType.EnemySighted, heading, e.plane.id);
-        if (e.surprise || spec.twist == Twist.BetterMount) Show(sim, heading);
+        sim.Raise(SimEventType.EnemySighted, start, e.plane.id);
+        if (e.surprise || spec.twist == Twist.BetterMount) Show(sim, start);
     }
 
     private Aircraft LeadBomber(DuelSim sim)

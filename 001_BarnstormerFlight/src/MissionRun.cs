@@ -247,7 +247,7 @@ public sealed class MissionRun
         if (phase == SortiePhase.Failed) return;
 
         if (me.Airborne) _flown = true;
-        bool overField = spec.home.Contains(me.pos, 35f);
+        bool overField = spec.home.Contains(me.pos, Airfield.Apron);
 
         // A machine that stopped away from home. Having flown at all is required, so a
         // player taxiing out before take-off is never written off. Wrecked counts at once.
@@ -281,7 +281,7 @@ public sealed class MissionRun
         }
 
         _stopTimer += dt;
-        bool atHome = spec.home.Contains(me.pos, 35f);
+        bool atHome = spec.home.Contains(me.pos, Airfield.Apron);
         // This flag is recomputed on every stopped frame, so it is true exactly while stopped
         // outside home.
         atWrongField = !atHome;
@@ -336,7 +336,7 @@ public sealed class MissionRun
     {
         var me = sim.player;
         machineWrecked = me.wrecked;
-        downElsewhere = !spec.home.Contains(me.pos, 35f);
+        downElsewhere = !spec.home.Contains(me.pos, Airfield.Apron);
 
         // Coming down on the enemy's side means capture.
         if (!spec.ourSide(me.pos.x, me.pos.z))

@@ -40,7 +40,7 @@ namespace Barnstormer.Flight
         public static Weather Rain() =>
             new Weather { id = "rain", displayName = "Rain squalls",
                 wind = new Vec3(6f, 0f, -3.5f), gust = 2f,
-                visibility = StormBase, deckBase = 1400f, deckTop = 2200f,
+                visibility = 900f, deckBase = 1400f, deckTop = 2200f,
                 startAltitude = 1100f };
 
         /// <summary>
@@ -79,9 +79,7 @@ namespace Barnstormer.Flight
                 field.banks.Add(new CloudBank(-2200f, 0f, deck, 480f, 560f));
                 field.banks.Add(new CloudBank(1900f, 0f, deck, 520f, 620f));
                 field.banks.Add(new CloudBank(500f, 2100f, deck, 450f, 520f));
-                // This bank's last argument reuses CumulusBase (600), so changing that constant
-                // changes this bank too.
-                field.banks.Add(new CloudBank(-900f, 1500f, deck, 500f, CumulusBase));
+                field.banks.Add(new CloudBank(-900f, 1500f, deck, 500f, 600f));
                 field.banks.Add(new CloudBank(2600f, 1300f, deck, 420f, 480f));
                 field.banks.Add(new CloudBank(-600f, -2300f, deck, 480f, 560f));
             }

@@ -248,7 +248,7 @@ namespace Barnstormer.Game
             // A mist depth of zero or less passes -1, which means no mist layer; otherwise the
             // mist top sits that far above the home field's centre.
             Look = WeatherLooks.For(mission.weather, Scenery.winter, mission.mistDepth > 0f ? Scenery.home.centre.y + mission.mistDepth : -1f, datum);
-            Barnstormer.Flight.Weather volley = Career.WeatherFor(mission, Scenery);
+            Barnstormer.Flight.Weather weather = Career.WeatherFor(mission, Scenery);
             // The seed is never 0 because Random.Range's upper bound is exclusive; the autopilot
             // below is seeded from it as seed*3+1.
             uint seed = (uint)Random.Range(1, 1000000);
@@ -265,7 +265,7 @@ namespace Barnstormer.Game
             Sim.terrain = Terrain;
             Sim.ground = Ground;
             Sim.clouds = WeatherLibrary.Banks(mission.weather, datum);
-            Sim.weather = volley;
+            Sim.weather = weather;
             Sim.arenaRadius = data.arenaRadius;
             Sim.victoryDelay = 3f;
             Sim.planar = false;
@@ -404,11 +404,11 @@ namespace Barnstormer.Game
             if (GuideHome)
             {
                 float bearing = Career.Bearing(pos, spec.home.centre);
-                float egg = (spec.home.centre - pos).HorizontalLength;
+                float distance = (spec.home.centre - pos).HorizontalLength;
                 // a turn pulls the bearing a few degrees either way; only a genuinely new point gets corrected
-                if (_homeLegSet && (egg < 1800 || Mathf.Abs(Mathf.DeltaAngle(bearing, LegHeadingDeg)) < 60)) return;
+                if (_homeLegSet && (distance < 1800 || Mathf.Abs(Mathf.DeltaAngle(bearing, LegHeadingDeg)) < 60)) return;
                 // on the field there is no bearing left to follow
-                if (egg < 400) return;
+                if (distance < 400) return;
                 _homeLegSet = true;
                 LegHeadingDeg = bearing;
                 return;
@@ -659,7 +659,7 @@ namespace Barnstormer.Game
             SaveCareer(0);
             // -1 is the standing brief; Continue then goes to letter 0 and from there to the first
             // briefing.
-            ShowLetter(-1);  // -1: the standing brief (mission 1 only); later ones follow a result letter
+            ShowLetter(Career.Dossier);  // -1: the standing brief (mission 1 only); later ones follow a result letter
         }
 
         public void ContinueCareer()
@@ -918,7 +918,7 @@ namespace Barnstormer.Game
             BeginDuel();
         }
 
-        const int FinalLetter = 14;
+        const int FinalLetter = Career.Epilogue;
 
         public void Continue()
         {
@@ -938,8 +938,8 @@ namespace Barnstormer.Game
                         // Letter order: the standing brief (-1), then letter 0 and the first
                         // briefing; result letters lead to the next mission, and the last one
                         // leads to FinalLetter and then the run result.
-                        if (LetterIndex == -1) ShowLetter(0);
-                        else if (LetterIndex == 0) BeginMission(true);
+                        if (LetterIndex == Career.Dossier) ShowLetter(Career.Prologue);
+                        else if (LetterIndex == Career.Prologue) BeginMission(true);
                         else if (LetterIndex == FinalLetter) SetState(FlowState.RunResult);
                         else if (LastMission) ShowLetter(FinalLetter);
                         else { MissionIndex++; BeginMission(true); }
@@ -1326,7 +1326,7 @@ namespace Barnstormer.Game
         {
             CareerSortie = true;
             // The index is clamped to -1 so the standing brief can be shown.
-            ShowLetter(Mathf.Clamp(index, -1, Career.Letters.Length - 1));
+            ShowLetter(Mathf.Clamp(index, Career.Dossier, Career.Letters.Length - 1));
         }
     }
 }

@@ -281,10 +281,9 @@ namespace Barnstormer.Game
             if (clip == null) return;
             // PlayOneShot spawns a new voice each time, so heavy fire doesn't cut off
             src.panStereo = pan;
-            // At time scale 1 there is no slowdown. At 0.3 (MusicUnderVoice here serves as the
-            // lower bound) or below it drops to 0.6. Time scales below 0.3 fall outside
-            // InverseLerp's range and read as 0.
-            src.pitch = (1f + UnityEngine.Random.Range(-pitchJitter, pitchJitter)) * Mathf.Lerp(0.6f, 1f, Mathf.InverseLerp(MusicUnderVoice, 1f, Time.timeScale));
+            // At time scale 1 there is no slowdown. At 0.3 or below it drops to 0.6. Time scales
+            // below 0.3 fall outside InverseLerp's range and read as 0.
+            src.pitch = (1f + UnityEngine.Random.Range(-pitchJitter, pitchJitter)) * Mathf.Lerp(0.6f, 1f, Mathf.InverseLerp(0.3f, 1f, Time.timeScale));
             src.PlayOneShot(clip, volume);
         }
 
@@ -475,7 +474,7 @@ namespace Barnstormer.Game
         {
             // During a stinger or a reading, _busyUntil keeps moving at least 0.3 s ahead of now,
             // so clicks are not counted while another sound covers the music.
-            if (_sting.isPlaying || _voiceClip != null) _busyUntil = Mathf.Max(_busyUntil, Time.unscaledTime + MusicUnderVoice);
+            if (_sting.isPlaying || _voiceClip != null) _busyUntil = Mathf.Max(_busyUntil, Time.unscaledTime + 0.3f);
             // Only listen for clicks while the music is heard alone.
             bool legible = _flightSounds < 0.01f
                         && Time.unscaledTime > _busyUntil
@@ -556,7 +555,7 @@ namespace Barnstormer.Game
             bool live = flow.State != FlowState.Boot;
 
             // Slow motion lowers every pitch
-            float slow = Mathf.Lerp(0.6f, 1f, Mathf.InverseLerp(MusicUnderVoice, 1f, Mathf.Max(Time.timeScale, MusicUnderVoice)));
+            float slow = Mathf.Lerp(0.6f, 1f, Mathf.InverseLerp(0.3f, 1f, Mathf.Max(Time.timeScale, 0.3f)));
 
             // ---- The duel music opens up as the enemy closes in
             var target = flow.Target;

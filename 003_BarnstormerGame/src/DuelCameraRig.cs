@@ -544,9 +544,8 @@ namespace Barnstormer.Game
                 }
                 float rx = Vector3.Dot(rel, _r0);
                 float ry = Vector3.Dot(rel, _up);
-                // leadSeconds here serves as a 0.9 share of the half-width in the side view.
-                float rx0 = (SideView ? leadSeconds : 0.55f) * _tanH * along;
-                float ry0 = (SideView ? 0.88f : 0.5f) * _tanV * along;
+                float rx0 = (SideView ? 0.9f : playerLimitX) * _tanH * along;
+                float ry0 = (SideView ? 0.88f : playerLimitY) * _tanV * along;
                 Vector3 edgeCorrection = Vector3.zero;
                 if (Mathf.Abs(rx) > rx0) edgeCorrection += _r0 * (rx - Mathf.Sign(rx) * rx0);
                 if (Mathf.Abs(ry) > ry0) edgeCorrection += _up * (ry - Mathf.Sign(ry) * ry0);

@@ -218,9 +218,7 @@ namespace Barnstormer.Game
             for (int i = 0; i < 40; i++)
                 Emit(_debris, pos, vel + Random.insideUnitSphere * 26f, Random.Range(0.15f, 0.6f), Random.Range(1.5f, 4f),
                      Random.value < 0.5f ? new Color(0.55f, 0.42f, 0.28f) : new Color(0.78f, 0.72f, 0.58f));
-            // Slots is the trail slot count (20), reused here only as the spark count, so changing
-            // Slots also changes this burst.
-            for (int i = 0; i < Slots; i++)
+            for (int i = 0; i < 20; i++)
                 Emit(_sparks, pos, vel + Random.insideUnitSphere * 30f, Random.Range(0.15f, 0.3f), Random.Range(0.5f, 1.2f), Color.white);
         }
 

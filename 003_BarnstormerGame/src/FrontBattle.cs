@@ -84,7 +84,7 @@ namespace Barnstormer.Game
             // the burst: the yellow-white blossom, over before the smoke has begun to show
             _flash = Make("BattleFlash", glow, 300, gravity: 0, drag: 0,
                 Grad(new Color(1f, 0.90f, 0.60f, 1f), new Color(1f, 0.7f, 0.30f, 0.7f), new Color(1f, 0.4f, 0.10f, 0f), 0.25f),
-                growFrom: VosgesInterval, growTo: 1f);
+                growFrom: 0.8f, growTo: 1f);
 
             // the up-front spray of the rising front: a dirty brown flash that dies
             // by 0.3 s, before the smoke head is up and before the ground shows
@@ -92,8 +92,8 @@ namespace Barnstormer.Game
                 Grad(new Color(0.20f, 0.16f, 0.12f, 0.9f), new Color(0.24f, 0.19f, 0.14f, 0.85f), new Color(0.34f, 0.29f, 0.23f, 0f), 0.30f),
                 growFrom: 0.6f, growTo: 1.6f);
             _clods = Make("BattleClods", clod, 2500, gravity: 1f, drag: 0.2f,
-                Grad(Color.white, Color.white, new Color(1f, 1f, 1f, 0f), VosgesInterval),
-                growFrom: 1f, growTo: VosgesInterval);
+                Grad(Color.white, Color.white, new Color(1f, 1f, 1f, 0f), 0.8f),
+                growFrom: 1f, growTo: 0.8f);
 
             // the smoke: a bright head out of the blast first - the shell's own
             // fireball showing through the low end of its fade
@@ -101,7 +101,7 @@ namespace Barnstormer.Game
                 Grad(new Color(0.50f, 0.45f, 0.39f, 0f), new Color(0.52f, 0.47f, 0.41f, 0.70f), new Color(0.62f, 0.60f, 0.57f, 0f), 0.06f),
                 growFrom: 0.3f, growTo: 1f);
             _shrapnel = Make("BattleShrapnel", smoke, 1200, gravity: -0.005f, drag: 0.5f,
-                Grad(new Color(0.92f, 0.91f, 0.88f, 0f), new Color(0.90f, 0.89f, 0.86f, VosgesInterval), new Color(VosgesInterval, VosgesInterval, VosgesInterval, 0f), 0.05f),
+                Grad(new Color(0.92f, 0.91f, 0.88f, 0f), new Color(0.90f, 0.89f, 0.86f, 0.8f), new Color(0.8f, 0.8f, 0.8f, 0f), 0.05f),
                 growFrom: 0.4f, growTo: 1f);
 
             // the pall the whole field reads under - long-lived, thin, and light
@@ -110,7 +110,7 @@ namespace Barnstormer.Game
                 growFrom: 0.5f, growTo: 1f);
 
             _fireSmoke = Make("BattleFireSmoke", smoke, 1500, gravity: -0.01f, drag: 0.05f,
-                Grad(new Color(0.08f, 0.07f, 0.06f, 0f), new Color(0.09f, 0.08f, 0.07f, VosgesInterval), new Color(0.30f, 0.29f, 0.28f, 0f), 0.08f),
+                Grad(new Color(0.08f, 0.07f, 0.06f, 0f), new Color(0.09f, 0.08f, 0.07f, 0.8f), new Color(0.30f, 0.29f, 0.28f, 0f), 0.08f),
                 growFrom: 0.3f, growTo: 1f);
             _fire = Make("BattleFire", fire, 400, gravity: -0.1f, drag: 0.6f,
                 Grad(new Color(1f, 0.85f, 0.45f, 0f), new Color(1f, 0.5f, 0.12f, 1f), new Color(0.50f, 0.08f, 0.02f, 0f), 0.15f),
@@ -177,9 +177,8 @@ namespace Barnstormer.Game
                 // The pall is topped up every 0.3 s on a front line and every 0.9 s elsewhere.
                 _nextPall = now + (frontline ? 0.3f : 0.9f);
                 float t = s + 4000f * (UnityEngine.Random.value - UnityEngine.Random.value);
-                // VosgesInterval (0.8) is used here only as a factor on the across-line spread:
-                // 0.8 x 170 = 136.
-                Vector3 c = OnLine(place, t, Gaussian() * Spread * VosgesInterval);
+                // 0.8 of the across-line spread: 0.8 x 170 = 136.
+                Vector3 c = OnLine(place, t, Gaussian() * Spread * 0.8f);
                 c.y = Ground(flow, c.x, c.z) + UnityEngine.Random.Range(10f, 22f);
                 Emit(_pall, c, wind * 0.85f + Vector3.up * UnityEngine.Random.Range(0.1f, 0.5f),
                     UnityEngine.Random.Range(70f, 120f), UnityEngine.Random.Range(45f, 70f), Color.white);
@@ -199,7 +198,7 @@ namespace Barnstormer.Game
                 // Flames on about half the smoke puffs, so they flicker rather than burn steadily.
                 if (UnityEngine.Random.value < 0.5f)
                     Emit(_fire, q + Vector3.up * 1.5f, Vector3.up * UnityEngine.Random.Range(2f, 4f),
-                        UnityEngine.Random.Range(3f, 6f), UnityEngine.Random.Range(0.4f, VosgesInterval), Color.white);
+                        UnityEngine.Random.Range(3f, 6f), UnityEngine.Random.Range(0.4f, 0.8f), Color.white);
             }
         }
 
@@ -305,7 +304,7 @@ namespace Barnstormer.Game
             for (int i = 0; i < 120; i++)
             {
                 float s = stood + 4000f * (UnityEngine.Random.value - UnityEngine.Random.value);
-                Vector3 p = OnLine(place, s, Gaussian() * Spread * VosgesInterval);
+                Vector3 p = OnLine(place, s, Gaussian() * Spread * 0.8f);
                 p.y = Ground(flow, p.x, p.z) + UnityEngine.Random.Range(10f, 22f);
                 // Lifetimes of 10 to 60 s stagger when these puffs fade, so the first pall thins
                 // out gradually instead of all at once.
@@ -360,7 +359,7 @@ namespace Barnstormer.Game
                 var v = new Vector3(UnityEngine.Random.Range(-3f, 3f), UnityEngine.Random.Range(2f, 6f),
                     UnityEngine.Random.Range(-3f, 3f)) + wind * 0.7f;
                 Emit(_burstSmoke, at + Vector3.up * UnityEngine.Random.Range(4f, 18f) + UnityEngine.Random.insideUnitSphere * 7f,
-                    v, UnityEngine.Random.Range(BarrageLasts, 40f) * size, UnityEngine.Random.Range(18f, 30f), smoke);
+                    v, UnityEngine.Random.Range(24f, 40f) * size, UnityEngine.Random.Range(18f, 30f), smoke);
             }
         }
 

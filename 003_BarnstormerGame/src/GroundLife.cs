@@ -21,10 +21,6 @@ namespace Barnstormer.Game
         public const int SmokingAtOnce = 110;      // only the nearest chimneys ever make a puff
         public const float SmokeReach = 7000f;     // and only those near enough to see at all
         public const float SmokeMostWind = 11f;    // metres a second
-        /// <summary>
-        /// Also passed as a start share to one front-road column, where it places that column at
-        /// 35% of its way.
-        /// </summary>
         public const float SmokeMostSnow = 0.35f;
         public const float WindowBrightness = 1.5f;
 
@@ -208,7 +204,7 @@ namespace Barnstormer.Game
                 Lorries(away, 2, 0.6f, false);
                 var road = new List<Vector3>();
                 for (float x = -7600f; x <= 7600f; x += 40f) road.Add(new Vector3(x, 0f, WorldLayout.RoadEastWest(x)));
-                Lorries(road, 4, SmokeMostSnow, true);
+                Lorries(road, 4, 0.35f, true);
                 var fromTheWar = new List<Vector3>();
                 for (float z = 14000f; z >= WorldLayout.Village.z + 300f; z -= 40f) fromTheWar.Add(new Vector3(WorldLayout.RoadNorthSouthX(z), 0f, z));
                 Lorries(fromTheWar, 3, 0.5f, true);

@@ -186,7 +186,7 @@ namespace Barnstormer.Game
             for (int i = 0; i < sim.balloons.Count; i++)
             {
                 // Balloons are given yaws 55 degrees apart, starting at 20 degrees.
-                _balloons.Add(BuildBalloon(sim.balloons[i], StartSockAside + 55f * i));
+                _balloons.Add(BuildBalloon(sim.balloons[i], 20f + 55f * i));
             }
 
             for (int i = 0; i < sim.guns.Count; i++)

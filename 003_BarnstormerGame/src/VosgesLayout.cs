@@ -135,8 +135,8 @@ namespace Barnstormer.Game
 
         public static readonly Vector2 SawmillStore = new Vector2(-10f, 70f);
         /// <summary>
-        /// Built from Sawmill, which reads the const SawmillAlong and the lake sizes, none of them
-        /// static fields, so field order does not matter here.
+        /// Built from Sawmill, which reads the const SawmillAlong and no static field, so field
+        /// order does not matter here.
         /// </summary>
         public static readonly Vector3[] SawmillTrack = BuildSawmillTrack();
         static Vector3[] BuildSawmillTrack()
@@ -199,7 +199,7 @@ namespace Barnstormer.Game
         {
             get
             {
-                return At(SawmillAlong, Axis(SawmillAlong) + FloorEdge(SawmillAlong, 1f) + LakeHalfLength);
+                return At(SawmillAlong, Axis(SawmillAlong) + FloorEdge(SawmillAlong, 1f) + 420f);
             }
         }
 

@@ -285,8 +285,8 @@ namespace Barnstormer.Game
             // Fill is 0 at 0.8 m/s and full at 7.5 m/s, eased in between: about 4.2 m/s gives
             // half.
             float targetFill = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(CalmSpeed, FullSpeed, apparent));
-            // CalmSpeed doubles as the fill's time constant in seconds.
-            Fill01 = dt > 0f ? Mathf.Lerp(Fill01, targetFill, 1f - Mathf.Exp(-dt / CalmSpeed)) : targetFill;
+            // The fill eases toward its target with a 0.8 s time constant.
+            Fill01 = dt > 0f ? Mathf.Lerp(Fill01, targetFill, 1f - Mathf.Exp(-dt / 0.8f)) : targetFill;
 
             // Below 0.3 m/s the heading holds, because direction is meaningless in near calm.
             if (speed > 0.3f)
@@ -305,7 +305,7 @@ namespace Barnstormer.Game
 
             // Flutter grows with fill but eases off near full: 0.5 gives about 0.57, and 1 gives
             // 0.6.
-            Shape(Fill01, Mathf.Sqrt(Fill01) * Mathf.Lerp(1f, HoopOut, Fill01));
+            Shape(Fill01, Mathf.Sqrt(Fill01) * Mathf.Lerp(1f, 0.6f, Fill01));
             _sock.SetVertices(_verts);
             _sock.RecalculateNormals();
         }

@@ -56,8 +56,8 @@ namespace Barnstormer.Game
                 if (along > -9000f && along < 5200f
                     && Mathf.Abs(across - VosgesLayout.RiverAcross(along)) < 14f) return true;
                 // Lac de Fischboedle and its shore.
-                float lu = (along - 5200f) / 420f;
-                float lv = (across - VosgesLayout.Axis(5200f)) / 240f;
+                float lu = (along - VosgesLayout.LakeAlong) / VosgesLayout.LakeHalfLength;
+                float lv = (across - VosgesLayout.Axis(VosgesLayout.LakeAlong)) / VosgesLayout.LakeHalfWidth;
                 // Ellipse test around the lake, 420 along by 240 across, widened by 1.1 for the
                 // shore.
                 if (lu * lu + lv * lv < 1.1f) return true;

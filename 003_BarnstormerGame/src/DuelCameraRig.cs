@@ -9,8 +9,8 @@ namespace Barnstormer.Game
     [DefaultExecutionOrder(-40)]
     public sealed class DuelCameraRig : MonoBehaviour
     {
-        public float yawDeg = 30f;
-        public float pitchDownDeg = 22f;
+        public float yawDeg = WorldLayout.CameraYawDeg;
+        public float pitchDownDeg = WorldLayout.CameraPitchDeg;
         public float verticalFov = 50f;
 
         [Header("Side view (2D game)")]

@@ -24,7 +24,7 @@ namespace Barnstormer.Game
 
         public bool Visible { get; private set; }
         public float OffNoseDeg { get; private set; }
-        public bool Aligned => Visible && OffNoseDeg <= 5f;
+        public bool Aligned => Visible && OffNoseDeg <= alignedDeg;
         public bool Guiding { get; private set; }
         public bool EnemyOnTail { get => Visible && TailThreat > 0.5f; }
         public float TailThreat { get; private set; }

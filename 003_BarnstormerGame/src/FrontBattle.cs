@@ -216,7 +216,7 @@ namespace Barnstormer.Game
         {
             // In the Vosges the off-line offset is measured from -1200 across, and s is passed as
             // the second coordinate.
-            if (!place.frontLine) return VosgesLayout.At(-1200f + off, s);
+            if (!place.frontLine) return VosgesLayout.At(VosgesLayout.LinesAlong + off, s);
             // y is left at 0 here; every caller sets it from Ground.
             return new Vector3(s, 0f, WorldLayout.FrontZ(s) + off);           // the arena: off across it
         }

@@ -78,7 +78,7 @@ namespace Barnstormer.Game
         public bool throttleLeverReversed;
         public bool toggleFire;
         public float traceSeconds = 2.5f;
-        public float cameraMaxDistance = 90f;
+        public float cameraMaxDistance = DuelCameraRig.DefaultMaxDistance;
         public bool cockpitWindow = true;
         public int cockpitWindowShape = 1;
         public bool cameraShake = true;

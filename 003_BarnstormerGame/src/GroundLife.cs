@@ -196,7 +196,7 @@ namespace Barnstormer.Game
                 // road.
                 float toIt = WorldLayout.FrontZ(WorldLayout.RoadNorthSouthX(3800f));
                 var roadTowardIt = new List<Vector3>();
-                for (float z = 200f; z <= toIt - 700f; z += 40f) roadTowardIt.Add(new Vector3(WorldLayout.RoadNorthSouthX(z), 0f, z));
+                for (float z = WorldLayout.RoadNorthSouthFrom; z <= toIt - 700f; z += 40f) roadTowardIt.Add(new Vector3(WorldLayout.RoadNorthSouthX(z), 0f, z));
                 Lorries(roadTowardIt, 3, 0.15f, false);
                 // A reversed copy, so the returning lorries run the same road the other way from
                 // their own column.
@@ -206,7 +206,7 @@ namespace Barnstormer.Game
                 for (float x = -7600f; x <= 7600f; x += 40f) road.Add(new Vector3(x, 0f, WorldLayout.RoadEastWest(x)));
                 Lorries(road, 4, 0.35f, true);
                 var fromTheWar = new List<Vector3>();
-                for (float z = 14000f; z >= WorldLayout.Village.z + 300f; z -= 40f) fromTheWar.Add(new Vector3(WorldLayout.RoadNorthSouthX(z), 0f, z));
+                for (float z = WorldLayout.RoadNorthSouthTo; z >= WorldLayout.Village.z + 300f; z -= 40f) fromTheWar.Add(new Vector3(WorldLayout.RoadNorthSouthX(z), 0f, z));
                 Lorries(fromTheWar, 3, 0.5f, true);
                 return;
             }

@@ -22,7 +22,7 @@ namespace Barnstormer.Game
         /// falls back through ById.
         /// </summary>
         public Scenery InSeason(bool wantWinter) => wantWinter == winter
-            ? this : Sceneries.ById(wantWinter ? summerId + "-winter" : summerId);
+            ? this : Sceneries.ById(wantWinter ? summerId + Sceneries.WinterSuffix : summerId);
         public bool frontLine;
         public bool winter = false;
 
@@ -161,7 +161,7 @@ namespace Barnstormer.Game
             home = VosgesLayout.Home, other = VosgesLayout.EnemyField,
             balloons = VosgesLayout.Balloons,
             enemyBearingDeg = 45f,
-            ourSide = (x, z) => VosgesLayout.Along(x, z) < -1200f,
+            ourSide = (x, z) => VosgesLayout.Along(x, z) < VosgesLayout.LinesAlong,
         };
 
         /// <summary>Same terrain and ground as the summer sets, in winter.</summary>

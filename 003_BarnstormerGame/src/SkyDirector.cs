@@ -194,7 +194,7 @@ namespace Barnstormer.Game
                 // Ground distance to where the deck's middle meets the horizon, in 32 km map
                 // spans. With a 3000 m base and 2000 m range, mid is 4000 m, giving about 225.9
                 // km, a tiling near 7.1.
-                float tiling = Mathf.Sqrt(r * r - 6378100f * 6378100f) / 32000f;   // the map's 32 km spans the horizon at the deck's middle
+                float tiling = Mathf.Sqrt(r * r - 6378100f * 6378100f) / WorldLayout.CloudTile;   // the map's 32 km spans the horizon at the deck's middle
                 _clouds.cloudTiling.Override(new Vector2(tiling, tiling));
                 _clouds.densityMultiplier.Override(look.density);
                 _clouds.shapeFactor.Override(look.shapeFactor);

@@ -19,7 +19,7 @@ namespace Barnstormer.Game
 
         public bool clouds = true;
         public string cloudMap = "clear";
-        public float cloudBase = 600f, cloudRange = 900f;
+        public float cloudBase = WorldLayout.CloudBase, cloudRange = WorldLayout.CloudRange;
         public float density = 0.9f;
         public float shapeFactor = 0.6f, erosionFactor = 1f;
         public float cloudAmbient = 1f;

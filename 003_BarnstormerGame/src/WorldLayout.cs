@@ -121,6 +121,6 @@ namespace Barnstormer.Game
         /// <summary>
         /// Mask must stay 1 &lt;&lt; Layer; change both together.
         /// </summary>
-        public const int Mask = 1 << 1;
+        public const int Mask = 1 << Layer;
     }
 }

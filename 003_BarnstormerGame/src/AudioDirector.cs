@@ -653,7 +653,7 @@ namespace Barnstormer.Game
                         {
                             // Only a move from one aircraft to another counts as a switch. Picking
                             // up a voice for the first time or letting it go does not.
-                            if (_heard[k] != null && chosen != null) { int n = EngineSwitches; EngineSwitches = n + 1; }
+                            if (_heard[k] != null && chosen != null) EngineSwitches++;
                             _heard[k] = chosen; _waiting[k] = null; _engines[k].snap = true;
                         }
                         Engine(_engines[k], _heard[k], sfxScale, 0.5f, slow, isPlayer: false);
@@ -679,11 +679,11 @@ namespace Barnstormer.Game
             synth.rotary = a.spec.rotaryEngine;
             // The revs never go below 60, so a stopped engine still gives the synth a valid speed.
             synth.targetRpm = Mathf.Max(60f, view.Rpm) * slow;
-            bool ignition = a.engineHealth <= 0f || a.destroyed || a.engineCut;
-            synth.targetLoad = ignition ? 0f : a.enginePower01;
+            bool engineDead = a.engineHealth <= 0f || a.destroyed || a.engineCut;
+            synth.targetLoad = engineDead ? 0f : a.enginePower01;
             // Sputter starts once engine health falls to 60% of its full value and reaches full
             // sputter at zero.
-            synth.sputter = ignition ? 0f : 1f - Mathf.Clamp01(a.engineHealth / (0.6f * a.spec.engineHealth));
+            synth.sputter = engineDead ? 0f : 1f - Mathf.Clamp01(a.engineHealth / (0.6f * a.spec.engineHealth));
 
             float gain = baseGain * fx * Presence;
             // A distant engine gets quieter.
@@ -695,7 +695,7 @@ namespace Barnstormer.Game
                 gain *= Mathf.Lerp(1f, 0.15f, Mathf.InverseLerp(0.5f, 3f, dist));
             }
             if (a.onGround || a.parked) gain = 0f;
-            else if (ignition) gain *= 0.35f;   // the windmilling grumble of a dead engine
+            else if (engineDead) gain *= 0.35f;   // the windmilling grumble of a dead engine
             synth.targetGain = gain;
             synth.targetPan = Pan(view.Position);
         }

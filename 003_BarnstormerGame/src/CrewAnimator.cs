@@ -29,7 +29,7 @@ namespace Barnstormer.Game
         public const float HeadDownLimit = 35f;
 
         // How far the torso leans with the aileron and with the elevator.
-        const float DraftRollLimit = 7f;
+        const float LeanRollLimit = 7f;
         const float LeanPitchLimit = 4.5f;
 
         Quaternion _headRest = Quaternion.identity, _bodyRest = Quaternion.identity, _gunRest = Quaternion.identity;
@@ -155,9 +155,9 @@ namespace Barnstormer.Game
             float p = UnityEngine.Mathf.InverseLerp(0f, 45f, airflow.magnitude);
             // The torso leans with the stick, except the observer's, and against
             // the bank while airborne.
-            float yawLean = observer ? 0f : -DraftRollLimit * a.aileron;
-            float pitchLead = observer ? 0f : LeanPitchLimit * a.elevator;
-            yawLean += -0.12f * bankDeg * (a.Airborne ? 1f : 0f);
+            float rollLean = observer ? 0f : -LeanRollLimit * a.aileron;
+            float pitchLean = observer ? 0f : LeanPitchLimit * a.elevator;
+            rollLean += -0.12f * bankDeg * (a.Airborne ? 1f : 0f);
             // The frame shaking: a stall in the air, the engine and a storm core.
             float shake = (a.stalled && a.Airborne ? 1.6f : 0f)
                           + 0.25f * a.enginePower01 + (a.inStormCore ? 2.2f : 0f);
@@ -166,8 +166,8 @@ namespace Barnstormer.Game
             float shakePitch = (Mathf.PerlinNoise(_clock * 17f, _phase) - 0.5f) * shake;
             float shakeRoll = (Mathf.PerlinNoise(_phase, _clock * 19f) - 0.5f) * shake;
             float blend = 1f - Mathf.Exp(-6f * dt);
-            _leanRoll = Mathf.Lerp(_leanRoll, yawLean, blend);
-            _leanPitch = Mathf.Lerp(_leanPitch, pitchLead, blend);
+            _leanRoll = Mathf.Lerp(_leanRoll, rollLean, blend);
+            _leanPitch = Mathf.Lerp(_leanPitch, pitchLean, blend);
             BodyLeanDeg = _leanRoll;
             if (body) body.localRotation = _bodyRest *
                 Quaternion.Euler(_leanPitch + shakePitch + 16f * _slump,

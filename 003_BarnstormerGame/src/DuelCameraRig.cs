@@ -237,13 +237,13 @@ namespace Barnstormer.Game
             // Offsets are measured in the camera's base frame, so the result depends on _r0, _up
             // and _f0 from the current orientation.
             var d = point - focus;
-            float ahead = Mathf.Abs(Vector3.Dot(d, _r0)) + pad;
+            float across = Mathf.Abs(Vector3.Dot(d, _r0)) + pad;
             float above = Mathf.Abs(Vector3.Dot(d, _up)) + pad;
             float along = Vector3.Dot(d, _f0);
             // The larger of the horizontal and vertical need wins; a point already ahead of the
             // focus needs less back-off. With a 30 m sideways offset, 9 m pad and _tanH 0.83: 39 /
             // (0.74 × 0.83) ≈ 63.5 m.
-            return Mathf.Max(ahead / (frameMargin * _tanH), above / (frameMargin * _tanV)) - along;
+            return Mathf.Max(across / (frameMargin * _tanH), above / (frameMargin * _tanV)) - along;
         }
 
         void LateUpdate()
@@ -268,11 +268,11 @@ namespace Barnstormer.Game
             var playerPos = flow.playerView.Position;
             // With no target view the enemy position collapses onto the player, so the separation
             // is 0.
-            var aggPos = targetView != null ? targetView.Position : playerPos;
+            var targetPos = targetView != null ? targetView.Position : playerPos;
             var playerVel = flow.playerView.Velocity;
-            bool aggAlive = targetView != null && targetView.gameObject.activeSelf && !target.onGround;
+            bool targetAlive = targetView != null && targetView.gameObject.activeSelf && !target.onGround;
             bool targetGone = target == null || target.destroyed;
-            float sep = Vector3.Distance(playerPos, aggPos);
+            float sep = Vector3.Distance(playerPos, targetPos);
             bool killCam = flow.State == FlowState.DuelEnd || flow.State == FlowState.DuelResult
                 || flow.State == FlowState.RunResult || flow.State == FlowState.Letter;
 
@@ -332,12 +332,12 @@ namespace Barnstormer.Game
 
                 // ---- shot finder: yaw and pitch a little to keep the target framed ---
                 float wantYaw = 0f, wantPitch = 0f;
-                if (!killCam && flow.State == FlowState.Duel && aggAlive && !targetGone && flow.TargetVisible && _look < 0.01f)
+                if (!killCam && flow.State == FlowState.Duel && targetAlive && !targetGone && flow.TargetVisible && _look < 0.01f)
                 {
                     var fwdF = lookRot * Vector3.forward; var rgtF = lookRot * Vector3.right; var upF = lookRot * Vector3.up;
                     // Measured from the current camera position, the previous frame's focus backed
                     // off by the previous distance.
-                    var off = aggPos - (Focus - fwdF * Distance);
+                    var off = targetPos - (Focus - fwdF * Distance);
                     float ahead = Vector3.Dot(off, fwdF);
                     // Steering happens only when the target is well in front; behind or far off to
                     // the side the angle errors would be meaningless.
@@ -391,17 +391,17 @@ namespace Barnstormer.Game
                     bool targetDown = target != null && target.destroyed && !sim.player.destroyed && !flow.CareerSortie;
                     var holder = targetDown ? target : sim.player;
                     width = holder.onGround ? 120f : sideKillCamWidth;
-                    desiredFocus = (targetDown ? aggPos : playerPos) + new Vector3(0f, holder.onGround ? 14f : 0f, 0f);
+                    desiredFocus = (targetDown ? targetPos : playerPos) + new Vector3(0f, holder.onGround ? 14f : 0f, 0f);
                 }
-                else if ((!aggAlive || sep > sideEngageDistance * 1.15f) || targetGone)
+                else if ((!targetAlive || sep > sideEngageDistance * 1.15f) || targetGone)
                 {
                     width = flow.State == FlowState.DuelIntro ? sideTightWidth * 0.8f : sideTightWidth;
                     desiredFocus = playerPos + lead;
                 }
                 else
                 {
-                    float ndx = Mathf.Abs(aggPos.x - playerPos.x);
-                    float ndy = Mathf.Abs(aggPos.y - playerPos.y);
+                    float ndx = Mathf.Abs(targetPos.x - playerPos.x);
+                    float ndy = Mathf.Abs(targetPos.y - playerPos.y);
                     // 32% over the spread plus a fixed margin; the vertical need is turned into a
                     // width through the aspect so both fit.
                     float need = Mathf.Max(ndx * 1.32f + 34f, (ndy * 1.32f + 26f) * _tanH / _tanV);
@@ -409,7 +409,7 @@ namespace Barnstormer.Game
                     // engage distance.
                     float w = Mathf.InverseLerp(sideEngageDistance * 1.15f, sideEngageDistance * 0.8f, sep);
                     width = Mathf.Lerp(sideTightWidth, Mathf.Clamp(need, sideTightWidth, sideMaxWidth), w);
-                    desiredFocus = Vector3.Lerp(playerPos + lead, (playerPos + aggPos) * 0.5f, w);
+                    desiredFocus = Vector3.Lerp(playerPos + lead, (playerPos + targetPos) * 0.5f, w);
                     // The focus stays within 41% of the width of the player, so the player's plane
                     // never leaves the shot.
                     float xHalf = 0.5f * width * 0.82f, yHalf = xHalf * _tanV / _tanH;
@@ -432,21 +432,21 @@ namespace Barnstormer.Game
                 }
                 else if (killCam)
                 {
-                    bool sprungYou = target != null && target.destroyed && !sim.player.destroyed && !flow.CareerSortie;
-                    var holder = sprungYou ? target : sim.player;
+                    bool targetDown = target != null && target.destroyed && !sim.player.destroyed && !flow.CareerSortie;
+                    var holder = targetDown ? target : sim.player;
                     desiredDist = holder.onGround ? 95f : killCamDistance;
-                    desiredFocus = (sprungYou ? aggPos : playerPos) + new Vector3(0f, holder.onGround ? 6f : 0f, 0f);
+                    desiredFocus = (targetDown ? targetPos : playerPos) + new Vector3(0f, holder.onGround ? 6f : 0f, 0f);
                 }
-                else if ((!aggAlive || sep > engageDistance * 1.15f) || targetGone)
+                else if ((!targetAlive || sep > engageDistance * 1.15f) || targetGone)
                 {
                     desiredDist = flow.State == FlowState.DuelIntro ? soloDistance * 0.85f : soloDistance;
                     desiredFocus = focusLead;
                 }
                 else
                 {
-                    Vector3 mid = Vector3.Lerp(playerPos, aggPos, 0.5f);
+                    Vector3 mid = Vector3.Lerp(playerPos, targetPos, 0.5f);
                     float need = Mathf.Max(DistanceToHold(playerPos, mid, 9f),
-                                           DistanceToHold(aggPos, mid, 9f));
+                                           DistanceToHold(targetPos, mid, 9f));
                     // Blends the two-plane shot in as the pair closes from 1.15× to 0.8× the
                     // engage distance, so the shot does not jump at a single threshold.
                     float w = Mathf.InverseLerp(engageDistance * 1.15f, engageDistance * 0.8f, sep);
@@ -471,10 +471,10 @@ namespace Barnstormer.Game
                     if (Mathf.Abs(ry) > ry0) desiredFocus += _up * (ry - Mathf.Sign(ry) * ry0);
                 }
             }
-            bool targetStriking = killCam && target != null && target.destroyed && !sim.player.destroyed && !flow.CareerSortie;
+            bool followsDownedTarget = killCam && target != null && target.destroyed && !sim.player.destroyed && !flow.CareerSortie;
             // The kill cam that follows the downed enemy follows its velocity rather than the
             // player's.
-            velTarget = targetStriking ? targetView.Velocity : playerVel;
+            velTarget = followsDownedTarget ? targetView.Velocity : playerVel;
 
             if (_snap)
             {
@@ -501,7 +501,7 @@ namespace Barnstormer.Game
                 var p = sim.player;
                 // The stronger of g-load away from 1 (full at 3.2 g or -1.2 g) and the summed turn
                 // rates (full at 1.1).
-                float aggression = targetStriking ? 0f : Mathf.Clamp01(Mathf.Max(
+                float aggression = followsDownedTarget ? 0f : Mathf.Clamp01(Mathf.Max(
                     Mathf.Abs(p.loadFactor - 1f) / 2.2f,
                     (Mathf.Abs(p.pitchRate) + Mathf.Abs(p.yawRate)) / 1.1f));
                 // Exponential easing with a 0.25 s time constant, the same for any frame rate.
@@ -564,7 +564,7 @@ namespace Barnstormer.Game
             // Only while held, while the enemy is alive and while the charge lasts: a full
             // charge holds the swing for LookMaxSeconds, then it spends and the camera
             // returns, refilling at LookRecoverPerSecond before it works again.
-            bool lookWanted = !SideView && !killCam && flow.State == FlowState.Duel && aggAlive && !targetGone
+            bool lookWanted = !SideView && !killCam && flow.State == FlowState.Duel && targetAlive && !targetGone
                               && !sim.player.destroyed && flow.Controls != null && flow.Controls.LookHeld;
             if (!flow.Paused)
             {
@@ -589,7 +589,7 @@ namespace Barnstormer.Game
             LookingAtEnemy = _look > 0.5f;
             if (_look > 0.001f)
             {
-                var to = aggPos - playerPos;
+                var to = targetPos - playerPos;
                 // Under 15 m apart the last direction is kept, so a near pass does not spin the
                 // view.
                 if (to.sqrMagnitude > 15f * 15f) _lookDir = to.normalized;

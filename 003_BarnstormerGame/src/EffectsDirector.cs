@@ -131,7 +131,7 @@ namespace Barnstormer.Game
             ps.Emit(ep, 1);
         }
 
-        static Vector3 V3(Vec3 v) => new Vector3((float)v.x, (float)v.y, (float)v.z);
+        static Vector3 V3(Vec3 v) => new Vector3(v.x, v.y, v.z);
 
         // ---------- event reactions ----------
 
@@ -381,8 +381,8 @@ namespace Barnstormer.Game
 
             // The fraction of health lost, clamped to 0..1 so health above the spec maximum, or
             // below zero, cannot push the damage value out of range.
-            float engineBad = 1f - Mathf.Clamp01((float)a.engineHealth / a.spec.engineHealth);
-            float frameBad = 1f - Mathf.Clamp01((float)a.airframeHealth / a.spec.airframeHealth);
+            float engineBad = 1f - Mathf.Clamp01(a.engineHealth / a.spec.engineHealth);
+            float frameBad = 1f - Mathf.Clamp01(a.airframeHealth / a.spec.airframeHealth);
             // Engine damage counts in full and airframe damage at 60%, so a wrecked airframe with
             // a sound engine reaches at most 0.6. That is just past the 0.55 dark-smoke threshold
             // used below.

@@ -243,7 +243,7 @@ namespace Barnstormer.Game
             // The head follows the rendered view instead of the last sample, so the ribbon stays
             // attached between fixed steps.
             Vector3 here = view.transform.TransformPoint(TipLocal(a.spec, side == 0 ? -1f : 1f));
-            float hereAge = 0f, lengthPx = 0f;
+            float hereAge = 0f, length = 0f;
             float hereUp = view.transform.up.y;
             if (a.onGround)
             {
@@ -314,7 +314,7 @@ namespace Barnstormer.Game
                     Quad(prev, b);
                     // Length is taken from the midpoint of the previous vertex pair to here, which
                     // is the centre line between the two outset edges.
-                    lengthPx += Vector3.Distance(_verts[prev] + (_verts[prev + 1] - _verts[prev]) * 0.5f, here);
+                    length += Vector3.Distance(_verts[prev] + (_verts[prev + 1] - _verts[prev]) * 0.5f, here);
                 }
                 prev = b;
 
@@ -335,13 +335,13 @@ namespace Barnstormer.Game
                     _cols.Add(bc); _cols.Add(bc);
                     _uvs.Add(Vector2.zero); _uvs.Add(Vector2.zero);
                     Quad(b, bb);
-                    lengthPx += Vector3.Distance(here, bridge);
+                    length += Vector3.Distance(here, bridge);
                     break;
                 }
                 here = p; hereAge = t; hereUp = up;
             }
             // the drawn length runs along the strip's centre line
-            if (!edge) _drawnLength[first + side] = lengthPx;
+            if (!edge) _drawnLength[first + side] = length;
             }
         }
 

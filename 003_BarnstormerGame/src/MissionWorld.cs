@@ -116,14 +116,14 @@ namespace Barnstormer.Game
         {
             // The scene's own windsock, not one of ours, lends its materials.
             Windsock existing = null;
-            Windsock[] dummies = FindObjectsByType<Windsock>(FindObjectsSortMode.None);
-            for (int i = 0; i < dummies.Length; i++)
+            Windsock[] socks = FindObjectsByType<Windsock>(FindObjectsSortMode.None);
+            for (int i = 0; i < socks.Length; i++)
             {
                 // Windsocks under this object, such as an earlier start sock, are skipped so the
                 // materials always come from the scene's own windsock.
-                if (!dummies[i].transform.IsChildOf(transform))
+                if (!socks[i].transform.IsChildOf(transform))
                 {
-                    existing = dummies[i];
+                    existing = socks[i];
                     break;
                 }
             }
@@ -772,7 +772,7 @@ namespace Barnstormer.Game
             // A sample counts only when its swing beats both the fixed floor and twenty times the
             // settled level, and only once the channel's quiet window has run out; a steady tone
             // raises the level and so stops counting itself.
-            bool full = a > Least && a > OverLevel * e.level && !(n < e.quietUntil);
+            bool click = a > Least && a > OverLevel * e.level && !(n < e.quietUntil);
             // The level is updated after the test, so a click is measured against the level from
             // before it and does not raise its own bar. With a share of 0.002, a step in the swing
             // is about two-thirds followed after some 500 samples.
@@ -781,8 +781,8 @@ namespace Barnstormer.Game
             e.previous = x;
             // The quiet window starts only on a counted click, so a run of loud samples inside it
             // does not keep pushing it further out.
-            if (full) e.quietUntil = n + apartSamples;
-            return full;
+            if (click) e.quietUntil = n + apartSamples;
+            return click;
         }
 
         // The audio thread: reads the buffer the mixer has filled.

@@ -318,12 +318,12 @@ namespace Barnstormer.Game
             // The azimuth is the weather's sun bearing, offset by 30° unless in side view.
             var flow = GameFlow.Instance;
             // Side view uses the bare bearing; every other view adds 30°.
-            float overS = flow != null && flow.SideView ? 0f : 30f;
+            float offset = flow != null && flow.SideView ? 0f : 30f;
             float sunAz = flow != null ? flow.Look.sunAzimuthLeft : WeatherLooks.Clear.sunAzimuthLeft;
             float el = elevationDeg * Mathf.Deg2Rad;
             // The bearing is subtracted, so a larger sunAzimuthLeft turns the sun the opposite way
             // to the offset.
-            float a = (overS - sunAz) * Mathf.Deg2Rad;
+            float a = (offset - sunAz) * Mathf.Deg2Rad;
             return new Vector3(Mathf.Sin(a) * Mathf.Cos(el), Mathf.Sin(el), Mathf.Cos(a) * Mathf.Cos(el)).normalized;
         }
     }

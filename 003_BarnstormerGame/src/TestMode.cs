@@ -128,7 +128,7 @@ namespace Barnstormer.Game
             {
                 float heading = me.HeadingDeg;
                 // Reset may change canLand, so its value is kept across the call.
-                bool ev = me.canLand; me.Reset(p, heading, speed); me.canLand = ev;
+                bool canLand = me.canLand; me.Reset(p, heading, speed); me.canLand = canLand;
             }
             // Reports the height actually used after clamping, rounded to the nearest 10 ft.
             Say($"ALT {Mathf.RoundToInt((y - datum) * FeetPerMetre / 10f) * 10} ft");

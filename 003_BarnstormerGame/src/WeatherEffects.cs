@@ -201,10 +201,10 @@ namespace Barnstormer.Game
                 return;
 
             var w = flow.Sim.Wind;
-            const float gravity = 9f;
+            const float fallSpeed = 9f;
             // Rain falls at 9 m/s and takes off less of the camera's motion than snow does (30%
             // against 45%).
-            var motionR = new Vector3(w.x, -gravity, w.z) - 0.3f * _cameraVelocity;
+            var motionR = new Vector3(w.x, -fallSpeed, w.z) - 0.3f * _cameraVelocity;
             var local = _camera.InverseTransformDirection(motionR);
 
             var vel = _rain.velocityOverLifetime;

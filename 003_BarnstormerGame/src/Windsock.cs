@@ -68,10 +68,9 @@ namespace Barnstormer.Game
             Vector3 a, Vector3 b, float ra, float rb, int sides)
         {
             var axis = (b - a).normalized;
-            var u = axis;
             // Any reference not parallel to the axis works; switching to right when the axis is
             // near vertical keeps the cross product from collapsing.
-            var n = Vector3.Cross(u, Mathf.Abs(u.y) < 0.9f ? Vector3.up : Vector3.right).normalized;
+            var n = Vector3.Cross(axis, Mathf.Abs(axis.y) < 0.9f ? Vector3.up : Vector3.right).normalized;
             var m = Vector3.Cross(axis, n);
             int start = v.Count;
             // The seam vertex is repeated (sides + 1 pairs), so each side's quad can use the next

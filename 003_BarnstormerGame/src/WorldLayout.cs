@@ -46,10 +46,10 @@ namespace Barnstormer.Game
             // Two Gaussian cuts: 15 m deep at the river's centreline, falling to about 5.5 m at
             // 170 m out, plus a 9 m valley whose width scale is 750 m. Both add, so the centre
             // drops 24 m.
-            var what = 15f * Mathf.Exp(-(d / 170f) * (d / 170f)) + 9f * Mathf.Exp(-(d / 750f) * (d / 750f));
+            var cut = 15f * Mathf.Exp(-(d / 170f) * (d / 170f)) + 9f * Mathf.Exp(-(d / 750f) * (d / 750f));
             // The floor of 2 m keeps the river bed from going below ground zero, the bottom of the
             // terrain box.
-            return Mathf.Max(2f, h - what);
+            return Mathf.Max(2f, h - cut);
         }
 
         // The village the north–south road runs through.

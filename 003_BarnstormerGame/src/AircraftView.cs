@@ -164,11 +164,11 @@ namespace Barnstormer.Game
             // visible.
             Vector3 lookAt = seeOther ? ToUnity(him.pos) : Vector3.zero;
             // Local air flow at the pilot, opposite to our own wind-relative velocity.
-            Vector3 aircraftVelUnity = mine.parked ? Vector3.zero : -ToUnity(mine.vel - mine.airMass);
+            Vector3 airflow = mine.parked ? Vector3.zero : -ToUnity(mine.vel - mine.airMass);
             // A zero step while paused keeps crew still without skipping the call.
             float dt = gf.Paused ? 0f : Time.deltaTime;
             for (int i = 0; i < _crew.Length; i++)
-                if (_crew[i] != null) _crew[i].Animate(mine, seeOther, lookAt, aircraftVelUnity, dt);
+                if (_crew[i] != null) _crew[i].Animate(mine, seeOther, lookAt, airflow, dt);
         }
 
         static Transform FindDeep(Transform root, string name)

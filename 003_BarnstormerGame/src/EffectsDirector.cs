@@ -153,34 +153,34 @@ namespace Barnstormer.Game
                         var a = g.Sim.Get(e.aircraftId);
                         bool critical = e.zone == HitZone.Engine;
                         bool wing = e.zone == HitZone.Wing;
-                        Vector3 tailWind = V3(a.vel);
+                        Vector3 drift = V3(a.vel);
                         Vector3 dir = V3(e.vel).normalized; // shot direction
                         // Flash + a few sparks or debris flicked off the strike point.
-                        Emit(_flash, p, tailWind, critical ? 1.3f : 0.7f, 0.06f, new Color(1f, 0.9f, 0.7f, critical ? 1f : 0.5f));
+                        Emit(_flash, p, drift, critical ? 1.3f : 0.7f, 0.06f, new Color(1f, 0.9f, 0.7f, critical ? 1f : 0.5f));
                         int n = critical ? 3 : 5;
                         for (int i = 0; i < n; i++)
                         {
                             // The debris and spark velocity is the aircraft's velocity, plus 4 to
                             // 22 m/s along the shot, plus up to 9 m/s of random scatter, so
                             // fragments travel with the aircraft before drag slows them.
-                            Vector3 d = tailWind + dir * Random.Range(4f, 22f) + Random.insideUnitSphere * 9f;
+                            Vector3 d = drift + dir * Random.Range(4f, 22f) + Random.insideUnitSphere * 9f;
                             if (critical)   // engine hits: whipping sparks
                                 Emit(_sparks, p, d * 1.3f, Random.Range(0.12f, 0.25f), Random.Range(0.25f, 0.6f), Color.white);
                             else            // other hits: a small fling of debris
                                 Emit(_debris, p, d, Random.Range(0.1f, 0.32f), Random.Range(0.6f, 1.6f), wing ? new Color(0.78f, 0.72f, 0.58f) : new Color(0.55f, 0.42f, 0.28f));
                         }
                         // A flick of smoke off the strike so further hits read as building damage.
-                        Emit(_smoke, p, tailWind * 0.7f, Random.Range(0.8f, 1.4f), 0.7f, new Color(1f, 1f, 1f, 0.5f));
+                        Emit(_smoke, p, drift * 0.7f, Random.Range(0.8f, 1.4f), 0.7f, new Color(1f, 1f, 1f, 0.5f));
                         break;
                     }
                 case SimEventType.Collision:
                     {
-                        Vector3 wind = V3(g.Sim.Get(e.aircraftId).vel);
-                        Emit(_flash, p, wind, 1.6f, 0.08f, new Color(1f, 0.9f, 0.7f, 0.6f));
+                        Vector3 drift = V3(g.Sim.Get(e.aircraftId).vel);
+                        Emit(_flash, p, drift, 1.6f, 0.08f, new Color(1f, 0.9f, 0.7f, 0.6f));
                         for (int i = 0; i < 14; i++)
-                            Emit(_debris, p + Random.insideUnitSphere * 1.5f, wind + Random.insideUnitSphere * (6f + 0.25f * e.value),
+                            Emit(_debris, p + Random.insideUnitSphere * 1.5f, drift + Random.insideUnitSphere * (6f + 0.25f * e.value),
                                  Random.Range(0.15f, 0.5f), Random.Range(1f, 2.5f), i % 2 == 0 ? new Color(0.78f, 0.72f, 0.58f) : new Color(0.55f, 0.42f, 0.28f));
-                        Emit(_smoke, p, wind * 0.6f, Random.Range(2f, 3f), 1.2f, new Color(1f, 1f, 1f, 0.6f));
+                        Emit(_smoke, p, drift * 0.6f, Random.Range(2f, 3f), 1.2f, new Color(1f, 1f, 1f, 0.6f));
                         break;
                     }
                 case SimEventType.GroundHit:

@@ -412,8 +412,8 @@ namespace Barnstormer.Game
         // again every three seconds.
         void ChimneySmoke(GameFlow flow, Scenery place, float dt)
         {
-            var h = flow.Look;
-            _smokeAllowed = SmokeWeather(place.winter, h != null ? h.snow : 0f, h != null && h.lightning, Wind(flow).magnitude);
+            var look = flow.Look;
+            _smokeAllowed = SmokeWeather(place.winter, look != null ? look.snow : 0f, look != null && look.lightning, Wind(flow).magnitude);
             if (!_smokeAllowed || _chimneys.Length == 0) return;
             var cam = Camera.main;
             var eye = cam != null ? cam.transform.position : Vector3.zero;

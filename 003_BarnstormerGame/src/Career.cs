@@ -37,8 +37,7 @@ namespace Barnstormer.Game
             "This is his story.";
 
         /// <summary>
-        /// Used as a progress value for a late enemy in the Quiet Sector. This is separate from the
-        /// 0.2 chance in DrawTwist, even though the number is the same.
+        /// The chance that a mission flies as briefed, with none of its twists.
         /// </summary>
         public const float AsPlanned = 0.2f;
 
@@ -99,7 +98,7 @@ namespace Barnstormer.Game
             // A missing or empty twist list always gives None. Twist.None in a list is a real
             // entry, so on First Patrol (three entries, one of them None) the chance of flying as
             // briefed is 0.2 + 0.8 / 3, about 47 percent.
-            if (mission.twists == null || mission.twists.Length == 0 || dice.NextDouble() < 0.2f)
+            if (mission.twists == null || mission.twists.Length == 0 || dice.NextDouble() < AsPlanned)
             {
                 return Twist.None;
             }
@@ -484,7 +483,7 @@ namespace Barnstormer.Game
                 {
                     MissionSpec spec = Spec(vosgesWinter, MissionKind.Bombing, SawmillDepot, VosgesGuns, 0, 2, 3, 9, 10, 11);
                     spec.target = Target("the supply depot", SawmillDepot, 55f);
-                    spec.enemies.Add(Later(AircraftLibrary.AlbatrosDV(), AsPlanned));
+                    spec.enemies.Add(Later(AircraftLibrary.AlbatrosDV(), 0.2f));
                     return spec;
                 }
             });

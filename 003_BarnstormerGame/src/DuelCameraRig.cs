@@ -378,7 +378,7 @@ namespace Barnstormer.Game
                 float width;
                 // Where the camera centres: a little ahead along the player's own motion.
                 Vector3 lead = Vector3.ClampMagnitude(new Vector3(playerVel.x, playerVel.y, 0f)
-                                                      * lookSeconds, 11f);
+                                                      * 0.22f, 11f);
                 if (flow.State == FlowState.Title)
                 {
                     width = sideTitleWidth;

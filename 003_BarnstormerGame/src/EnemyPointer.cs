@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace Barnstormer.Game
 {
-    // 从飞行员座席指向目标（或引导点）的实心箭头，带黑色描边。
+    // A solid arrow with a black outline, pointing from the pilot's seat to the target (or the guide point).
     [DefaultExecutionOrder(-30)]
     [RequireComponent(typeof(MeshFilter), typeof(MeshRenderer))]
     public sealed class EnemyPointer : MonoBehaviour
@@ -77,7 +77,6 @@ namespace Barnstormer.Game
                 if ((alive || guide) && !sim.player.destroyed && player.Asset != null)
                 {
                     var seat = player.transform.TransformPoint(player.Asset.pilotSeat + new Vector3(0f, 0.55f, 0f));
-                    // 引导点太贴近地面时取座席高度。
                     Vector3 targetPos;
                     if (alive)
                         targetPos = tv.Position;
@@ -114,7 +113,7 @@ namespace Barnstormer.Game
                             BodyColour = Color.Lerp(onColour, guideColour, Mathf.InverseLerp(alignedDeg, nearlyDeg, OffNoseDeg));
                         else
                         {
-                            // 目标在后半球且与自机同向时转红，提示敌机咬尾。
+                            // The arrow turns red when the target is behind and flying our way: an enemy on the tail.
                             float towards = Vector3.Angle(player.transform.forward, tv.transform.forward);
                             // TailThreat only rises when the target is more than 100° off the nose
                             // (full at 130°) and heads within 60° of our heading (full at 35°); it
@@ -144,7 +143,7 @@ namespace Barnstormer.Game
             _mesh.bounds = new Bounds(Vector3.zero, new Vector3(30000f, 10000f, 30000f));
         }
 
-        // 一支朝向 d 的箭头：从 seat 沿 d 到箭尖。fat > 1 时加粗，用作描边。
+        // One arrow along d, from seat to the tip. A fat above 1 thickens it, for the outline.
         private void Build(Vector3 seat, Vector3 d, float length, float fat, Color body, Color back, bool shaded)
         {
             // A side axis that stays perpendicular to d: up is used unless d is nearly vertical,

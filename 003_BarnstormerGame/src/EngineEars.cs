@@ -2,7 +2,8 @@ using UnityEngine;
 
 namespace Barnstormer.Game
 {
-    // 选出该发声的最近一架飞机，带迟滞：原来那架只要不比第二近的远出 Keep 倍就保留。
+    // Picks the nearest aircraft to be heard, with hysteresis: the one already heard is kept while it is
+    // no more than Keep times as far as the second nearest.
     public static class EngineEars
     {
         public const float Keep = 1.35f;
@@ -32,7 +33,7 @@ namespace Barnstormer.Game
         }
     }
 
-    // 程序合成的发动机声，不用音频资源。
+    // The engine's sound, synthesised in code with no audio assets.
     [RequireComponent(typeof(AudioSource))]
     public sealed class EngineSynth : MonoBehaviour
     {
@@ -88,7 +89,7 @@ namespace Barnstormer.Game
 
         private void OnAudioFilterRead(float[] data, int channels)
         {
-            float fs = _sampleRate;       // 音频线程别碰 UnityEngine.Time
+            float fs = _sampleRate;       // the audio thread must not touch UnityEngine.Time
             Callbacks++;
             bool timed = ReferenceEquals(_timed, this);
             long now = Clock.ElapsedTicks;

@@ -99,7 +99,7 @@ namespace Barnstormer.UI
                 _warningLabels[msg] = l;
             }
 
-            for (int i = 0; i < 7; i++)
+            for (int i = 0; i < EnemyMarkers; i++)
             {
                 // the label and its info line are separate labels
                 _markers[i] = Text("", "hud-marker");
@@ -110,7 +110,7 @@ namespace Barnstormer.UI
                 _hud.Add(_markerInfos[i]);
             }
             var friendBlue = new Color(0.78f, 0.9f, 1f);
-            for (int k = 0; k < 3; k++) // friendly markers in their own colour
+            for (int k = 0; k < FriendMarkers; k++) // friendly markers in their own colour
             {
                 _friendMarkers[k] = Text("", "hud-marker");
                 _friendMarkers[k].style.display = DisplayStyle.None;

@@ -169,27 +169,27 @@ namespace Barnstormer.UI
             Aircraft p = sim.player;
             bool imperial = GameSettings.Current.imperial;
             // Every live bandit in sight gets a marker; a raider's is doubled.
-            for (int i = 0; i < 7; i++)
+            for (int i = 0; i < EnemyMarkers; i++)
             {
                 Aircraft a = i < sim.enemies.Count ? sim.enemies[i] : null;
                 bool show = _flow.CuesShown
                     && a != null && !a.destroyed && !a.onGround && !a.parked && sim.CanSee(p, a);
                 // On a raid, a bomber already out of the fight gets no marker.
-                MissionRun stop = _flow.Run != null && _flow.Run.spec.kind == MissionKind.Intercept
+                MissionRun raid = _flow.Run != null && _flow.Run.spec.kind == MissionKind.Intercept
                     ? _flow.Run : null;
                 // Raid markers skip bombers that are out of the fight; the doubled diamond marks a
                 // raider.
-                if (show && stop != null && stop.OutOfIt(a)) show = false;
+                if (show && raid != null && raid.OutOfIt(a)) show = false;
                 if (!show)
                 {
                     _markers[i].style.display = DisplayStyle.None;
                     _markerInfos[i].style.display = DisplayStyle.None;
                     continue;
                 }
-                PlaceMarker(_markers[i], _markerInfos[i], p, a, w, h, imperial, stop != null && stop.IsRaider(a) ? "◆◆" : "◆");
+                PlaceMarker(_markers[i], _markerInfos[i], p, a, w, h, imperial, raid != null && raid.IsRaider(a) ? "◆◆" : "◆");
             }
             // Our own: hollow diamonds, while they fly and are in sight.
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < FriendMarkers; i++)
             {
                 Aircraft a = i < sim.friends.Count ? sim.friends[i] : null;
                 if (!_flow.CuesShown || a == null || a.destroyed || a.parked || !sim.CanSee(p, a))
@@ -222,7 +222,7 @@ namespace Barnstormer.UI
         {
             // Worked examples: 20 m is 65.6 ft, /50 = 1.31, which gives 50 ft. 7 m is 23 ft, /50 =
             // 0.46, which rounds to 0 and shows "LEVEL", with no arrow.
-            int ft = Mathf.RoundToInt(Mathf.Abs(metresAbove) * 3.28084f / 50f) * 50;
+            int ft = Mathf.RoundToInt(Mathf.Abs(metresAbove) * HeightDial.FeetPerMetre / 50f) * 50;
             return ft == 0 ? "LEVEL" : $"{(metresAbove > 0f ? "▲" : "▼")} {ft} ft";
         }
 
@@ -231,22 +231,22 @@ namespace Barnstormer.UI
         /// range and height hung under it; at the screen edge, behind, or under the
         /// cockpit window an arrow with the range beside it.
         /// </summary>
-        private void PlaceMarker(Label _marker, Label _markerInfo,
+        private void PlaceMarker(Label marker, Label markerInfo,
             Aircraft p, Aircraft e, float w, float h, bool imperial, string mark)
         {
             float range = Vec3.Distance(p.pos, e.pos);
             Vector3 v = rig.WorldToViewport(AircraftView.ToUnity(e.pos));
             // Behind the camera the projection flips: mirror it and pin it to the
             // bottom edge.
-            bool belowAhead = v.z <= 0f;
+            bool behind = v.z <= 0f;
             // When the point is behind the camera, x is mirrored and y is forced to -1. That makes
             // "edge" true, and the glyph test below falls through to ▼.
-            if (belowAhead) { v.x = 1f - v.x; v.y = -1f; }
-            bool edge = belowAhead || v.x < 0.02f || v.x > 0.98f || v.y < 0.03f || v.y > 0.97f;
+            if (behind) { v.x = 1f - v.x; v.y = -1f; }
+            bool edge = behind || v.x < 0.02f || v.x > 0.98f || v.y < 0.03f || v.y > 0.97f;
             // A mark under the cockpit window's glass is shown as an arrow instead.
             bool undercockpit = !edge && UnderCockpit(v.x * w, (1f - v.y) * h, w, h, 30f, 30f);
-            _marker.style.display = DisplayStyle.Flex;
-            _markerInfo.style.display = edge || undercockpit ? DisplayStyle.None : DisplayStyle.Flex;
+            marker.style.display = DisplayStyle.Flex;
+            markerInfo.style.display = edge || undercockpit ? DisplayStyle.None : DisplayStyle.Flex;
             string rng = RangeWords(range), ht = HeightWords(e.pos.y - p.pos.y);
             if (edge || undercockpit)
             {
@@ -260,8 +260,8 @@ namespace Barnstormer.UI
                 // This overrides the edge glyph. Once undercockpit holds, the edge tests above are
                 // all false, so the glyph would otherwise have been ▼ anyway.
                 if (undercockpit) glyph = "▼";   // below the nose: point him down
-                _marker.text = glyph + " " + rng;
-                _marker.style.left = ex; _marker.style.top = ey;
+                marker.text = glyph + " " + rng;
+                marker.style.left = ex; marker.style.top = ey;
                 return;
             }
             // Size the diamond's screen square to 5.5 m, floor 26, cap 150.
@@ -270,14 +270,14 @@ namespace Barnstormer.UI
             // turns it into panel units. Max(…, 1) guards a zero screen height. For example, at
             // 0.05 m/px on a 1080 screen with a 1080 panel, half is 110.
             float half = Mathf.Clamp(5.5f / mpp * (h / Mathf.Max(Screen.height, 1)), 26f, 150f);
-            _marker.text = mark;
-            _marker.style.left = v.x * w;
-            _marker.style.top = (1f - v.y) * h - half - 8f;
+            marker.text = mark;
+            marker.style.left = v.x * w;
+            marker.style.top = (1f - v.y) * h - half - 8f;
             // Range first, height after, under the diamond and clear of the cockpit.
-            _markerInfo.text = rng + "  " + ht;
+            markerInfo.text = rng + "  " + ht;
             float ix = v.x * w, iy = (1f - v.y) * h + half;
             ClearOfCockpit(ref ix, ref iy, w, h, 100f, 14f);
-            _markerInfo.style.left = ix; _markerInfo.style.top = iy;
+            markerInfo.style.left = ix; markerInfo.style.top = iy;
         }
 
         private string ObjectiveText(DuelSim sim, MissionRun run)
@@ -413,11 +413,11 @@ namespace Barnstormer.UI
                 return;
             }
             bool imperial = GameSettings.Current.imperial;
-            Vec3 true_ = _flow.GuidePoint;
-            float ground = sim.terrain.HeightAt(true_.x, true_.z);
+            Vec3 guidePoint = _flow.GuidePoint;
+            float ground = sim.terrain.HeightAt(guidePoint.x, guidePoint.z);
             // The aim point is lifted to the terrain height, so a point below ground still
             // projects to something visible.
-            Vec3 aim = new Vec3(true_.x, Mathf.Max(true_.y, ground), true_.z);
+            Vec3 aim = new Vec3(guidePoint.x, Mathf.Max(guidePoint.y, ground), guidePoint.z);
             Vec3 d = aim - sim.player.pos;
             float hd = d.HorizontalLength;
             // Imperial switches from yards to miles above 1600 m; yards are rounded to tens.

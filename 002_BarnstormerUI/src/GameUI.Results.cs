@@ -10,8 +10,8 @@ namespace Barnstormer.UI
 {
     public sealed partial class GameUI : MonoBehaviour
     {
-        private readonly Label[] _markers = new Label[7];
-        private readonly Label[] _friendMarkers = new Label[3];
+        private readonly Label[] _markers = new Label[EnemyMarkers];
+        private readonly Label[] _friendMarkers = new Label[FriendMarkers];
         private float _heroFade = -1f, _instrumentsOut = -1f;
 
         private string _timerWord = "LAST LIGHT";
@@ -29,8 +29,8 @@ namespace Barnstormer.UI
 
         private readonly List<string> _controlRows = new List<string>();
 
-        private readonly Label[] _markerInfos = new Label[7];
-        private readonly Label[] _friendInfos = new Label[3];
+        private readonly Label[] _markerInfos = new Label[EnemyMarkers];
+        private readonly Label[] _friendInfos = new Label[FriendMarkers];
 
         private int _quietFocusFrame = -10;
         private readonly List<Label> _prerelease = new List<Label>();

@@ -394,12 +394,12 @@ namespace Barnstormer.UI
         float MapScale => 830f / MapSheet.Extent(_flow.Scenery).width;
 
         // The map square a point lies in, as its words name it.
-        string MapRing(Vec3 at) => MapSheet.SquareOf(_flow.Scenery, at.x, at.z);
+        string MapSquare(Vec3 at) => MapSheet.SquareOf(_flow.Scenery, at.x, at.z);
 
         // How wide a word written on the sheet comes out, in the sheet's pixels: each letter at
         // 0.6 of the font size, as PlaceWord reckons it. No face is measured, so the style does
         // not change it.
-        static float MapText(string text, float size, FontStyle style) => text.Length * size * 0.6f;
+        static float MapTextWidth(string text, float size, FontStyle style) => text.Length * size * 0.6f;
 
         // The sortie's words on the sheet, once per run: home, the objective,
         // balloons and the marked guns.
@@ -437,12 +437,12 @@ namespace Barnstormer.UI
             Vec3 where = spec.target != null ? spec.target.pos : spec.objective;
             switch (spec.kind)
             {
-                case MissionKind.Dogfight: MapWord("O.P.  " + MapRing(spec.objective), spec.objective, spec.meetRadius * MapScale + 6f, MapRed, 0, 0); break;
-                case MissionKind.Reconnaissance: MapWord("Photographs, " + MapRing(where), where, Mathf.Max(14f, spec.reconRadius * MapScale) + 7f, MapRed, 0, 0); break;
-                case MissionKind.Bombing: MapWord("Target, " + MapRing(where), where, 23f, MapRed, 0, 0); break;
+                case MissionKind.Dogfight: MapWord("O.P.  " + MapSquare(spec.objective), spec.objective, spec.meetRadius * MapScale + 6f, MapRed, 0, 0); break;
+                case MissionKind.Reconnaissance: MapWord("Photographs, " + MapSquare(where), where, Mathf.Max(14f, spec.reconRadius * MapScale) + 7f, MapRed, 0, 0); break;
+                case MissionKind.Bombing: MapWord("Target, " + MapSquare(where), where, 23f, MapRed, 0, 0); break;
                 case MissionKind.Escort:
-                    if (spec.route.Count > 0) MapWord("R.V.  " + MapRing(spec.route[0]), spec.route[0], Mathf.Max(14f, spec.joinRadius * MapScale) + 7f, MapRed, 0, 0);
-                    if (spec.bombAt >= 0 && spec.bombAt < spec.route.Count) MapWord("Objective, " + MapRing(spec.route[spec.bombAt]), spec.route[spec.bombAt], 16f, MapRed, 0, 0);
+                    if (spec.route.Count > 0) MapWord("R.V.  " + MapSquare(spec.route[0]), spec.route[0], Mathf.Max(14f, spec.joinRadius * MapScale) + 7f, MapRed, 0, 0);
+                    if (spec.bombAt >= 0 && spec.bombAt < spec.route.Count) MapWord("Objective, " + MapSquare(spec.route[spec.bombAt]), spec.route[spec.bombAt], 16f, MapRed, 0, 0);
                     break;
                 case MissionKind.Intercept: if (spec.route.Count > 0) MapWord("Hostile raid", spec.route[0], 16f, MapRed, 0, 0); break;
             }
@@ -458,7 +458,7 @@ namespace Barnstormer.UI
                 el.style.fontSize = 21;
                 if (inked) el.style.color = new Color(c.r, c.g, c.b, 0.72f);
                 WriteInHand(el);
-                float w = MapText(text, 21f, FontStyle.Normal) + 4f;
+                float w = MapTextWidth(text, 21f, FontStyle.Normal) + 4f;
                 const float lift = 0.42f, drop = 0.08f;
                 float sx = Mathf.Cos(tilt * Mathf.Deg2Rad), sy = -Mathf.Sin(tilt * Mathf.Deg2Rad);
                 // The word starts beside the mark, moved out by the ring radius and about a third

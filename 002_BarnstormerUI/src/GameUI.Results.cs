@@ -54,14 +54,14 @@ namespace Barnstormer.UI
                 // zero on an axis where the centre lies within the box's span.
                 float dx = Mathf.Max(new[] { r.xMin - c.x, 0f, c.x - r.xMax });
                 float dy = Mathf.Max(new[] { r.yMin - c.y, 0f, c.y - r.yMax });
-                float near_ = Mathf.Sqrt(dx * dx + dy * dy);
+                float near = Mathf.Sqrt(dx * dx + dy * dy);
                 // Farthest reach of the box on each axis, taken from whichever edge is further
                 // from the centre.
                 float fxn = Mathf.Max(Mathf.Abs(r.xMin - c.x), Mathf.Abs(r.xMax - c.x));
                 float fyn = Mathf.Max(Mathf.Abs(r.yMin - c.y), Mathf.Abs(r.yMax - c.y));
                 float far = Mathf.Sqrt(fxn * fxn + fyn * fyn);
                 // A 3-pixel band either side of the ring line counts as touching it.
-                if (near_ < rad + 3f && far > rad - 3f) return true;
+                if (near < rad + 3f && far > rad - 3f) return true;
             }
             return false;
         }

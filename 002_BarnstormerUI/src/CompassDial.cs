@@ -145,9 +145,9 @@ namespace Barnstormer.UI
                 letters.style.translate = new StyleTranslate(new Translate(Across(point, heading) * Bowl, 0f));
                 // The 0.05 floor keeps the scale from reaching zero near the edge.
                 letters.style.scale = new StyleScale(new Vector3(Mathf.Max(0.05f, closeness), 1f, 1f));
-                // Damping is reused here as a base opacity of 0.35, so opacity runs from 0.35 at
+                // Opacity runs from 0.35 at
                 // the edge to 1.0 ahead.
-                letters.style.opacity = Damping + 0.65f * closeness;
+                letters.style.opacity = 0.35f + 0.65f * closeness;
             }
             _card.MarkDirtyRepaint();
         }
@@ -164,7 +164,7 @@ namespace Barnstormer.UI
             p.LineTo(new Vector2(right, bottom));
             p.LineTo(new Vector2(left, bottom));
             p.ClosePath();
-            p.fillColor = new Color(0.01f, 0.1f, 0.06f, Damping);
+            p.fillColor = new Color(0.01f, 0.1f, 0.06f, 0.35f);
             p.Fill();
             // Indices of 5 degree graduations within plus or minus 88 degrees of the heading. n
             // may go negative or past 71, and DeltaAngle wraps it. For heading 10, first is -15

@@ -405,9 +405,9 @@ namespace Barnstormer.UI
             bool critical = !p.destroyed && condition <= AirframeCritical;
             float target = breaking ? 1f : critical ? 0.7f : 0f;
             float dt = Time.unscaledDeltaTime;
-            // The level rises by one full unit over MapFadeSeconds and falls by one unit over 0.45
+            // The level rises by one full unit over 0.15 s and falls by one unit over 0.45
             // s. For example, dropping from 0.7 to 0 takes about 0.32 s.
-            _alarmLevel = Mathf.MoveTowards(_alarmLevel, target, dt / (target > _alarmLevel ? MapFadeSeconds : 0.45f));
+            _alarmLevel = Mathf.MoveTowards(_alarmLevel, target, dt / (target > _alarmLevel ? 0.15f : 0.45f));
             // Below 0.001 the alarm counts as off. Silencing it also resets the phase, so the next
             // alarm starts its pulse from the dim end.
             if (_alarmLevel <= 0.001f) { SilenceAirframeAlarm(); return; }
@@ -426,9 +426,9 @@ namespace Barnstormer.UI
         void HoldAirframeAlarm()
         {
             if (_alarm == null || _alarmLevel <= 0.001f) return;
-            // Holding dims the glow by AirframeCritical with no pulse. Nothing is shown if the
+            // Holding dims the glow to 0.3 of its level with no pulse. Nothing is shown if the
             // alarm is already off.
-            AirframeAlarmShown = _alarmLevel * AirframeCritical;
+            AirframeAlarmShown = _alarmLevel * 0.3f;
             _alarm.style.opacity = AirframeAlarmShown;
         }
 

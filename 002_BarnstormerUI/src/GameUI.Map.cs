@@ -311,7 +311,7 @@ namespace Barnstormer.UI
             HandRing(p, c, FixRing, Graphite, 1.6f, false);
             p.fillColor = Graphite;
             p.BeginPath();
-            p.Arc(c + new Vector2(AirframeCritical, -0.2f), 1.7f, new Angle(0), new Angle(360), ArcDirection.Clockwise);
+            p.Arc(c + new Vector2(0.3f, -0.2f), 1.7f, new Angle(0), new Angle(360), ArcDirection.Clockwise);
             p.ClosePath();
             p.Fill();
         }
@@ -361,9 +361,9 @@ namespace Barnstormer.UI
             float half = 4.4f + 1.4f * u;
             for (int k = 0; k < 2; k++)
             {
-                float ang = skew + (k == 0 ? 0.785f : -0.785f + (u - 0.5f) * AirframeCritical);
+                float ang = skew + (k == 0 ? 0.785f : -0.785f + (u - 0.5f) * 0.3f);
                 Vector2 d = new Vector2(Mathf.Cos(ang), Mathf.Sin(ang)) * half;
-                HandLine(p, c - d, c + d * (k == 0 ? AlarmShotUpRate : 0.95f), Graphite, 1.5f, 50 + k);
+                HandLine(p, c - d, c + d * (k == 0 ? 1.1f : 0.95f), Graphite, 1.5f, 50 + k);
             }
         }
 

@@ -426,9 +426,9 @@ namespace Barnstormer.UI
             for (int i = 0; i <= n; i++)
             {
                 float a = i / (float)n * Mathf.PI * 2;
-                // The oval's long axis, FixRing, runs along up, and its short axis is 3.2. This
+                // The oval's long axis, 7.5, runs along up, and its short axis is 3.2. This
                 // makes the leaning envelope.
-                pts[i] = mid + up * (Mathf.Cos(a) * FixRing) + across * (Mathf.Sin(a) * 3.2f);
+                pts[i] = mid + up * (Mathf.Cos(a) * 7.5f) + across * (Mathf.Sin(a) * 3.2f);
             }
             p.strokeColor = MapRed;
             p.lineWidth = 1.9f;
@@ -438,7 +438,7 @@ namespace Barnstormer.UI
             p.MoveTo(pts[0]);
             for (int i = 1; i <= n; i++) p.LineTo(pts[i]);
             p.Stroke();
-            Vector2 top = mid - up * FixRing;                 // two short strokes at the top of the envelope
+            Vector2 top = mid - up * 7.5f;                 // two short strokes at the top of the envelope
             HandLine(p, top + across * 1.2f, top - up * 3.2f + across * 4f, MapRed, 1.6f, 33);
             HandLine(p, top - across * 1.2f, top - up * 3.2f - across * 4f, MapRed, 1.6f, 34);
             HandLine(p, mid - across * 3.2f, c + new Vector2(0.6f, 6), MapRed, 1.4f, 31);   // a taut mooring line

@@ -94,8 +94,8 @@ namespace Barnstormer.UI
                     candidates.Add(
                         ring == 0 ? new Vector2(p.x + x, p.y - size2.y * 0.5f - rise) :
                         ring == 1 ? new Vector2(p.x - x - size2.x, p.y - size2.y * 0.5f - rise) :
-                        ring == 2 ? new Vector2(p.x - size2.x * AirframeCritical, p.y - x - size2.y) :
-                        ring == 3 ? new Vector2(p.x - size2.x * AirframeCritical, p.y + x) :
+                        ring == 2 ? new Vector2(p.x - size2.x * 0.3f, p.y - x - size2.y) :
+                        ring == 3 ? new Vector2(p.x - size2.x * 0.3f, p.y + x) :
                         ring == 4 ? new Vector2(p.x + diag, p.y - diag - size2.y) :
                         ring == 5 ? new Vector2(p.x - diag - size2.x, p.y - diag - size2.y) :
                         ring == 6 ? new Vector2(p.x + diag, p.y + diag) :

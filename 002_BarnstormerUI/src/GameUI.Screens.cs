@@ -462,9 +462,9 @@ namespace Barnstormer.UI
             _result.Add(_resHeading);
             // The medal image, empty and hidden until shown.
             _resMedal = new Image { scaleMode = ScaleMode.ScaleToFit };
-            // The medal is square, with both sides set to the same ScannerLift value.
-            _resMedal.style.width = ScannerLift;
-            _resMedal.style.height = ScannerLift;
+            // The medal is square, 200 on each side.
+            _resMedal.style.width = 200f;
+            _resMedal.style.height = 200f;
             _resMedal.style.display = DisplayStyle.None;
             _result.Add(_resMedal);
             _resLine = Text("", "bs-line", false);

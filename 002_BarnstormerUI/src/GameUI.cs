@@ -259,9 +259,7 @@ namespace Barnstormer.UI
             switch (shape)
             {
                 case WindowShape.HalfCircle:
-                    // The height equals ScannerLift, so changing that constant resizes the
-                    // half-circle window.
-                    return new Vector2(400f, ScannerLift); // mask art 800x400
+                    return new Vector2(400f, 200f); // mask art 800x400
 
                 case WindowShape.Circle:
                     return new Vector2(300f, 300f);
@@ -476,7 +474,7 @@ namespace Barnstormer.UI
                 // Off while the art is loading, so it cannot jump; pulsing once it is up.
                 _heroHint.style.opacity = _heroClock < HeroDeafSeconds
                     ? 0f
-                    : 0.55f + 0.35f * Mathf.Sin((_heroClock - HeroDeafSeconds) * AlarmBreakingRate);
+                    : 0.55f + 0.35f * Mathf.Sin((_heroClock - HeroDeafSeconds) * 2.4f);
 
                 // Presses in the first HeroDeafSeconds are ignored, so a key still held from
                 // launching cannot dismiss the picture. After HeroSeconds it fades on its own even

@@ -28,7 +28,7 @@ namespace Barnstormer.UI
                 return rows;
             }
         }
-        /// <summary>Is a row inside the viewport, so a click or a swallowed stick reaches the whole of it (#407)?</summary>
+        /// <summary>Is a row inside the viewport, so a click or a swallowed stick reaches the whole of it?</summary>
         public bool OverlayRowInView(int row)
         {
             var rows = _overlayScroll?.Query<VisualElement>(className: "bs-row").ToList();
@@ -41,13 +41,13 @@ namespace Barnstormer.UI
         public void DebugChooseOverlayRow(int row)
         {
             // The debug handle takes the row's first focusable element rather than the row, because the row can be a
-            // label at one side and its slider at the other (master volume, the persona sliders) (#407).
+            // label at one side and its slider at the other (master volume, the persona sliders).
             var rows = _overlayScroll?.Query<VisualElement>(className: "bs-row").ToList();
             if (rows == null || row < 0 || row >= rows.Count) return;
             rows[row].Query<VisualElement>().Where(v => v.focusable && v.canGrabFocus).First()?.Focus();
         }
 
-        // Whenever a row in the scrolling menu takes focus, bring it into view (#407), so moving between
+        // Whenever a row in the scrolling menu takes focus, bring it into view, so moving between
         // rows with the pad sees the caption go with it.
         void Follow(ScrollView scroll)
         {
@@ -65,7 +65,7 @@ namespace Barnstormer.UI
             });
         }
 
-        // Drive the overlay's ScrollView with the right stick (#378), so a pad scrolls without mouse or keys.
+        // Drive the overlay's ScrollView with the right stick, so a pad scrolls without mouse or keys.
         // The stick is deadzoned and time-scaled, so a held deflection is a steady pull.
         void ScrollOverlayWithStick()
         {
@@ -139,7 +139,7 @@ namespace Barnstormer.UI
             _fdSecond > 0 ? _flow.data.aces[_fdSecond - 1].profile.id : null
         };
 
-        /// <summary>A picker row: a label, the value's name, and a click that hands the next choice over (#32).</summary>
+        /// <summary>A picker row: a label, the value's name, and a click that hands the next choice over.</summary>
         Button Choice(VisualElement parent, string label, Func<string> text, Action next)
         {
             var row = Row(parent, label);
@@ -151,7 +151,7 @@ namespace Barnstormer.UI
             return b;
         }
 
-        /// <summary>The Free Duel screen (#32): what you are flying, and against whom, is yours to choose.</summary>
+        /// <summary>The Free Duel screen: what you are flying, and against whom, is yours to choose.</summary>
         void BuildFreeDuel(VisualElement screen)
         {
             var aces = _flow.data.aces;
@@ -180,7 +180,7 @@ namespace Barnstormer.UI
             // starting.
             actions.Add(Btn("Fly", () => { CloseOverlay(false); string[] c = FreeDuelChoice; _flow.StartFreeDuel(c[0], c[1], c[2], c[3]); }, true));
             actions.Add(Btn("Back", () => CloseOverlay(true), true));
-            // Take the focus once the screen is mounted, so a controller pilot arrives at the scenery (#32).
+            // Take the focus once the screen is mounted, so a controller pilot arrives at the scenery.
             first.schedule.Execute(() => first.Focus()).StartingIn(50);
         }
         #endregion
@@ -188,7 +188,7 @@ namespace Barnstormer.UI
         #region Controls & Settings
 
         /// <summary>A fresh campaign overwrites the progress so far, so it asks before it goes, and the safe
-        /// answer wears the cursor (#349).</summary>
+        /// answer wears the cursor.</summary>
         void BuildNewCampaign(VisualElement screen)
         {
             var panel = new VisualElement();
@@ -203,10 +203,10 @@ namespace Barnstormer.UI
             actions.Add(Btn("Start new", () => OpenOverlay(Overlay.CampaignMode), true));
             var keep = Btn("Keep it", () => CloseOverlay(true), true);
             actions.Add(keep);
-            keep.schedule.Execute(() => FocusQuietly(keep)).StartingIn(50);   // the safe answer wears the cursor (#349)
+            keep.schedule.Execute(() => FocusQuietly(keep)).StartingIn(50);   // the safe answer wears the cursor
         }
 
-        /// <summary>Choosing now (#409). The two ways of flying a campaign are offered plainly, so no
+        /// <summary>The two ways of flying a campaign are offered plainly, so no
         /// pilot begins one that turns out to be something else.</summary>
         void BuildCampaignMode(VisualElement screen)
         {
@@ -258,7 +258,7 @@ namespace Barnstormer.UI
             return row;
         }
 
-        /// <summary>A full-width setting row: click it to step through the choices (#378).</summary>
+        /// <summary>A full-width setting row: click it to step through the choices.</summary>
         Button Cycle(VisualElement parent, string label, string[] options, Func<int> get, Action<int> set)
         {
             var row = Row(parent, label);
@@ -296,16 +296,16 @@ namespace Barnstormer.UI
         }
         #endregion
 
-        #region Paper drawing for the headline alarms (#407 #408)
+        #region Paper drawing for the headline alarms
         // Drawn shapes that mean what they say, for what a pilot is too busy to work out: the airframe going (a
         // cross), the gun on the target (a marked ring), and a course broken into dashes.
 
-        // Hand-bent, hand-broken lines (#434). A drawn line measured with a ruler is the computer's tell
+        // Hand-bent, hand-broken lines. A drawn line measured with a ruler is the computer's tell
         // that it was not made by anyone, so no mark goes down as a perfect circle, a straight cross at
         // forty-five degrees, or unbroken dashes.
 
         /// <summary>A ring drawn the way a hand draws a circle - not quite round, not quite closed,
-        /// and not the same line twice (#434).</summary>
+        /// and not the same line twice.</summary>
         static void HandRing(Painter2D p, Vector2 c, float r, Color colour, float width, bool dashed = false)
         {
             // Every random value is taken from Hand with the centre as input, so the same mark is
@@ -355,7 +355,7 @@ namespace Barnstormer.UI
             }
         }
 
-        /// <summary>A word written in the hand below it (#408), a little uneven and oddly held, so it is
+        /// <summary>A word written in the hand below it, a little uneven and oddly held, so it is
         /// not typeset text standing on somebody's strip.</summary>
         static void HandTilt(VisualElement word, Vector2 at) =>
             word.style.rotate = new StyleRotate(new Rotate(new Angle((Hand(at, 5) - 0.5f) * 6f, AngleUnit.Degree)));
@@ -365,7 +365,7 @@ namespace Barnstormer.UI
         static void DashedRing(Painter2D p, Vector2 c, float r, Color colour, float width) => HandRing(p, c, r, colour, width, true);
 
         /// <summary>An X, with one stroke longer than the other and the whole thing tilted a
-        /// touch off the square, which is the difference between a drawing of a cross and a cross (#434).</summary>
+        /// touch off the square, which is the difference between a drawing of a cross and a cross.</summary>
         static void Cross(Painter2D p, Vector2 c, float r, Color colour, float width)
         {
             float wob = Hand(c, 3);
@@ -378,7 +378,7 @@ namespace Barnstormer.UI
             HandLine(p, c - b, c + b * 1.08f, colour, width, 12);
         }
 
-        /// <summary>A line broken into dashes of uneven length, each drawn by hand (#434).</summary>
+        /// <summary>A line broken into dashes of uneven length, each drawn by hand.</summary>
         static void Dashed(Painter2D p, List<Vector2> way, Color colour, float width, float dash, float gap)
         {
             for (int i = 1; i < way.Count; i++)
@@ -401,7 +401,7 @@ namespace Barnstormer.UI
             }
         }
 
-        /// <summary>A head pointing along the way (#408), two hand-drawn hairs that open and veer a little.</summary>
+        /// <summary>A head pointing along the way, two hand-drawn hairs that open and veer a little.</summary>
         static void Arrowhead(Painter2D p, Vector2 at, Vector2 way, Color colour)
         {
             // A near-zero direction cannot be normalised, so no head is drawn.
@@ -415,7 +415,7 @@ namespace Barnstormer.UI
         }
 
         /// <summary>The mark for a balloon on the map: an envelope drawn as a leaning oval, two short strokes
-        /// at its top and a line down to the point it is moored at (#408), in red.</summary>
+        /// at its top and a line down to the point it is moored at, in red.</summary>
         static void BalloonMark(Painter2D p, Vector2 c)
         {
             Vector2 mid = c + new Vector2(0, -9);            // the envelope rides above the mooring point

@@ -368,8 +368,7 @@ namespace Barnstormer.UI
         {
             // HideAndDontSave keeps the generated texture out of saved scenes and scene unloads.
             // Clamp stops the edges bleeding when the texture is stretched over the screen.
-            var picture = new Texture2D(96, 96, TextureFormat.RGBA32, false) { hideFlags = HideFlags.HideAndDontSave, wrapMode = TextureWrapMode.Clamp };
-            _alarmPicture = picture;
+            _alarmPicture = new Texture2D(96, 96, TextureFormat.RGBA32, false) { hideFlags = HideFlags.HideAndDontSave, wrapMode = TextureWrapMode.Clamp };
             var px = new Color32[96 * 96];
             for (int y = 0; y < 96; y++)
                 for (int x = 0; x < 96; x++)

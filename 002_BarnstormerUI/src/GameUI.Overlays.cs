@@ -163,11 +163,10 @@ namespace Barnstormer.UI
 
             var first = Choice(panel, "Scenery", () => Sceneries.All[_fdScenery].displayName, () => _fdScenery = (_fdScenery + 1) % Sceneries.All.Length);
             Choice(panel, "Weather", () => weathers[_fdWeather], () => _fdWeather = (_fdWeather + 1) % weathers.Length);
-            Button second = null;
             Choice(panel, "Opponent", () => aces[_fdAce].profile.rank + " " + aces[_fdAce].profile.name, () => _fdAce = (_fdAce + 1) % aces.Length);
             // There are aces.Length + 1 positions here: 0 means no second opponent, and n means
             // aces[n - 1]. With 3 aces it cycles 0, 1, 2, 3, 0.
-            second = Choice(panel, "Second opponent", () => _fdSecond == 0 ? "None" : aces[_fdSecond - 1].profile.rank + " " + aces[_fdSecond - 1].profile.name, () => _fdSecond = (_fdSecond + 1) % (aces.Length + 1));
+            Choice(panel, "Second opponent", () => _fdSecond == 0 ? "None" : aces[_fdSecond - 1].profile.rank + " " + aces[_fdSecond - 1].profile.name, () => _fdSecond = (_fdSecond + 1) % (aces.Length + 1));
 
             var note = Text("Free duels do not count toward decorations.", "bs-small");
             note.style.marginTop = 14f;

@@ -184,11 +184,11 @@ namespace Barnstormer.UI
             {
                 // With no run record, both flags count as false and the heading reads "DOWN
                 // SAFELY".
-                bool onTheMachine = run != null && run.downElsewhere;
+                bool downInAField = run != null && run.downElsewhere;
                 bool wreckedIt = run != null && run.machineWrecked;
-                _resHeading.text = onTheMachine ? "DOWN IN A FIELD" : wreckedIt ? "CRASH-LANDED" : "DOWN SAFELY";
+                _resHeading.text = downInAField ? "DOWN IN A FIELD" : wreckedIt ? "CRASH-LANDED" : "DOWN SAFELY";
                 _resLine.text = mission.done
-                    + (onTheMachine ? (wreckedIt ? "\nThe machine is a write-off in a field on our side of the lines, and you walked away from her." : "\nThe machine is in a field on our side of the lines; a tender has gone out for her.") : (wreckedIt ? "\nThe machine is a write-off, and you walked away from her." : ""));
+                    + (downInAField ? (wreckedIt ? "\nThe machine is a write-off in a field on our side of the lines, and you walked away from her." : "\nThe machine is in a field on our side of the lines; a tender has gone out for her.") : (wreckedIt ? "\nThe machine is a write-off, and you walked away from her." : ""));
                 AudioDirector.Instance?.ReadNarration($"done_{mission.number:00}");
                 // Shows the running victory total, but only when this sortie added at least one.
                 _resStats.text = stats + (_flow.LastVictories > 0 ? $" · Victories {_flow.Victories}" : "");

@@ -116,8 +116,7 @@ namespace Barnstormer.UI
 
         void RefreshBest()
         {
-            var gs = GameSettings.Current;
-            BestResult c = gs.careerBest;
+            BestResult c = GameSettings.Current.careerBest;
             _bestLine.text = c.exists
                 ? string.Format("Career: {0} · {1} airframe{2} lost", c.decoration, c.airframesLost, c.airframesLost == 1 ? "" : "s")
                 : "";

@@ -145,8 +145,7 @@ namespace Barnstormer.UI
                 letters.style.translate = new StyleTranslate(new Translate(Across(point, heading) * Bowl, 0f));
                 // The 0.05 floor keeps the scale from reaching zero near the edge.
                 letters.style.scale = new StyleScale(new Vector3(Mathf.Max(0.05f, closeness), 1f, 1f));
-                // Opacity runs from 0.35 at
-                // the edge to 1.0 ahead.
+                // Opacity runs from 0.35 at the edge to 1.0 ahead.
                 letters.style.opacity = 0.35f + 0.65f * closeness;
             }
             _card.MarkDirtyRepaint();

@@ -275,7 +275,7 @@ namespace Barnstormer.Flight
             {
                 throttle = 0.8f;
                 float xturn = self.pos.x > 1300f ? -1f : self.pos.x < -1300f ? 1f : self.vel.x >= 0f ? 1f : -1f;
-                var ySteer = Vec3.Zero + new Vec3(xturn, FMath.Clamp((world.startAltitude + 150f - self.pos.y) / 500f, -0.2f, 0.2f), 0f);
+                var ySteer = new Vec3(xturn, FMath.Clamp((world.startAltitude + 150f - self.pos.y) / 500f, -0.2f, 0.2f), 0f);
                 return Steer(world, self, Shape(ySteer.Normalized), 0.5f, gentle: true);
             }
             // Others orbit the ground point at about 1,100 m.

@@ -1106,7 +1106,7 @@ namespace Barnstormer.Game
 
             // The current throttle is passed in so the input can adjust relative to it.
             ControlInput input = Controls.Read(Sim != null ? Sim.player.throttle : -1f);
-            Sim.Step(Time.fixedDeltaTime, ref input);
+            Sim.Step(Time.fixedDeltaTime, in input);
             // For a career sortie, view activation and the leg are settled after the step so they
             // match the new positions.
             if (CareerSortie) { ShowWhoIsThere(); UpdateLeg(); }
